@@ -15,7 +15,7 @@ public sealed record StoreUpdateNodeResult(
   foreach(var value in new[]{NodeId,AttemptId,ReasonCode}) if(string.IsNullOrWhiteSpace(value)||value.Length>256||value.Any(char.IsControl)) throw new ArgumentException("Result fields must contain 1-256 non-control characters.");
   if(!Enum.IsDefined(Outcome)||!Enum.IsDefined(Phase)||RecordedAtUtc==default) throw new ArgumentException("Result outcome, phase and timestamp are required.");
   // Success is accepted only with phase Completed; other outcomes may carry any defined phase.
-  if(Outcome==StoreUpdateOutcome.Success&&Phase!=UpdatePhase.Completed) throw new ArgumentException("Success requires completed adoption and health checks in the adapter.");
+  if(Outcome==StoreUpdateOutcome.Succeeded&&Phase!=UpdatePhase.Completed) throw new ArgumentException("Success requires completed adoption and health checks in the adapter.");
   return this;
  }
 }

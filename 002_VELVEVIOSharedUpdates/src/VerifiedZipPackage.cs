@@ -22,7 +22,7 @@ public static class VerifiedZipPackage
   // A malformed expected hash fails before the package is opened. The comparison ignores case, so
   // upper- or lowercase hex both match.
   if(expectedSha256.Length!=64||expectedSha256.Any(c=>!Uri.IsHexDigit(c))) throw new ArgumentException("SHA-256 must be 64 hexadecimal characters.",nameof(expectedSha256));
-  await using var stream=File.OpenRead(path);
+  using var stream=File.OpenRead(path);
   var actual=Convert.ToHexString(await SHA256.HashDataAsync(stream,token));
   if(!string.Equals(actual,expectedSha256,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Package SHA-256 mismatch. actual="+actual);
  }

@@ -37,7 +37,7 @@ public sealed record BlockManifest(long Length,int BlockBytes,string Sha256,IRea
         int blockBytes=4194304,CancellationToken token=default)
     {
         if(blockBytes<65536||blockBytes>16777216)throw new ArgumentOutOfRangeException(nameof(blockBytes));
-        await using var input=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read,
+        using var input=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read,
             65536,true);
         // Rounds the block count up, so a file of exactly blockBytes is one block.
         if(input.Length<=0||(input.Length-1)/blockBytes+1>100000)

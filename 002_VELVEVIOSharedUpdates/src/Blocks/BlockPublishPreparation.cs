@@ -15,7 +15,7 @@ public static class BlockPublishPreparation
         // Refuses any existing target, so a package never mixes with older files.
         if(Directory.Exists(root)||File.Exists(root))
             throw new IOException("immutable-preparation-directory-exists");
-        await using var source=new FileStream(sourceFile,FileMode.Open,FileAccess.Read,FileShare.Read,65536,true);
+        using var source=new FileStream(sourceFile,FileMode.Open,FileAccess.Read,FileShare.Read,65536,true);
         if(source.Length<=0||(source.Length-1)/blockBytes+1>100000)
             throw new InvalidDataException("file-size-limit");
         Directory.CreateDirectory(root);
@@ -32,7 +32,7 @@ public static class BlockPublishPreparation
             string hash=Convert.ToHexString(SHA256.HashData(buffer.AsSpan(0,length)));
             whole.AppendData(buffer,0,length);
             int index=descriptors.Count;
-            await using(var output=new FileStream(Path.Combine(root,BlockFileName(index)),FileMode.CreateNew,
+            using(var output=new FileStream(Path.Combine(root,BlockFileName(index)),FileMode.CreateNew,
                 FileAccess.Write,FileShare.None,65536,true))
             {
                 await output.WriteAsync(buffer.AsMemory(0,length),token);
@@ -48,7 +48,7 @@ public static class BlockPublishPreparation
         // The manifest gets its final name only after being fully written and flushed, so
         // block-manifest.json never appears half-written.
         string temporary=manifestPath+".pending";
-        await using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None,65536,true))
+        using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None,65536,true))
         {
             await output.WriteAsync(manifestBytes,token);
             output.Flush(true);

@@ -128,7 +128,7 @@ public static class RelayOrderJournal
             var temporary=path+"."+Guid.NewGuid().ToString("N")+".pending";
             // Flush(true) writes the data to disk before the rename, so the journal is never
             // replaced by a partial file.
-            await using(var file=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None)){await file.WriteAsync(bytes,token);file.Flush(true);}
+            using(var file=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None)){await file.WriteAsync(bytes,token);file.Flush(true);}
             File.Move(temporary,path,true);
         }
     }
@@ -158,7 +158,7 @@ public static class RelayScope
             targets.Any(x=>string.IsNullOrWhiteSpace(x.StoreId)||string.IsNullOrWhiteSpace(x.NodeId))||
             targets.Select(x=>TargetKey(x.StoreId,x.NodeId)).Distinct(StringComparer.Ordinal).Count()!=targets.Count)
             throw new ArgumentException("invalid-relay-scope");
-        if(mode==RelayNetworkMode.Lan&&targets.Any(x=>x.StoreId!=localStore))throw new InvalidOperationException("lan-cross-store-target-rejected");
+        if(mode==RelayNetworkMode.StoreLan&&targets.Any(x=>x.StoreId!=localStore))throw new InvalidOperationException("lan-cross-store-target-rejected");
         return targets.Select(x=>TargetKey(x.StoreId,x.NodeId)).ToArray();
     }
     /// <summary>

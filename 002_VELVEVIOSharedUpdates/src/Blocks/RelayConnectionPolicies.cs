@@ -19,7 +19,7 @@ public static class ConnectionAttempts
         {
             token.ThrowIfCancellationRequested();
             // In LAN-only mode every other path is recorded as excluded without a connect call.
-            if (mode == RelayNetworkMode.LanOnly && path != RelayConnectionPath.Server0LanAddress) { results.Add(new(path,false,"lan-policy-path-excluded",0,null)); continue; }
+            if (mode == RelayNetworkMode.StoreLan && path != RelayConnectionPath.Lan) { results.Add(new(path,false,"lan-policy-path-excluded",0,null)); continue; }
             using var bounded = CancellationTokenSource.CreateLinkedTokenSource(token);
             bounded.CancelAfter(timeout);
             var timer = System.Diagnostics.Stopwatch.StartNew();

@@ -16,13 +16,13 @@ public static class StoreInstallGate
         // when none is given.
         if (healthBound <= TimeSpan.Zero || healthBound > TimeSpan.FromMinutes(10)) throw new ArgumentOutOfRangeException(nameof(maximumHealthAge));
         var admission = TransferAdmissionPolicy.Evaluate(
-            mainPresent: true,
-            productGrantSelected: verifiedPlan.Targets.Contains(main),
-            grantExpiresAt: verifiedPlan.ExpiresAt,
+            verifiedApproval: true,
+            includedTarget: verifiedPlan.Targets.Contains(main),
+            expiresAt: verifiedPlan.ExpiresAt,
             now: now,
-            cancelled: safety.Cancelled,
+            cancellationConfirmed: safety.Cancelled,
             centralStateFresh: safety.CentralStateFresh,
-            payloadVerified: safety.PayloadVerified);
+            completeFileVerified: safety.PayloadVerified);
         if (!admission.Install) return new(false, admission.Reason);
         if (!safety.AuthorityHeld || !safety.ExclusiveUpdaterHeld || !safety.RollbackReady) return new(false, "product-safety-unconfirmed");
         // Duplicate entries are rejected so one standby cannot be counted twice toward the

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using VELVEVIO.Shared.Updates.Index;
 using VELVEVIO.Shared.Updates.Relay.Http;
 
 namespace VELVEVIO.Shared.Updates.Blocks;
@@ -29,7 +28,7 @@ public sealed class StreamingBlockReceiver : IAsyncDisposable
         time = timeProvider ?? TimeProvider.System;
         var snapshot = StreamingTransferRecords.Snapshot(signedGrant);
         grant = StreamingTransferRecords.VerifyGrant(snapshot, expected, verify, time.GetUtcNow());
-        grantHash = previous = StreamingTransferRecords.Digest(snapshot.Payload.Span);
+        grantHash = previous = StreamingTransferRecords.Digest(snapshot.Payload.AsSpan());
         file = new(stagingPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 64 * 1024, useAsync: true);
         try
         {
@@ -83,7 +82,7 @@ public sealed class StreamingBlockReceiver : IAsyncDisposable
     {
         offset += record.Length;
         next++;
-        previous = StreamingTransferRecords.Digest(signed.Payload.Span);
+        previous = StreamingTransferRecords.Digest(signed.Payload.AsSpan());
     }
 
     public async Task AcceptBlockAsync(SignedStreamingRecord signed, ReadOnlyMemory<byte> bytes, Func<SignedStreamingRecord, ReadOnlyMemory<byte>, CancellationToken, Task>? onDurableBlock = null, CancellationToken token = default)
@@ -161,7 +160,7 @@ public sealed class StreamingBlockReceiver : IAsyncDisposable
             // Set only after every check passes. From here on, Validate rejects any further
             // record.
             completed = true;
-            return new StreamingTransferReceipt(grant.ProductId, grant.OperationId, grant.ApprovalReference, grant.SourceGeneration, grantHash, StreamingTransferRecords.Digest(snapshot.Payload.Span), grant.Length, next, actual);
+            return new StreamingTransferReceipt(grant.ProductId, grant.OperationId, grant.ApprovalReference, grant.SourceGeneration, grantHash, StreamingTransferRecords.Digest(snapshot.Payload.AsSpan()), grant.Length, next, actual);
         }
         finally { gate.Release(); }
     }

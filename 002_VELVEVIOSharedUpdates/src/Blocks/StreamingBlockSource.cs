@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Threading.Channels;
-using VELVEVIO.Shared.Updates.Index;
 using VELVEVIO.Shared.Updates.Relay.Http;
 
 namespace VELVEVIO.Shared.Updates.Blocks;
@@ -77,7 +76,7 @@ public sealed class StreamingBlockSource : IAsyncDisposable
     private async Task<SignedStreamingRecord> ProduceAsync(ChannelWriter<PendingBlock> writer, AdaptiveTransferBuffers buffers, CancellationToken token)
     {
         using var whole = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var grantHash = StreamingTransferRecords.Digest(signedGrant.Payload.Span);
+        var grantHash = StreamingTransferRecords.Digest(signedGrant.Payload.AsSpan());
         var previous = grantHash;
         long offset = 0;
         var index = 0;
@@ -99,7 +98,7 @@ public sealed class StreamingBlockSource : IAsyncDisposable
                     SourceBytesRead += length;
                     whole.AppendData(bytes.Span);
                     var record = StreamingTransferRecords.SignRecord(new StreamingTransferRecord(1, StreamingRecordKind.Block, grantHash, previous, index, offset, length, StreamingTransferRecords.Digest(bytes.Span), null, 0), sign);
-                    previous = StreamingTransferRecords.Digest(record.Payload.Span);
+                    previous = StreamingTransferRecords.Digest(record.Payload.AsSpan());
                     await writer.WriteAsync(new PendingBlock(record, lease, length), token).ConfigureAwait(false);
                     // Ownership of the lease passes to the channel. Clearing it stops the finally
                     // block from returning a buffer that is still queued.

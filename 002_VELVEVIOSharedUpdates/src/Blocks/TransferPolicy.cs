@@ -17,7 +17,7 @@ public sealed record TransferPolicy(
             ObservationWindow > TimeSpan.FromMinutes(10) ||
             ChangeCooldown < ObservationWindow || ChangeCooldown > TimeSpan.FromHours(1) ||
             (LanReferenceCapMbps is { } cap && (!double.IsFinite(cap) || cap <= 0)) ||
-            (Use == TransferUse.SsdGamePatch && Network != TransferNetwork.Lan))
+            (Use == TransferUse.SsdGamePatch && Network != TransferNetwork.StoreLan))
         {
             throw new ArgumentException("invalid-transfer-policy");
         }
@@ -28,7 +28,7 @@ public sealed record TransferPolicy(
     {
         Validate();
         // Outside a LAN, or with no reference cap, the fixed minimum applies.
-        if (Network != TransferNetwork.Lan || LanReferenceCapMbps is not { } cap)
+        if (Network != TransferNetwork.StoreLan || LanReferenceCapMbps is not { } cap)
         {
             return MinimumMbps;
         }

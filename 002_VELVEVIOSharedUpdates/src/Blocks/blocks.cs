@@ -283,7 +283,7 @@ public static class VerifiedBlockDownload
                             response.RequestMessage?.RequestUri ?? uri);
                         stage = TransferFailureStage.ResponseHeaders;
                         if (response.StatusCode != HttpStatusCode.OK)
-                            throw new HttpRequestException(
+                            throw HttpRequestExceptionStatus.Create(
                                 "block-response-not-ok",
                                 null,
                                 response.StatusCode);
@@ -297,7 +297,7 @@ public static class VerifiedBlockDownload
                                 "block-response-length-mismatch");
                         }
                         stage = TransferFailureStage.Receive;
-                        await using (Stream input =
+                        using (Stream input =
                             await response.Content.ReadAsStreamAsync(blockToken))
                         {
                             await input.ReadExactlyAsync(

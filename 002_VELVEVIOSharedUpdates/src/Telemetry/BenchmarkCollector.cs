@@ -36,6 +36,38 @@ public sealed class BenchmarkCollector {
         }
         return result;
     }
+    // Stores each sample as <sampleId>.json in the folder ReadAsync reads, wrapping the original
+    // bytes with their hash. A repeated sample with the same hash is acknowledged again.
+    public async Task<BenchmarkUploadResponse> AcceptAsync(string scope,string nodeId,BenchmarkUploadBatch batch,CancellationToken token=default){
+        if(string.IsNullOrWhiteSpace(scope)||scope.Length>256||string.IsNullOrWhiteSpace(nodeId)||nodeId.Length>256||batch is null||batch.SchemaVersion!=1||batch.Samples is null)throw new ArgumentException("invalid-upload-scope");
+        if(maximum is<1 or>10000)throw new ArgumentException("invalid-collector-quota");
+        var key=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(scope.Length+":"+scope+nodeId.Length+":"+nodeId)));
+        var directory=Path.Combine(Path.GetFullPath(root),key);
+        Directory.CreateDirectory(directory);
+        var accepted=new List<BenchmarkUploadAck>();var rejected=new List<BenchmarkUploadRejection>();
+        foreach(var item in batch.Samples){
+            token.ThrowIfCancellationRequested();
+            if(item is null||!Guid.TryParseExact(item.SampleId,"N",out _)){rejected.Add(new(item?.SampleId??"","invalid-sample-id"));continue;}
+            byte[] body;
+            try{body=item.OriginalJsonBase64 is null?Encoding.UTF8.GetBytes(item.Payload.GetRawText()):Convert.FromBase64String(item.OriginalJsonBase64);}
+            catch(Exception x) when(x is FormatException||x is InvalidOperationException){rejected.Add(new(item.SampleId,"invalid-sample-payload"));continue;}
+            var sha=Convert.ToHexString(SHA256.HashData(body));
+            if(body.Length>16*1024){rejected.Add(new(item.SampleId,"sample-size-limit"));continue;}
+            if(sha!=item.PayloadSha256){rejected.Add(new(item.SampleId,"payload-hash-mismatch"));continue;}
+            var path=Path.Combine(directory,item.SampleId+".json");
+            if(File.Exists(path)){
+                var stored=JsonSerializer.Deserialize<StoredSample>(await File.ReadAllBytesAsync(path,token));
+                if(stored?.PayloadSha256==sha)accepted.Add(new(item.SampleId,sha));else rejected.Add(new(item.SampleId,"sample-id-conflict"));
+                continue;
+            }
+            if(Directory.EnumerateFiles(directory,"*.json").Count()>=maximum){rejected.Add(new(item.SampleId,"collector-quota-exceeded"));continue;}
+            var temporary=path+"."+Guid.NewGuid().ToString("N")+".tmp";
+            await File.WriteAllBytesAsync(temporary,JsonSerializer.SerializeToUtf8Bytes(new StoredSample(item.SampleId,sha,Convert.ToBase64String(body))),token);
+            File.Move(temporary,path);
+            accepted.Add(new(item.SampleId,sha));
+        }
+        return new(accepted,rejected);
+    }
     private static async Task<byte[]> ReadStoredAsync(string path,CancellationToken token){
         if(new FileInfo(path).Length>24576)throw new InvalidDataException("stored-sample-size-limit");
         try{

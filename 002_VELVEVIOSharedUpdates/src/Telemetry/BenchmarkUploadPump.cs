@@ -44,7 +44,7 @@ public static class BenchmarkUploadPump
         using CancellationTokenSource timeout=CancellationTokenSource.CreateLinkedTokenSource(token);timeout.CancelAfter(TimeSpan.FromSeconds(60));
         using HttpRequestMessage request=new(HttpMethod.Post,endpoint){Content=JsonContent.Create(new BenchmarkUploadBatch(1,items))};
         using HttpResponseMessage response=await authenticatedClient.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,timeout.Token);response.EnsureSuccessStatusCode();
-        await using Stream body=await response.Content.ReadAsStreamAsync(timeout.Token);using MemoryStream responseBody=new();byte[] responseChunk=new byte[4096];int read;while((read=await body.ReadAsync(responseChunk.AsMemory(),timeout.Token))>0){if(responseBody.Length+read>65536)throw new InvalidDataException("ack-response-too-large");responseBody.Write(responseChunk,0,read);}
+        using Stream body=await response.Content.ReadAsStreamAsync(timeout.Token);using MemoryStream responseBody=new();byte[] responseChunk=new byte[4096];int read;while((read=await body.ReadAsync(responseChunk.AsMemory(),timeout.Token))>0){if(responseBody.Length+read>65536)throw new InvalidDataException("ack-response-too-large");responseBody.Write(responseChunk,0,read);}
         BenchmarkUploadResponse decoded=JsonSerializer.Deserialize<BenchmarkUploadResponse>(responseBody.ToArray(),new JsonSerializerOptions(JsonSerializerDefaults.Web))??throw new InvalidDataException("missing-upload-ack");
         if(decoded.Accepted is null||decoded.Accepted.Count>items.Count)throw new InvalidDataException("invalid-upload-ack");
         HashSet<string> acknowledgedIds=new(StringComparer.Ordinal);
@@ -59,7 +59,7 @@ public static class BenchmarkUploadPump
         string temp=acknowledgedPath+"."+Guid.NewGuid().ToString("N")+".tmp";
         // The complete ack set goes to a temp file, is flushed to disk, then replaces the old
         // file. An interruption leaves the previous file intact.
-        try{await using(FileStream output=new(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){foreach(KeyValuePair<string,string> item in acknowledged)await output.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new BenchmarkUploadAck(item.Key,item.Value))+"\n"),token);output.Flush(true);}File.Move(temp,acknowledgedPath,true);}finally{if(File.Exists(temp))File.Delete(temp);}
+        try{using(FileStream output=new(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){foreach(KeyValuePair<string,string> item in acknowledged)await output.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new BenchmarkUploadAck(item.Key,item.Value))+"\n"),token);output.Flush(true);}File.Move(temp,acknowledgedPath,true);}finally{if(File.Exists(temp))File.Delete(temp);}
         return decoded.Accepted.Count;
     }
 }

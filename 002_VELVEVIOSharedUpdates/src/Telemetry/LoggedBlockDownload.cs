@@ -38,7 +38,7 @@ public static class LoggedBlockDownload
             {
                 SampleId = Guid.NewGuid().ToString("N"),
                 RecordedAt = DateTimeOffset.UtcNow,
-                Phase = observation.Reused ? TransferLogPhase.Reused : TransferLogPhase.Store,
+                Phase = observation.Reused ? TransferLogPhase.Reused : TransferLogPhase.DurableStored,
                 ReasonCode = observation.Reused ? "verified-block-reused" : "verified-block-stored",
                 PayloadBytes = observation.Reused ? 0 : observation.Length,
                 DurationSeconds = observation.Duration.TotalSeconds,
@@ -88,7 +88,7 @@ public static class LoggedBlockDownload
             {
                 SampleId = Guid.NewGuid().ToString("N"),
                 RecordedAt = DateTimeOffset.UtcNow,
-                Phase = observation.Reused ? TransferLogPhase.Reused : TransferLogPhase.Store,
+                Phase = observation.Reused ? TransferLogPhase.Reused : TransferLogPhase.DurableStored,
                 ReasonCode = observation.Reused ? "verified-block-reused" : "verified-block-stored",
                 PayloadBytes = observation.Reused ? 0 : observation.Length,
                 DurationSeconds = observation.Duration.TotalSeconds,

@@ -87,7 +87,7 @@ public sealed class TransferLogSegments
 
         // FileShare.None makes a concurrent opener of the lock fail with an IOException instead of
         // waiting.
-        await using var owner = new FileStream(
+        using var owner = new FileStream(
             Path.Combine(root, ".segments.lock"),
             FileMode.OpenOrCreate,
             FileAccess.ReadWrite,
@@ -156,7 +156,7 @@ public sealed class TransferLogSegments
         // Rows are written under ".pending" and renamed last, so a file named ".jsonl" only ever
         // holds a complete batch.
         var temporary = path + ".pending";
-        await using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+        using (var file = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
             foreach (var row in newRows)
             {
@@ -171,7 +171,7 @@ public sealed class TransferLogSegments
         // is written before the rename, so every visible segment already has its hash file.
         var hash = Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(temporary, token)));
 
-        await using (var metadata = new FileStream(path + ".sha256", FileMode.CreateNew, FileAccess.Write, FileShare.None))
+        using (var metadata = new FileStream(path + ".sha256", FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
             await metadata.WriteAsync(Encoding.ASCII.GetBytes(hash), token);
             metadata.Flush(true);
@@ -191,7 +191,7 @@ public sealed class TransferLogSegments
         if (maximumSegmentsPerCall is < 1 or > 32)
             throw new ArgumentOutOfRangeException(nameof(maximumSegmentsPerCall));
 
-        await using var owner = new FileStream(
+        using var owner = new FileStream(
             Path.Combine(root, ".segments.lock"),
             FileMode.OpenOrCreate,
             FileAccess.ReadWrite,
