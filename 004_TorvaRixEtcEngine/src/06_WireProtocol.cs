@@ -33,9 +33,8 @@ public static class ImageTransfer
         Action<long>? progress = null)
     {
         var source = ImageAssets.Resolve(root, file);
-        var ready = await client.SendNodeAsync(node, new WireRequest {
-            Type = "image-stage",
-            Roster = roster,
+        var ready = await client.SendNodeAsync(node, new WireRequest("image-stage") {
+            Hash = roster,
             Image = new ImageChunk(file, 0, null)
         }, ct);
         var next = ready.Response.Image
@@ -49,9 +48,8 @@ public static class ImageTransfer
         {
             ct.ThrowIfCancellationRequested();
             var chunk = ImageAssets.ReadFile(source, file, next.Offset);
-            var response = await client.SendNodeAsync(node, new WireRequest {
-                Type = "image-stage",
-                Roster = roster,
+            var response = await client.SendNodeAsync(node, new WireRequest("image-stage") {
+                Hash = roster,
                 Image = chunk
             }, ct);
             var ack = response.Response.Image
@@ -84,8 +82,7 @@ public static class ImageTransfer
         while (current.Offset < file.AssetSize)
         {
             ct.ThrowIfCancellationRequested();
-            var response = await client.SendNodeAsync(node, new WireRequest {
-                Type = "image-get",
+            var response = await client.SendNodeAsync(node, new WireRequest("image-get") {
                 Image = new ImageChunk(file, current.Offset, null)
             }, ct);
             var chunk = response.Response.Image

@@ -44,7 +44,7 @@ public static class AgentUpdateReceipts
             security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sidType, null),
                 FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow));
-        directoryInfo.SetAccessControl(security);
+        if (OperatingSystem.IsWindows()) directoryInfo.SetAccessControl(security);
     }
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -209,7 +209,7 @@ public static class AgentUpdateReceipts
         // Rejection is raised before the truncated/unreadable check, so a refused handoff still
         // reports its HTTP status.
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException(HandoffRejection(response, value, bytes, truncated, unreadable),
+            throw HttpRequestExceptionStatus.Create(HandoffRejection(response, value, bytes, truncated, unreadable),
                 null, response.StatusCode);
         if (truncated || unreadable) throw new IOException("중앙 업데이트 인계 응답을 안전하게 확인하지 못했습니다.");
         using JsonDocument accepted = JsonDocument.Parse(bytes);
@@ -241,10 +241,10 @@ public static class AgentUpdateReceipts
         {
             // A timeout or I/O failure returns the partial bytes flagged unreadable. Only
             // cancellation by the caller's token propagates.
-            if (!ct.IsCancellationRequested) return (bytes[..offset], false, true);
+            if (!ct.IsCancellationRequested) return (bytes.AsSpan(0, offset).ToArray(), false, true);
             throw;
         }
-        return (bytes[..offset], offset == bytes.Length, false);
+        return (bytes.AsSpan(0, offset).ToArray(), offset == bytes.Length, false);
     }
 
     // 보강: 중앙은 차단·지연·종료 상태를 구체 코드로 설명한다. 도메인 코드만 진단에 남기고 본문·값은 버린다.
@@ -338,6 +338,7 @@ public static class AgentUpdateReceipts
         // use. It throws once the root is passed.
         while (!Directory.Exists(path)) path = Path.GetDirectoryName(path) ??
             throw new IOException("업데이트 설치 볼륨을 확인할 수 없습니다.");
+        if (!OperatingSystem.IsWindows()) return DriveInfo.GetDrives().Where(d => path.StartsWith(d.RootDirectory.FullName, StringComparison.Ordinal)).OrderByDescending(d => d.RootDirectory.FullName.Length).First().AvailableFreeSpace;
         if (!GetDiskFreeSpaceEx(path, out ulong available, out _, out _))
             throw new Win32Exception(Marshal.GetLastWin32Error(), "업데이트 설치 경로의 공간 조회 실패");
         // Throws OverflowException if the free space exceeds long.MaxValue.

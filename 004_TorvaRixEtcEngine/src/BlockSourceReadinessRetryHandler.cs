@@ -75,5 +75,5 @@ internal sealed class BlockSourceReadinessRetryHandler : DelegatingHandler
         throw Exhausted();
     }
 
-    private static HttpRequestException Exhausted() => new("approved-block-source-not-ready-retry-budget-exhausted", null, (HttpStatusCode)425);
+    private static HttpRequestException Exhausted() => HttpRequestExceptionStatus.Create("approved-block-source-not-ready-retry-budget-exhausted", null, (HttpStatusCode)425);
 }

@@ -40,7 +40,7 @@ public static partial class CoreUpdates
             // verified it.
             await DownloadLegacyVerifiedAsync(http, api, url, size, sha256, version, destination, label, token);
             return sha256;
-        }, Path.Combine(AppContext.BaseDirectory, "transfer-logs"), ct: ct);
+        }, Path.Combine(AppContext.BaseDirectory, "transfer-logs"), token: ct);
     }
     private static async Task DownloadLegacyVerifiedAsync(HttpClient http, Uri api, string url, long size, string sha256, Version version, string destination, string label, CancellationToken ct)
     {
@@ -53,8 +53,8 @@ public static partial class CoreUpdates
         try
         {
             using var response = await http.GetAsync(u, HttpCompletionOption.ResponseHeadersRead, ct); response.EnsureSuccessStatusCode();
-            await using (var input = await response.Content.ReadAsStreamAsync(ct))
-            await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
+            using (var input = await response.Content.ReadAsStreamAsync(ct))
+            using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
             {
                 var buffer = new byte[81920]; long total = 0; int n;
                 // Stops as soon as the stream exceeds the declared size, so disk use stays
@@ -63,7 +63,7 @@ public static partial class CoreUpdates
                 await output.FlushAsync(ct);
                 if (total != size) throw new IOException(label + " 다운로드 불완전");
             }
-            await using (var check = File.OpenRead(temp))
+            using (var check = File.OpenRead(temp))
                 if (!Convert.ToHexString(await SHA256.HashDataAsync(check, ct)).Equals(sha256, StringComparison.OrdinalIgnoreCase)) throw new IOException(label + " SHA-256 불일치");
             // A file with no version resolves to 0.0.0 and is rejected.
             if (NumericVersion(FileVersionInfo.GetVersionInfo(temp).FileVersion ?? "0.0.0") != version) throw new IOException(label + " 파일 버전 불일치");
@@ -101,7 +101,7 @@ public static partial class CoreUpdates
         if (!File.Exists(path) || string.IsNullOrWhiteSpace(expected)) return false;
         try
         {
-            await using var stream = File.OpenRead(path);
+            using var stream = File.OpenRead(path);
             return Convert.ToHexString(await SHA256.HashDataAsync(stream, ct)).Equals(expected, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }

@@ -1,4 +1,3 @@
-using TorvaRix.Shared.Fingerprinting;
 using System.Globalization;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -92,8 +91,8 @@ public sealed class DeviceContinuityClient
     }
     static async Task<JsonElement> Read(HttpResponseMessage response, CancellationToken ct)
     {
-        await using Stream input = await response.Content.ReadAsStreamAsync(ct);
-        await using MemoryStream memory = new();
+        using Stream input = await response.Content.ReadAsStreamAsync(ct);
+        using MemoryStream memory = new();
         byte[] buffer = new byte[8192]; int read;
         while ((read = await input.ReadAsync(buffer, ct)) > 0)
         {

@@ -144,7 +144,7 @@ public static class EditorSession
         // file at the Controller's first settings path.
         if (utility is "all" or "Controller" ||
             (files.Count == 0 && (deletedPaths == null || deletedPaths.Count == 0)) ||
-            files.Any(f => SettingsStore.Normalize(f.Path) == UtilityCatalog.Definitions["Controller"].Files[0].Relative))
+            files.Any(f => SettingsStore.Normalize(f.Path) == SettingsStore.ControllerFile))
             throw new InvalidOperationException("개별 편집기는 해당 유틸리티 설정만 제출할 수 있습니다.");
         // The generated request id exists only to build the request for validation.
         SettingsStore.ValidateFiles(new ApplyRequest(Guid.NewGuid().ToString("N"), utility, files, new(), deletedPaths, false, null));
@@ -207,7 +207,7 @@ public static class EditorSession
                     if (request.Action == "stage-image" && utility == "DeskTop")
                     {
                         ImageChunk ready = ImageAssets.Stage(root, request.Image ?? throw new IOException("이미지 정보 없음"));
-                        write(new("staged", "로컬 전송 준비 · 서버 쓰기 없음", Offset: ready.Offset));
+                        write(new("staged", "로컬 전송 준비 · 서버 쓰기 없음", ImageOffset: ready.Offset));
                         continue;
                     }
                     // The previous access is disposed before a new authentication replaces it.
@@ -273,7 +273,7 @@ public static class EditorSession
                         baselineId = Guid.NewGuid().ToString("N");
                         baselineServerKey = node.Key;
                         write(new("loaded", $"대표 서버 설정 {snapshot.Files.Count}개 파일 불러오기 완료 · {detail}",
-                            snapshot.Files, RequestId: request.RequestId, BaselineId: baselineId, Hashes: BaselineHashes(snapshot)));
+                            Files: snapshot.Files, RequestId: request.RequestId, BaselineId: baselineId, Hashes: BaselineHashes(snapshot)));
                         continue;
                     }
                     if (request.Action != "apply")
@@ -368,6 +368,8 @@ public static class EditorSession
         }
     }
 }
+// EditorTypes.cs holds the built copy of EditorSubmission; this repeat stays out of the build.
+#if false
 public sealed record EditorSubmission(
     string Action,
     List<SettingFile>? Files = null,
@@ -377,3 +379,4 @@ public sealed record EditorSubmission(
     string? RequestId = null,
     string? BaselineId = null,
     Dictionary<string, string>? Hashes = null);
+#endif

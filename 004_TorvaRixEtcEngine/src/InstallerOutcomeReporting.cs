@@ -92,10 +92,10 @@ public static class InstallerOutcomeReporting
                     if (!outcome.GetProperty("FinishedAt").TryGetDateTimeOffset(out var finishedAt) || finishedAt < DateTimeOffset.UtcNow.AddDays(-30)) throw new InvalidDataException("installer-report-stale");
                     var phase = outcome.GetProperty("Phase").GetString();
                     if (phase is not ("installed" or "failed")) throw new InvalidDataException("installer-report-preconfirmation-phase");
-                    // "installer-failed" is used only when ExitCode is a number that does not fit
+                    // "unknown-error" is used when ExitCode is absent or a number that does not fit
                     // Int32.
-                    var code = phase == "installed" ? InstalledUpdateRetirement.CurrentMaximumOperationClass() : phase == "failed" && outcome.GetProperty("ExitCode").TryGetInt32(out var exit) ? InstalledUpdateRetirement.BoundedOperationClass(exit) : "installer-failed";
-                    var observation = new UpdateObservation(1, Hash(Encoding.UTF8.GetBytes(operation)), operation, 0, "review", phase, phase == "installed" ? "succeeded" : "unknown", "not-attempted", "none", finishedAt.ToUniversalTime(), phase == "failed" ? code : null, phase == "installed" ? "review-required" : null);
+                    var code = phase == "installed" ? InstalledUpdateRetirement.CurrentMaximumOperationClass() : phase == "failed" && outcome.TryGetProperty("ExitCode", out var exitCode) && exitCode.TryGetInt32(out var exit) ? InstalledUpdateRetirement.BoundedOperationClass(exit) : "unknown-error";
+                    var observation = new UpdateObservation(1, Hash(Encoding.UTF8.GetBytes(operation))[..32].ToLowerInvariant(), operation, 0, "review", phase == "installed" ? "finished" : "failed", phase == "installed" ? "installed" : "unknown", "not-attempted", code, finishedAt.ToUniversalTime());
                     var envelope = new InstallerReportEnvelope(deviceId, operation, Hash(source), JsonSerializer.SerializeToElement(outcome, Json), observation);
                     var wire = JsonSerializer.SerializeToUtf8Bytes(envelope, Json);
                     // Round trip: the payload read back from the wire must serialize exactly like

@@ -130,7 +130,7 @@ public sealed class LocalClient
         // before the real request is written. On a mismatch, the settings payload is never sent.
         if (wireRequest.TargetServerId is not null && wireRequest.Action != "identity")
         {
-            await Frame.WriteAsync(secure, new WireRequest("identity", null, null, null, null, Secret: true), linked.Token);
+            await Frame.WriteAsync(secure, new WireRequest("identity", null, null, null, null, Continue: true), linked.Token);
             var identified = await Frame.ReadAsync<WireResponse>(secure, linked.Token);
             if (!identified.Success || identified.Identity?.ServerId != wireRequest.TargetServerId)
                 throw new RemoteRequestException("서버 ID 확인 실패. 설정 데이터는 전송하지 않았습니다.");
@@ -145,7 +145,7 @@ public sealed class LocalClient
 
     /// <summary>Contacts only the roster's next usable endpoint until the server's stable identity is confirmed.</summary>
     public async Task<(WireResponse Response, ServerNode Node, string Endpoint)> SendNodeAsync(
-        ServerNode node, WireRequest request, CancellationToken ct, Action<TransferProgress>? progress = null)
+        ServerNode node, WireRequest request, CancellationToken ct = default, Action<TransferProgress>? progress = null)
     {
         // Referenced images are uploaded once, before any endpoint is tried. Progress adds the
         // current file's offset to the bytes already finished. For example, with assets of 100 and
@@ -354,7 +354,7 @@ public sealed class LocalClient
 
     public async Task<WireResponse> RegisterRosterViaPrimaryAsync(
         ServerNode primary, NetworkSettings proposed, CancellationToken ct)
-        => (await SendNodeAsync(primary, new WireRequest("register-roster", Roster: proposed), ct)).Response;
+        => (await SendNodeAsync(primary, new WireRequest("register-roster", Network: proposed), ct)).Response;
 
     public async Task<List<ServerResult>> ReadAllAsync(
         NetworkSettings config, string? utility, CancellationToken ct)
@@ -387,7 +387,7 @@ public sealed class LocalClient
                 var baseline = await SendNodeAsync(node, new WireRequest("roster"), ct);
                 // The save carries the hash returned by the roster read just before it.
                 var ack = await SendNodeAsync(node, new WireRequest(
-                        "save-roster", Hash: baseline.Response.Hash, Roster: config), ct);
+                        "save-roster", Hash: baseline.Response.Hash, Network: config), ct);
                 if (ack.Response.Network == null) throw new IOException("서버 목록 저장 확인 응답 없음");
                 result = new ServerResult(node.Key, true,
                     $"{node.Name} · 서버 목록 저장 완료", null, node);

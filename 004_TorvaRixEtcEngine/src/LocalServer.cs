@@ -153,7 +153,7 @@ public sealed class LocalServer
                 case "network-inventory":
                     var collectionIdentity=Identity()??throw new IOException("서버 신원 없음");
                     var collected=networkInventoryProvider==null
-                        ?await ServerNetworkInventory.CollectAsync(collectionIdentity,cancellation:timeout.Token)
+                        ?await ServerNetworkInventory.CollectAsync(collectionIdentity,ct:timeout.Token)
                         :await networkInventoryProvider(collectionIdentity,timeout.Token);
                     var inventory=collected;
                     ServerNetworkInventory.Validate(inventory,new ServerNode(collectionIdentity.ServerId,collectionIdentity.Name,new(),null,collectionIdentity.CertificateSha256));
@@ -199,8 +199,8 @@ public sealed class LocalServer
                     var desired=request.Network??throw new InvalidOperationException("서버 등록 목록 없음");
                     var selectedHosts=desired.Targets.SelectMany(n=>n.Addresses).Where(a=>a.Allowed)
                         .Select(a=>a.Host).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                    var peers=new LocalClient(remoteAllowed:(host,_)=>selectedHosts.Contains(host),
-                        getAuthorization:()=>request.Authorization!.Value,
+                    var peers=new LocalClient(approveFirstConnection:(host,_)=>selectedHosts.Contains(host),
+                        managementPassword:()=>request.Authorization!.Value,
                         signRequest:outgoing=>PeerSigning.SignEnrollment(outgoing,certificate));
                     var enrollment=await RosterRegistration.RegisterAsync(
                         etcRoot??throw new InvalidOperationException("서버 목록 경로 없음"),

@@ -33,7 +33,7 @@ public sealed class ManualUtilityUpdateDialog : Form
         {
             // Recovery is ignored while an update is in progress.
             if (running) { return; }
-            try { using var dialog = new UtilityUpdateRecoveryDialog(root, utility, discovered: true); dialog.ShowDialog(this); }
+            try { using var dialog = new UtilityUpdateRecoveryDialog(root, utility, localUser: true); dialog.ShowDialog(this); }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "원 작업 보존"); }
         }; Height += 34;
         ConsoleTheme.DialogStyle(this);

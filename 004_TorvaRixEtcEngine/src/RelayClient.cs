@@ -5,8 +5,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using VELVEVIO.Shared.Updates.Blocks;
-using VELVEVIO.Shared.Updates.Signing;
-using VELVEVIO.Shared.Updates.Signing.Canonical;
 
 namespace TorvaRix.EtcEngine;
 

@@ -150,7 +150,7 @@ public sealed class RelayDurableBlocks : IDisposable
         // A ledger without its payload file would list blocks that cannot be read back.
         if (File.Exists(ledger) && !File.Exists(Path)) throw new InvalidDataException("relay-ledger-payload-missing");
         if (File.Exists(Path) && (File.GetAttributes(Path) & (FileAttributes.SparseFile | FileAttributes.ReparsePoint | FileAttributes.Compressed)) != 0) throw new IOException("relay-unsafe-file");
-        file = new VELVEVIO.Shared.Updates.Blocks.VerifiedBlockFile(Path, manifest, create: false);
+        file = new VELVEVIO.Shared.Updates.Blocks.VerifiedBlockFile(Path, manifest);
         // The block file is disposed if loading or checking the ledger fails, so a throwing
         // constructor leaves no open handle.
         try

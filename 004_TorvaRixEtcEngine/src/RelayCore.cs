@@ -8,6 +8,7 @@ using System.IO.Compression;
 
 namespace TorvaRix.EtcEngine;
 
+#if false // Callers use the RelayNode of EtcEngineRelayNode.cs; this unused older shape stays out of the build.
 /// <summary>
 /// Nodes are equal only when all five strings match exactly, case included.
 /// </summary>
@@ -17,6 +18,7 @@ public sealed record RelayNode(
     string Mac,
     string StrictIpv4,
     string DeviceInstanceId);
+#endif
 
 /// <summary>
 /// Record equality compares DurableIndexes by array reference, not contents.

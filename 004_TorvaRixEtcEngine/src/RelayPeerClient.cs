@@ -115,7 +115,7 @@ public static class RelayPeerClient
             var bytes = new byte[block.Length];
             try
             {
-                await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+                using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
                 await stream.ReadExactlyAsync(bytes, deadline.Token);
                 // Reading one more byte rejects a body longer than the block.
                 if (await stream.ReadAsync(new byte[1], deadline.Token) != 0 || OrderedRelayContract.Hash(bytes) != block.Sha256)

@@ -3,13 +3,12 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using TorvaRix.Secure;
 
 namespace TorvaRix.EtcEngine;
 
 public static class ServerNetworkInventory
 {
-    public static async Task<NetworkInventory> CollectAsync(PeerIdentity identity, CentralLink central, CancellationToken ct)
+    public static async Task<NetworkInventory> CollectAsync(PeerIdentity identity, CentralLink? central = null, CancellationToken ct = default)
     {
         var nics = new List<NetworkNic>();
         var interfaces = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback).ToArray();
@@ -20,7 +19,7 @@ public static class ServerNetworkInventory
             var ipv4 = props.GetIPv4Properties();
             var addresses = props.UnicastAddresses
                 .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !a.Address.ToString().StartsWith("169.254.", StringComparison.Ordinal))
-                .Select(a => new NetworkIp(a.Address.ToString(), a.PrefixLength, a.DuplicateAddressDetectionState.ToString(), null)).ToList();
+                .Select(a => new NetworkIp(a.Address.ToString(), a.HostPrefixLength, a.HostAddressState, null)).ToList();
             var gateways = props.GatewayAddresses.Where(g => g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any))
                 .Select(g => g.Address.ToString()).ToList();
             // Interface metric starts at 0, and HardwareInterface and SkipAsSource start as null.

@@ -55,7 +55,7 @@ public static class ServerTopology
         .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
         .SelectMany(n => n.GetIPProperties().UnicastAddresses
             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
-            .Select(a => new NicAddress(a.Address.ToString(), a.PrefixLength, n.Name, n.GetPhysicalAddress().ToString()))).ToList();
+            .Select(a => new NicAddress(a.Address.ToString(), a.HostPrefixLength, n.Name, n.GetPhysicalAddress().ToString()))).ToList();
 
     public static bool SameSubnet(string address, NicAddress local)
     {

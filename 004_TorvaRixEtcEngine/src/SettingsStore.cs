@@ -671,8 +671,8 @@ public sealed class SettingsStore
                 {
                     // STATUS AND MESSAGE CHANGE ONLY ON THIS COPY. THE RECEIPT ON DISK KEEPS
                     // "saved", AND A RETRY WITH THE SAME ID RETURNS THAT.
-                    var pending=result with{};pending.Status="saved-cleanup-pending";
-                    pending.Message="설정 파일은 저장되었으나 임시파일 정리가 보류되었습니다. 같은 요청 재시도로 정리 결과를 확인하세요.";
+                    var pending=result with{Status="saved-cleanup-pending",
+                    Message="설정 파일은 저장되었으나 임시파일 정리가 보류되었습니다. 같은 요청 재시도로 정리 결과를 확인하세요."};
                     return pending;
                 }
                 return result;

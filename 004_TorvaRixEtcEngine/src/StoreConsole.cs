@@ -1059,7 +1059,7 @@ public sealed partial class StoreConsole : Form
         {
             await PollSyncAsync();
             FinishEditorAttempt(activeSync is not null ? EditorSession.SyncReply(activeSync) : new(
-                "unknown","원래 저장 요청 결과 확인 필요",null,editorRevision:PendingRequestId??editorRequestedId));
+                "unknown","원래 저장 요청 결과 확인 필요",null,RequestId:PendingRequestId??editorRequestedId));
             return;
         }
         activeSync=null;
@@ -1085,7 +1085,7 @@ public sealed partial class StoreConsole : Form
             var remote=await PublishClient.StatusAsync(Client(),network,closing.Token);
             // Another revision is still syncing, so this attempt stops before anything is sent.
             // The draft and uncertainPublish stay untouched.
-            if(remote is {State:"pending"}){DisplaySync(remote);editorResult=new("failed","다른 서버 저장이 진행 중입니다. 이번 변경은 저장하지 않았습니다.",null,editorRevision:editorRequestedId);return;}
+            if(remote is {State:"pending"}){DisplaySync(remote);editorResult=new("failed","다른 서버 저장이 진행 중입니다. 이번 변경은 저장하지 않았습니다.",null,RequestId:editorRequestedId);return;}
             // A new delta is built only when no earlier request is awaiting confirmation. A retry
             // resends the stored request unchanged and does not recompute it against the current
             // draft.
@@ -1106,7 +1106,7 @@ public sealed partial class StoreConsole : Form
                 // becomes the baseline and nothing is transmitted.
                 if(request is null)
                 {
-                    contextBaseline=working.ToList();deletedPaths.Clear();editorResult=EditorSession.PresentReply(new("nochange","변경된 설정이 없습니다 · 서버로 전송하지 않았습니다.",null,editorRevision:editorRequestedId),()=>{status.Text="변경된 설정이 없습니다 · 서버로 전송하지 않았습니다.";EndSaveProgress(status.Text,true);});return;
+                    contextBaseline=working.ToList();deletedPaths.Clear();editorResult=EditorSession.PresentReply(new("nochange","변경된 설정이 없습니다 · 서버로 전송하지 않았습니다.",null,RequestId:editorRequestedId),()=>{status.Text="변경된 설정이 없습니다 · 서버로 전송하지 않았습니다.";EndSaveProgress(status.Text,true);});return;
                 }
                 // Validation runs before the request is recorded as uncertain. A request that
                 // fails validation is never kept for retry.
@@ -1143,7 +1143,7 @@ public sealed partial class StoreConsole : Form
             // If no reply was produced, for example after an early return, the result defaults to
             // unknown with the pending request id. Busy(false) and the sync redisplay always run
             // here.
-            editorResult=EditorSession.PresentReply(editorResult??new("unknown","저장 결과 확인 필요 · 원래 요청번호로 확인하세요.",null,editorRevision:PendingRequestId??editorRequestedId),()=>{Busy(false);if(activeSync is not null)DisplaySync(activeSync);});
+            editorResult=EditorSession.PresentReply(editorResult??new("unknown","저장 결과 확인 필요 · 원래 요청번호로 확인하세요.",null,RequestId:PendingRequestId??editorRequestedId),()=>{Busy(false);if(activeSync is not null)DisplaySync(activeSync);});
             FinishEditorAttempt(editorResult);
         }
     }
@@ -1170,7 +1170,7 @@ public sealed partial class StoreConsole : Form
         Busy(true);
         try
         {
-            var response=await Client().SendNodeAsync(PublishClient.Primary(network),new("publish-cancel",RevisionId:report.Revision),closing.Token);
+            var response=await Client().SendNodeAsync(PublishClient.Primary(network),new("publish-cancel",Hash:report.Revision),closing.Token);
             if(response.Item1.Sync is not null){uncertainPublish=null;DisplaySync(response.Item1.Sync);}
         }
         finally
@@ -1369,12 +1369,12 @@ public sealed partial class StoreConsole : Form
         {
             // The cell type is swapped so that unavailable actions show muted text instead of a
             // clickable button.
-            if(row.Cells[column] is not DataGridViewButtonCell)row.Cells[column]=new DataGridViewButtonCell{FlatStyle=FlatStyle.Flat};
+            if(row.Cells[column] is not DataGridViewButtonCell)ReplaceCell(row,column,new DataGridViewButtonCell{FlatStyle=FlatStyle.Flat});
             row.Cells[column].Value=text;
         }
         else
         {
-            if(row.Cells[column] is not DataGridViewTextBoxCell)row.Cells[column]=new DataGridViewTextBoxCell{Style={ForeColor=ConsoleTheme.Muted,Alignment=DataGridViewContentAlignment.MiddleCenter}};
+            if(row.Cells[column] is not DataGridViewTextBoxCell)ReplaceCell(row,column,new DataGridViewTextBoxCell{Style={ForeColor=ConsoleTheme.Muted,Alignment=DataGridViewContentAlignment.MiddleCenter}});
             row.Cells[column].Value=unavailable;row.Cells[column].ReadOnly=true;
         }
         row.Cells[column].ToolTipText=enabled?text:unavailable;

@@ -181,7 +181,7 @@ public sealed class TopologyEditor : UserControl
                 var endpoint = Parse(addressInput.Text) with { Enabled = true };
                 // The new address is validated on its own first, so a bad address is rejected
                 // before the grid is captured or config changes.
-                _ = new NetworkSettings
+                new NetworkSettings
                 {
                     Nodes = [
                         new ServerNode(null, "확인 필요", [endpoint], null)]

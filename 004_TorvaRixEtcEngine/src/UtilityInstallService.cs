@@ -261,7 +261,7 @@ public sealed class UtilityInstallService(
             {
                 var destination = Path.Combine(job.Directory, file.Name);
                 // CreateNew fails if the file already exists, for example on a repeated file name.
-                await using (var output = new FileStream(destination, FileMode.CreateNew,
+                using (var output = new FileStream(destination, FileMode.CreateNew,
                     FileAccess.Write, FileShare.None, 81_920, true))
                 {
                     await (downloadSource ?? DownloadAsync)(file, output, timeout.Token);
@@ -549,7 +549,7 @@ public sealed class UtilityInstallService(
     private sealed record CacheReceipt(string Scope, string RootHash, string JobId,
         DateTimeOffset Updated, UtilityDeployment Payload, List<string> StageFiles);
 
-    private static async Task DownloadAsync(ManualUtilityUpdate.Item file, Stream output,
+    internal static async Task DownloadAsync(ManualUtilityUpdate.Item file, Stream output,
         CancellationToken ct)
     {
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
@@ -562,7 +562,7 @@ public sealed class UtilityInstallService(
         // short body fails the later hash check.
         if (response.Content.Headers.ContentLength is { } length && length != file.Size)
             throw new IOException("서버 다운로드 크기 불일치");
-        await using var input = await response.Content.ReadAsStreamAsync(ct);
+        using var input = await response.Content.ReadAsStreamAsync(ct);
         var buffer = new byte[81_920];
         long received = 0;
         int read;
@@ -615,7 +615,7 @@ public sealed class UtilityInstallService(
             foreach (var file in state.Deployment.Files)
             {
                 progress?.Invoke("서버→자리 다운로드: " + file.Name);
-                await using var output = new FileStream(Path.Combine(operation, file.Name),
+                using var output = new FileStream(Path.Combine(operation, file.Name),
                     FileMode.CreateNew, FileAccess.Write, FileShare.None, 81_920, true);
                 long offset = 0;
                 while (offset < file.Size)

@@ -64,7 +64,7 @@ internal static class UtilityObservedReceive
                 route, context, Failure, durable, token, null, BlockObserved);
             // Recorded only after every block verified.
             await logs.AppendAsync([metric with { SampleId = Guid.NewGuid().ToString("N"), RecordedAt = DateTimeOffset.UtcNow,
-                Phase = TransferLogPhase.FileVerified, ReasonCode = "whole-file-verified" }], token);
+                Phase = TransferLogPhase.ReceiveComplete, ReasonCode = "whole-file-verified" }], token);
         }
         catch (Exception ex)
         {
@@ -72,7 +72,7 @@ internal static class UtilityObservedReceive
             // original is rethrown with its stack.
             if (!emitted) try
             {
-                Failure(TransferFailureObservations.FromException(context, TransferFailureStage.TransferReceive,
+                Failure(TransferFailureObservations.FromException(context, TransferFailureStage.Receive,
                     ex, token.IsCancellationRequested));
             }
             catch (Exception evidence) { throw new AggregateException("transfer-and-failure-evidence-write-failed", ex, evidence); }
@@ -81,7 +81,7 @@ internal static class UtilityObservedReceive
         // Reused blocks log zero payload bytes because nothing was transferred.
         async Task BlockObserved(DurableBlockObservation observation, CancellationToken ct)
             => await logs.AppendAsync([metric with { SampleId = Guid.NewGuid().ToString("N"), RecordedAt = DateTimeOffset.UtcNow,
-                Phase = observation.Reused ? TransferLogPhase.BlockReused : TransferLogPhase.BlockDownloaded,
+                Phase = observation.Reused ? TransferLogPhase.Reused : TransferLogPhase.DurableStored,
                 ReasonCode = observation.Reused ? "verified-block-reused" : "verified-block-stored",
                 PayloadBytes = observation.Reused ? 0 : observation.Length, DurationSeconds = observation.Duration.TotalSeconds,
                 BlockIndex = observation.Index, BlockBytes = manifest.BlockBytes }], ct);

@@ -214,7 +214,7 @@ public static class UtilityTransferClient
                     revision = state.StateRevision;
                     return state.Active;
                 }, token,
-                (approval, uri) => approval.NetworkMode == RelayNetworkMode.InternalTransfer &&
+                (approval, uri) => approval.NetworkMode == RelayNetworkMode.StoreLan &&
                     uri.GetLeftPart(UriPartial.Authority) == api.GetLeftPart(UriPartial.Authority) &&
                     uri.AbsolutePath.StartsWith(
                         new Uri(prefix, "transfer-grants/" + Uri.EscapeDataString(plan.ApprovalReference) + "/blocks/").AbsolutePath,

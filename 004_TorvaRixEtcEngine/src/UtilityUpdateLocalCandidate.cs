@@ -169,7 +169,7 @@ public static class UtilityUpdateLocalCandidate
         ManualUtilityUpdate.CheckPath(destination);Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         // CreateNew never overwrites an existing destination. The copy is then read back and
         // compared with the approved hash.
-        await using var input=File.OpenRead(source);await using var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,true);await input.CopyToAsync(output,ct);await output.FlushAsync(ct);
+        using var input=File.OpenRead(source);using var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,true);await input.CopyToAsync(output,ct);await output.FlushAsync(ct);
         if(Hash(destination)!=expectedSha)throw new IOException("candidate-stage-readback-conflict");return true;
     }
 

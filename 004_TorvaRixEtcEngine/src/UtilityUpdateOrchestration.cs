@@ -24,7 +24,7 @@ public interface IUtilityUpdateOperationHost
     /// "central", and the value is reachable only through the interface type, not the implementing
     /// class.
     /// </summary>
-    string AuthorityKind => "central";
+    string AuthorityKind { get; }
 
     void Protect(string directory);
 

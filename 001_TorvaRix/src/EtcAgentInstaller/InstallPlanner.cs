@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
@@ -19,7 +20,7 @@ public static class InstallPlanner
     public static string AgentVersion { get; private set; } = "2.6.5.9";
     public static string AgentSha256 { get; private set; } = "79AAE53CF96B0D3C580E20B9333D724125FF1071D00C847DB4AFCF6C4938E492";
 
-    [StructLayout(LayoutKind.Sequential)] private struct RetainedLogInfo
+    [StructLayout(LayoutKind.Sequential)] internal struct RetainedLogInfo
     {
         public uint Attributes;
         public FILETIME Created;
@@ -33,7 +34,7 @@ public static class InstallPlanner
         public uint IndexLow;
     }
     [DllImport("kernel32.dll", EntryPoint = "GetFileInformationByHandle", SetLastError = true)]
-    private static extern bool GetRetainedLogInformation(SafeFileHandle handle, out RetainedLogInfo info);
+    internal static extern bool GetRetainedLogInformation(SafeFileHandle handle, out RetainedLogInfo info);
 
     internal static bool IsMissingScheduledTask(Exception error)
         => error.HResult == unchecked((int)0x80070002);

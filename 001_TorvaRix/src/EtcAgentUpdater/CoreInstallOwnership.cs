@@ -248,7 +248,7 @@ internal static class CoreInstallOwnership
             // a live updater process.
             if (admittedReceipt is not null && claim.AttemptId == admittedReceipt.AttemptId)
             {
-                CoreTransferContract.ValidateStage(admittedReceipt, requireRootOpen: true);
+                CoreTransferContract.ValidateStage(admittedReceipt, verifyFiles: true);
                 if (!admittedReceipt.HandoffRegistered || admittedReceipt.Phase != "applying" ||
                     claim.CommandId != admittedReceipt.CommandId ||
                     claim.DeviceId != admittedReceipt.DeviceId ||

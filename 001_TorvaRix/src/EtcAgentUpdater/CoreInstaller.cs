@@ -58,7 +58,7 @@ internal static class CoreInstaller
     /// </summary>
     internal static SilentInstallOptions GuiOptions(string[] args, string defaultRoot)
     {
-        if (args.Length == 0) return new(defaultRoot, Warn: true, Helper: false);
+        if (args.Length == 0) return new(defaultRoot, StartAgent: true, Helper: false, LogDirectory: null);
         if (args.Length < 2 || (args[0] is not ("--show-core" or "--install-core"))) throw new ArgumentException("설치 창 옵션 오류");
         var resolved = new List<string> { args[0] == "--install-core" ? "--silent-helper" : "--silent", "--etc-root", args[1] };
         resolved.AddRange(args.Skip(2));
@@ -228,7 +228,7 @@ internal static class CoreInstaller
                     "코어 파일 설치를 확인했습니다. " + (startAgent.Checked
                         ? "Agent 로컬 준비 확인 완료 · 중앙 승인과 현장 동작은 별도 확인"
                         : "Agent 실행 생략 · 실제 동작 미확인"),
-                    justifyCompleted: true);
+                    includeDate: true);
                 status.Text += Environment.NewLine + (TorvaRix.EtcEngine.InstallerOutcomeReporting.IsAcknowledged(options.OperationId!, null!) ? "이 설치 결과의 중앙 저장 ACK 확인 · 중앙 승인 별도" : "이 설치 결과의 중앙 저장 확인대기 · 기존 인증 채널에서 재보고 대기");
                 bar.Value = 100;
                 MessageBox.Show(form, status.Text + "\n\n콘솔: 설치 폴더의 ‘EtcLauncher 콘솔’ 바로가기\n확인을 누르면 설치 창이 자동으로 닫힙니다.", "ETC 코어 설치 / 업데이트 완료", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -244,7 +244,7 @@ internal static class CoreInstaller
                     installCompleted
                         ? "파일 설치를 확인했지만 후속 결과 기록을 확인하지 못했습니다. 설치 기록과 보고 대기 상태를 확인하세요."
                         : "코어 설치를 완료하지 못했습니다. 권한·설치 위치·디스크 공간과 설치 기록의 원인을 확인하세요.",
-                    justifyCompleted: true);
+                    includeDate: true);
                 status.Text += Environment.NewLine + (TorvaRix.EtcEngine.InstallerOutcomeReporting.IsAcknowledged(options.OperationId!, null!)
                     ? "이 설치 결과의 중앙 저장 ACK 확인"
                     : "이 설치 결과의 중앙 저장 미확인 · 결과 원장 보존");
@@ -460,8 +460,8 @@ internal static class CoreInstaller
             }
             using var response = await http.GetAsync(item.Url, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
-            await using (var input = await response.Content.ReadAsStreamAsync())
-            await using (var output = File.Create(Path.Combine(stage, item.Name)))
+            using (var input = await response.Content.ReadAsStreamAsync())
+            using (var output = File.Create(Path.Combine(stage, item.Name)))
             {
                 var buffer = new byte[81_920]; long total = 0; int read;
                 while ((read = await input.ReadAsync(buffer)) > 0)
@@ -493,7 +493,7 @@ internal static class CoreInstaller
         using var admission = observations?.Invoke("review");
         // Keys are SHA-256 hex strings, compared case-insensitively. This release's Agent hash is
         // added so the ownership check recognises it as this version.
-        var knownTransitions = new Dictionary<string,string>(EtcAgentInstaller.AgentTransitionPlanner.KnownImages, StringComparer.OrdinalIgnoreCase);
+        var knownTransitions = new Dictionary<string,string>(EtcAgentInstaller.AgentTransitionPlanner.KnownImages.ToDictionary(x => x.Key, x => x.Value), StringComparer.OrdinalIgnoreCase);
         var coreVersionByHash = m.Files.Single(file => file.Name == "EtcAgent.exe").Sha256;
         knownTransitions[coreVersionByHash] = m.Version;
         try { CoreInstallOwnership.Check(root, agentRoot, startAgent, m.Version, null, null, knownTransitions, null, null, true); }

@@ -24,7 +24,7 @@ internal static class CoreTransferFixture
   var interrupt=-1;
   for(var i=2;i<args.Length;i++)switch(args[i]){case"--command-id":command=args[++i];break;case"--interrupt-block":interrupt=int.Parse(args[++i]);break;default:throw new ArgumentException("fixture argument");}
   var api=new Uri(Field("api"));
-  var loopback=new Uri(Field("api"));
+  var loopback=new Uri(Field("loopback"));
   if(api.Scheme!="https"||loopback.Scheme!="http"||!loopback.IsLoopback||!command.StartsWith("ETCC-",StringComparison.Ordinal)||command.Length>256||command.Any(char.IsControl))throw new UnauthorizedAccessException("fixture-endpoint-invalid");
   var controllerStateRoot=Path.GetDirectoryName(metadataPath)!;
   var root=Path.Combine(controllerStateRoot,"updater-worker",Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(command))));

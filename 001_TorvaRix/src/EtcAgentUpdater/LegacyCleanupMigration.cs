@@ -1,4 +1,4 @@
-using System.Diagnostics; using System.IO; using System.Reflection; using UtilitySuiteInstaller.AgentMaintenance;
+using System.Diagnostics; using System.IO; using System.Reflection;
 namespace TorvaRix.EtcAgentUpdater;
 internal static class LegacyCleanupMigration
 {

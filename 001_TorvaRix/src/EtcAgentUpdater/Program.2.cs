@@ -42,7 +42,7 @@ static class Program {
     private static void ResolveOwnership(AgentUpdateReceipt receipt)
     {
         var suiteHandoff = File.Exists(Path.Combine(receipt.EtcRoot, ".utility-suite-installer", "core-handoff.json"));
-        var maintenance = new AgentMaintenanceService(new WindowsAgentMaintenanceRuntime(installedScheduledTask: false));
+        var maintenance = new AgentMaintenanceService(new WindowsAgentMaintenanceRuntime());
         var stateDirectory = maintenance.DiscoverOwnedStateDirectory(receipt.EtcRoot);
         // The folder name is the 64-character hex SHA-256 of the UTF-8 command id, so any command
         // id maps to one fixed-length directory.
@@ -82,7 +82,7 @@ static class Program {
         AgentMaintenanceService.AgentCoreOwnershipSession? agentSession = null;
         try
         {
-            var maintenance = new AgentMaintenanceService(new WindowsAgentMaintenanceRuntime(installedScheduledTask: false));
+            var maintenance = new AgentMaintenanceService(new WindowsAgentMaintenanceRuntime());
             var agentRoot = maintenance.DiscoverOwnedStateDirectory(receipt.EtcRoot);
             if (agentRoot is not null)
                 agentSession = maintenance.BeginAuthorizedCoreUpdate(receipt.EtcRoot, agentRoot, receipt.CommandId, stage.Release.LocalCandidate?.ReleaseSha256 ?? stage.Release.ReleaseSha256 ?? CoreTransferContract.StableReleaseDigest(stage.Release), SuiteEngine.HashFile(receipt.CanonicalPath), receipt.ExpectedSha256);
@@ -301,7 +301,7 @@ static class Program {
         {
             // ApplyReceipt already holds the core gate and passes coreGateHeld, so the gate is not
             // taken twice. The retirement and ownership checks are skipped in that case too.
-            using var outerGate = fixture is null && !coreGateHeld ? AgentUpdateReceipts.AcquireCoreGate(timeoutMilliseconds: 5000) : null;
+            using var outerGate = fixture is null && !coreGateHeld ? AgentUpdateReceipts.AcquireCoreGate(waitMilliseconds: 5000) : null;
             if (fixture is null && !coreGateHeld) LocalUpdateRetirement.DemandStageNotRetired(staged, legacyOrCurrentTarget);
             if (fixture is null && !coreGateHeld)
             {
@@ -309,7 +309,7 @@ static class Program {
                 if (!File.Exists(legacyOrCurrentTarget)) throw new IOException("legacy-existing-agent-required; use the verified installer for a new installation");
                 var suiteRoot = CoreInstaller.Root(AgentInstallation.DataRoot(Path.GetDirectoryName(legacyOrCurrentTarget)!));
                 CoreInstallOwnership.Check(suiteRoot, CoreInstaller.AgentRoot(),
-                    restartNeeded: true,
+                    startAgent: true,
                     FileVersionInfo.GetVersionInfo(staged).FileVersion ?? throw new IOException("legacy-target-version-unavailable"));
             }
             var code = ApplyAgentUpdateCore(staged, legacyOrCurrentTarget, expected, fixture, result, recoveryOperationId);
@@ -342,7 +342,7 @@ static class Program {
         if (fixture is null)
         {
             var ownershipMaintenance = new AgentMaintenanceService(
-                new WindowsAgentMaintenanceRuntime(installedScheduledTask: false));
+                new WindowsAgentMaintenanceRuntime());
             // An agent whose state directory is owned by the suite must go through the Core4 stage
             // path, and this path refuses it before touching anything.
             if (ownershipMaintenance.DiscoverOwnedStateDirectory(etcRoot) is not null)
@@ -620,7 +620,7 @@ static class Program {
         // Any exception escaping this block is reported as exit code 69.
         try {
         path=AgentUpdateReceipts.ValidatePath(path,fixture is null ? null : Path.GetDirectoryName(path));
-        using var gate=fixture is null ? AgentUpdateReceipts.AcquireCoreGate(timeoutMilliseconds:5000) : null;
+        using var gate=fixture is null ? AgentUpdateReceipts.AcquireCoreGate(waitMilliseconds:5000) : null;
         using var slot=AgentUpdateReceipts.Open(path);
         var record=AgentUpdateReceipts.Read(slot);
         if (LocalUpdateRetirement.IsRetired(Path.GetDirectoryName(path), record, path, slot)) return 68;
@@ -632,10 +632,10 @@ static class Program {
            ||!hash.Equals(record.ExpectedSha256,StringComparison.OrdinalIgnoreCase)) return 68;
         if (record.CoreStage is not null)
         {
-            var code = ApplyCoreStageReceipt(slot, record, fixture);
-            if (code == 0) operation?.Finish("installed", "not-attempted");
+            var stageCode = ApplyCoreStageReceipt(slot, record, fixture);
+            if (stageCode == 0) operation?.Finish("installed", "not-attempted");
             else operation?.Unconfirmed("request-unconfirmed", "unknown");
-            return code;
+            return stageCode;
         }
         using var current=Process.GetCurrentProcess();
         // Recording this process's id and start ticks lets others tell it apart from a later
@@ -702,7 +702,7 @@ static class Program {
                     throw new IOException("core-original-agent-identity-unconfirmed");
                 // Adds the original image's hash to the known images, mapped to its file version
                 // or an empty string.
-                var preTransitionImages=new Dictionary<string,string>(AgentTransitionPlanner.KnownImages,StringComparer.OrdinalIgnoreCase){[receipt.OriginalSha256]=FileVersionInfo.GetVersionInfo(receipt.OriginalPath).FileVersion??""};
+                var preTransitionImages=new Dictionary<string,string>(AgentTransitionPlanner.KnownImages.ToDictionary(x=>x.Key,x=>x.Value),StringComparer.OrdinalIgnoreCase){[receipt.OriginalSha256]=FileVersionInfo.GetVersionInfo(receipt.OriginalPath).FileVersion??""};
                 CoreInstallOwnership.Check(receipt.EtcRoot,folder,true,frozen.Version,null,AgentInstallation.PreviousDirectories.Concat([Path.GetDirectoryName(receipt.OriginalPath)!]),preTransitionImages,receipt,value=>CoreLocalRecovery.DemandSafeResume(value,new WindowsLocalRecoveryHost(manifest)));
             }
             ownership=CoreOwnershipFactory?.Invoke(receipt);
@@ -716,16 +716,16 @@ static class Program {
                     // After the fourth file is copied, all core files must already match the goal,
                     // or Replace unwinds.
                     if(count==4&&!AgentUpdateReceipts.GoalMatches(receipt))throw new IOException("core-four-file-copy-verification-failed");
-                },folder,allowProtectedTargets:true,(fixture is null?AgentInstallation.PreviousDirectories:[]).Concat([Path.GetDirectoryName(receipt.OriginalPath)!]),fixture is null?null:fixture.RestartAndVerify,ownershipAuthority:true,fixture is null ? UpdateObservationOperation.Production : null,authorize:()=>{
+                },folder,startMigratedAgent:true,(fixture is null?AgentInstallation.PreviousDirectories:[]).Concat([Path.GetDirectoryName(receipt.OriginalPath)!]),fixture is null?null:fixture.RestartAndVerify,preserveShortcutBytes:true,fixture is null ? UpdateObservationOperation.Production : null,beforeFileMutation:()=>{
                     if(fixture is not null)authorizeForTest?.Invoke();
                     else
                     {
                         using var authority=CoreTransferSession.Open(receipt.CommandId);
                         authority.ConfirmCoreStageAsync(stage).GetAwaiter().GetResult();
                     }
-                },onWriteCommitted:()=>{ownership?.Commit();ownership?.Complete();},onRollback:()=>ownership?.Rollback(),preserveStartupRegistration:ownership?.PreserveStartupRegistration==true,operationId:receipt.CommandId);
+                },commitOwnership:()=>{ownership?.Commit();ownership?.Complete();},rollbackOwnership:()=>ownership?.Rollback(),preserveStartupRegistration:ownership?.PreserveStartupRegistration==true,recoveryOperationId:receipt.CommandId);
                 if(!AgentUpdateReceipts.GoalMatches(receipt)||!(fixture!=null||AgentUpdateReceipts.Ready(receipt.CanonicalPath,receipt.CreatedAt)))throw new IOException("core-four-file-final-verification-failed");
-                var readiness = fixture is null ? AgentUpdateReceipts.StartupStatus(receipt.CanonicalPath, receipt.CreatedAt,expectedSha256:receipt.ExpectedSha256,etcRoot:receipt.EtcRoot) : AgentStartupReadiness.Unknown;
+                var readiness = fixture is null ? AgentUpdateReceipts.StartupStatus(receipt.CanonicalPath, receipt.CreatedAt,expectedSha256:receipt.ExpectedSha256,expectedRoot:receipt.EtcRoot) : AgentStartupReadiness.Unknown;
                 // Production requires a verified startup; operational readiness changes only the
                 // message.
                 if (fixture is null && !readiness.StartupVerified) throw new IOException("core-agent-startup-unverified");

@@ -4,8 +4,6 @@ using System.Security.Cryptography;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
-using TorvaRix.ETC;
-using TorvaRix.ETC.Updates;
 using TorvaRix.EtcEngine;
 
 namespace TorvaRix.EtcAgentUpdater;

@@ -3,8 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Forms;
 using TorvaRix.EtcEngine;
-using TorvaRix.Shared.Applications;
-using TorvaRix.Shared.Updates;
 
 namespace TorvaRix.EtcAgentUpdater;
 

@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using TorvaRix.ETC.Updates;
 using TorvaRix.EtcEngine;
 
 namespace TorvaRix.EtcAgentUpdater;

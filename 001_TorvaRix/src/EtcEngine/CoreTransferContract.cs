@@ -5,8 +5,6 @@ using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TorvaRix.Agent.Features;
-using TorvaRix.AgentMaintenance;
 using VELVEVIO.Shared.Updates;
 using VELVEVIO.Shared.Updates.Blocks;
 namespace TorvaRix.EtcEngine;

@@ -182,7 +182,7 @@ public static class TransferFailureObservations
         {
             SampleId = Guid.NewGuid().ToString("N"), RecordedAt = DateTimeOffset.UtcNow,
             Kind = kind, Context = failure.Context with { SelectedPath = actualPath },
-            Stage = TransferFailureStage.RouteSelection, FallbackUsed = kind != TransferObservationKind.FallbackSelected,
+            Stage = TransferFailureStage.RouteSelection, FallbackUsed = kind == TransferObservationKind.FallbackSelected,
             FallbackReasonCode = reasonCode, CauseSampleId = failure.SampleId
         };
     }

@@ -54,6 +54,9 @@ public sealed class BenchmarkCollector {
             var sha=Convert.ToHexString(SHA256.HashData(body));
             if(body.Length>16*1024){rejected.Add(new(item.SampleId,"sample-size-limit"));continue;}
             if(sha!=item.PayloadSha256){rejected.Add(new(item.SampleId,"payload-hash-mismatch"));continue;}
+            // ReadAsync refuses a stored body whose own sampleId or schema differs, so such a sample is not stored.
+            try{using var document=JsonDocument.Parse(body);if(document.RootElement.GetProperty("sampleId").GetString()!=item.SampleId||document.RootElement.GetProperty("schemaVersion").GetInt32()!=1){rejected.Add(new(item.SampleId,"sample-identity-mismatch"));continue;}}
+            catch(Exception x) when(x is JsonException||x is KeyNotFoundException||x is InvalidOperationException||x is FormatException){rejected.Add(new(item.SampleId,"invalid-sample-payload"));continue;}
             var path=Path.Combine(directory,item.SampleId+".json");
             if(File.Exists(path)){
                 var stored=JsonSerializer.Deserialize<StoredSample>(await File.ReadAllBytesAsync(path,token));

@@ -1,0 +1,104 @@
+using System.Diagnostics;
+using System.Windows.Forms;
+using TorvaRix.EtcEngine;
+using Xunit;
+
+namespace TorvaRix.Tests.Console;
+
+/// <summary>Windows Forms needs an X display under Mono; without one (no xvfb-run) the test is skipped.</summary>
+public sealed class DisplayFactAttribute : FactAttribute
+{
+    public DisplayFactAttribute()
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Unix && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+            Skip = "Windows Forms needs an X display here: run the tests under xvfb-run.";
+    }
+}
+
+public class LauncherTests
+{
+    [Theory]
+    [InlineData("")]
+    [InlineData("--bogus")]
+    [InlineData("--console extra")]
+    [InlineData("--CONSOLE")]
+    public void ArgumentsOtherThanConsoleExitWithUsageError(string args)
+        => Assert.Equal(64, EtcLauncherProgram.Main(args.Split([' '], StringSplitOptions.RemoveEmptyEntries)));
+
+    [Theory]
+    [InlineData("UPDATE_REJECTED path", "거절")]
+    [InlineData("UPDATE_RECOVERY_OK", "복구")]
+    [InlineData("PROGRESS percent=40", "진행")]
+    public void LogLinesShowTheirStateByItsKoreanName(string line, string shown)
+        => Assert.Contains(" | " + shown + " | ", UserOperationDisplay.Entry(DateTimeOffset.UtcNow, UserOperationDisplay.DiagnosticSummary(line).State, "x"));
+}
+
+public class StoreConsoleTests : IDisposable
+{
+    private readonly string root = Path.Combine(Path.GetTempPath(), "hconsole-" + Guid.NewGuid().ToString("N"));
+
+    public StoreConsoleTests() => Directory.CreateDirectory(root);
+
+    public void Dispose() => Directory.Delete(root, true);
+
+    private static T Find<T>(Control parent, string name) where T : Control => parent.Controls.Find(name, true).OfType<T>().Single();
+
+    private static void PumpUntil(Func<bool> done)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!done() && watch.Elapsed < TimeSpan.FromSeconds(15)) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.True(done());
+    }
+
+    [DisplayFact]
+    public void TheWindowBuildsTheControlsItsHandlersUse()
+    {
+        using var console = StoreConsole.CreateRoleFixture(root, false, null);
+        var grid = Find<DataGridView>(console, "utilities");
+        foreach (var column in new[] { "icon", "name", "use", "login", "order", "detail", "operation", "quickRun", "quickEdit", "quickInstall" })
+            Assert.NotNull(grid.Columns[column]);
+        var content = Find<Panel>(console, "ManagementContent");
+        console.Show();
+        Assert.Equal(260, content.Height);
+        // The advanced toggle shows the file editor and makes room for it.
+        Find<CheckBox>(console, "AdvancedSettingsToggle").Checked = true;
+        Assert.Equal(420, content.Height);
+        Assert.Single(Find<TabPage>(console, "network").Controls.OfType<TopologyEditor>());
+        // Only a server offers the manual utility update.
+        Assert.DoesNotContain(grid.ContextMenuStrip!.Items.Cast<ToolStripItem>(), item => item.Text.StartsWith("수동 업데이트"));
+        using var server = StoreConsole.CreateRoleFixture(root, true, null);
+        Assert.Contains(Find<DataGridView>(server, "utilities").ContextMenuStrip!.Items.Cast<ToolStripItem>(), item => item.Text.StartsWith("수동 업데이트"));
+    }
+
+    [DisplayFact]
+    public void ShownConsoleLoadsTheUtilitiesAndRunsTheSelectedOne()
+    {
+        var executable = Path.Combine(root, UtilityCatalog.Executables["PopUpV2"]);
+        Directory.CreateDirectory(Path.GetDirectoryName(executable)!);
+        File.WriteAllBytes(executable, [0x4d, 0x5a]);
+        var started = new List<ProcessStartInfo>();
+        using var console = StoreConsole.CreateRoleFixture(root, false, started.Add);
+        var grid = Find<DataGridView>(console, "utilities");
+        console.Show();
+        PumpUntil(() => grid.Rows.Count == UtilityCatalog.Names.Length && !console.UseWaitCursor);
+        // With no settings saved yet, the draft holds the default execution settings.
+        Assert.Contains("Controller/published-config.json", Find<DataGridView>(console, "settingsInventory").Rows.Cast<DataGridViewRow>().Select(row => row.Cells["file"].Value));
+        var popUp = grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Tag! == "PopUpV2");
+        Assert.Equal("설치됨", popUp.Cells["installed"].Value);
+        grid.CurrentCell = popUp.Cells["name"];
+        grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == "실행").PerformClick();
+        PumpUntil(() => started.Count == 1);
+        Assert.Equal(executable, started[0].FileName);
+        Assert.Equal(Path.Combine(root, "Settings", "PopUpV2"), started[0].Environment["POPUPV2_SERVER_SETTINGS_DIR"]);
+    }
+
+    [DisplayFact]
+    public void ArpPickerReturnsOnlyTheTickedPeers()
+    {
+        var peers = new List<ArpPeer> { new("192.0.2.10", "00-11-22-33-44-55", "192.0.2.2", "현재 PC"), new("192.0.2.20", "00-11-22-33-44-66", "eth0", "ARP") };
+        using var picker = new ArpPicker(peers);
+        Assert.Empty(picker.SelectedPeers);
+        picker.Controls.OfType<DataGridView>().Single().Rows[1].Cells["pick"].Value = true;
+        Assert.Equal([peers[1]], picker.SelectedPeers);
+    }
+}

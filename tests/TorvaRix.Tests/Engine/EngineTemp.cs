@@ -1,0 +1,7 @@
+namespace TorvaRix.Tests.Engine;
+
+internal static class EngineTemp
+{
+    public static string Directory() => System.IO.Directory.CreateDirectory(
+        Path.Combine(Path.GetTempPath(), "torvarix-engine-" + Guid.NewGuid().ToString("N"))).FullName;
+}

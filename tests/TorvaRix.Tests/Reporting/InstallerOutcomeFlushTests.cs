@@ -1,0 +1,47 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using TorvaRix.EtcAgentUpdater;
+using TorvaRix.EtcEngine;
+using Xunit;
+
+namespace TorvaRix.Tests.Reporting;
+
+public class InstallerOutcomeFlushTests
+{
+    [Fact]
+    public async Task FailedOutcomeIsReportedAndTheFlushGoesOn()
+    {
+        var stateRoot = ReplyHandler.TempDirectory(); var directory = Directory.CreateDirectory(Path.Combine(stateRoot, "installer-outcomes")).FullName;
+        var failed = Guid.NewGuid().ToString("N"); var installed = Guid.NewGuid().ToString("N"); var now = DateTimeOffset.UtcNow;
+        InstallerOutcomeOutbox.Save(new InstallerOutcome(failed, "failed", stateRoot, true, now, now, ReasonCode: "IOException"), directory, _ => { });
+        InstallerOutcomeOutbox.Save(new InstallerOutcome(installed, "installed", stateRoot, true, now, now, FilesInstalled: true), directory, _ => { });
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var api = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/"; probe.Stop();
+        File.WriteAllText(Path.Combine(stateRoot, "central-agent.json"), JsonSerializer.Serialize(new { DeviceId = "device-1", ProtectedDeviceCredential = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("secret"), null, DataProtectionScope.LocalMachine)), ApiBaseUrl = api }));
+        var observations = new List<UpdateObservation>(); var bearers = new List<string?>();
+        using var listener = new HttpListener(); listener.Prefixes.Add(api); listener.Start();
+        _ = Task.Run(async () =>
+        {
+            for (var i = 0; i < 2; i++)
+            {
+                var context = await listener.GetContextAsync();
+                using var copy = new MemoryStream(); context.Request.InputStream.CopyTo(copy); var body = copy.ToArray();
+                var envelope = JsonSerializer.Deserialize<InstallerReportEnvelope>(body, ReplyHandler.Web)!;
+                observations.Add(envelope.Observation); bearers.Add(context.Request.Headers["Authorization"]);
+                var ack = JsonSerializer.SerializeToUtf8Bytes(new InstallerReportAck(1, true, envelope.OperationId, envelope.ActorDeviceId, ReplyHandler.Sha256(body), DateTimeOffset.UtcNow), ReplyHandler.Web);
+                context.Response.ContentLength64 = ack.Length; context.Response.OutputStream.Write(ack, 0, ack.Length); context.Response.Close();
+            }
+        });
+
+        var result = await InstallerOutcomeReporting.TryExistingAgentAsync(stateRoot, directory);
+
+        Assert.Equal((2, 0), (result.Acknowledged, result.Held));
+        Assert.True(InstallerOutcomeReporting.IsAcknowledged(failed, directory) && InstallerOutcomeReporting.IsAcknowledged(installed, directory));
+        Assert.All(bearers, bearer => Assert.Equal("Bearer secret", bearer));
+        // The embedded observation keeps the outbox schema: a failed outcome is a failed event with a reason.
+        foreach (var observation in observations) UpdateObservationReporting.Validate(observation);
+        Assert.Equal(["failed:unknown-error", "finished:none"], observations.Select(o => o.EventState + ":" + o.ReasonCode).OrderBy(s => s));
+    }
+}
