@@ -11,34 +11,24 @@ public static class ManagementBroker
     public static ConsoleAccess? Authenticate(string root, NetworkSettings? proposed, string utility)
     {
         var direct = ManagementDialogs.AuthenticateDirect(root, proposed);
-        return direct is null ? null : new ConsoleAccess(new BrokerClient(direct, utility));
+        return direct is null ? null : new ConsoleAccess(new BrokerClient(direct));
     }
 
     public sealed class BrokerClient
     {
         private ConsoleAccess? session;
-        private readonly string utility;
 
-        /// <summary>The session is the password login; utility "all" is a console's, any other an editor's scope.</summary>
-        internal BrokerClient(ConsoleAccess session, string utility) { this.session = session; this.utility = utility; }
+        /// <summary>The session is the password login.</summary>
+        internal BrokerClient(ConsoleAccess session) => this.session = session;
 
         public bool IsValid => session?.IsValid == true;
 
         private ConsoleAccess Session => session is { IsValid: true } current ? current
             : throw new UnauthorizedAccessException("관리 인증이 만료되었거나 해제되었습니다. 다시 로그인하세요.");
 
-        /// <summary>
-        /// The pinned-TLS exchange of the login's client, which adds the Authorization. An editor's
-        /// login carries requests for its own utility only.
-        /// </summary>
-        public Task<WireResponse> Send(ServerAddress server, WireRequest request, CancellationToken ct)
-        {
-            var client = Session.Client();
-            var scope = request.Utility ?? request.Apply?.Utility;
-            if (utility != "all" && scope is not null && scope != utility)
-                throw new UnauthorizedAccessException("이 편집기의 관리 인증은 다른 유틸리티 요청에 쓸 수 없습니다.");
-            return client.SendAsync(server, request, ct);
-        }
+        /// <summary>The pinned-TLS exchange of the login's client, which adds the Authorization.</summary>
+        public Task<WireResponse> Send(ServerAddress server, WireRequest request, CancellationToken ct) =>
+            Session.Client().SendAsync(server, request, ct);
 
         public void VerifyLocal() => Session.VerifyLocal();
 

@@ -851,7 +851,7 @@ public sealed partial class StoreConsole : Form
     {
         Application.EnableVisualStyles();
         audit?.Invoke("CONSOLE_AUTH_PROMPT_OPEN");
-        try{if(!OpenAuthenticated(root,utility,autoApply,path=>ManagementDialogs.Authenticate(path,null,"all"),form=>Application.Run(form),null,initialPage))audit?.Invoke("CONSOLE_AUTH_CANCELLED");}
+        try{if(!OpenAuthenticated(root,utility,autoApply,path=>ManagementDialogs.Authenticate(path,null,"all"),form=>Application.Run(form),audit,initialPage))audit?.Invoke("CONSOLE_AUTH_CANCELLED");}
         catch(Exception error){audit?.Invoke("CONSOLE_AUTH_FAILED error="+error.GetType().Name);MessageBox.Show(UserOperationDisplay.ErrorMessage(error),"매장 관리 인증/열기 실패",MessageBoxButtons.OK,MessageBoxIcon.Error);}
     }
     internal static bool OpenAuthenticated(string root,string? utility,bool autoApply,Func<string,ConsoleAccess?> authenticate,Action<StoreConsole> run,Action<string>? audit=null,string? initialPage=null)

@@ -26,12 +26,10 @@ public class LocalServerTests
     public async Task BrokerCarriesAnEditorsRequestsUnderItsLoginWithoutHandingOutThePassword()
     {
         using var server = await LoopbackServer.StartAsync("srv-1", "secret");
-        using var access = new ConsoleAccess(new ManagementBroker.BrokerClient(new ConsoleAccess("secret"), "IconArrange"));
+        using var access = new ConsoleAccess(new ManagementBroker.BrokerClient(new ConsoleAccess("secret")));
         Assert.Throws<UnauthorizedAccessException>(() => access.Password);
         var snapshot = await access.Client().SendNodeAsync(server.Node, new WireRequest("snapshot", "IconArrange"));
         Assert.NotNull(snapshot.Response.Snapshot);
-        var other = await Assert.ThrowsAsync<IOException>(() => access.Client().SendNodeAsync(server.Node, new WireRequest("snapshot", "DeskTop")));
-        Assert.IsType<UnauthorizedAccessException>(other.InnerException);
         access.Logout();
         Assert.False(access.IsValid);
     }
