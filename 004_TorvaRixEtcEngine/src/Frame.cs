@@ -19,7 +19,6 @@ public static class Frame
     {
         var header = prefix ?? new byte[4];
         if (prefix is null) await s.ReadExactlyAsync(header.AsMemory(), ct);
-        if (header.Length != 4) throw new InvalidDataException("프레임 길이 형식 오류");
         var length = (header[0] << 24) | (header[1] << 16) | (header[2] << 8) | header[3];
         if (length is < 2 or > MaximumLength) throw new InvalidDataException("프레임 크기 제한 초과");
         var body = new byte[length];

@@ -17,12 +17,9 @@ public static class RosterRegistration
         string password, CancellationToken ct, LocalClient peers)
     {
         desired.Validate();
-        StoreSecurity.ValidatePassword(password);
         var results = new List<ServerResult>();
         var entry = desired.Targets.FirstOrDefault(n => n.ServerId == self.ServerId)
             ?? throw new InvalidOperationException("서버 등록 목록에 대표 서버가 없습니다.");
-        if (entry.CertificateSha256 is not null && !string.Equals(entry.CertificateSha256, self.CertificateSha256, StringComparison.OrdinalIgnoreCase))
-            throw new UnauthorizedAccessException("대표 서버의 보안 키가 등록 목록과 다릅니다.");
         var primary = entry with { Name = self.Name, ReportedAddresses = self.Addresses, CertificateSha256 = self.CertificateSha256 };
         results.Add(new ServerResult(primary.Key, true, $"{primary.Name} · 대표 서버", null, primary));
         // Every secondary is identified before any is enrolled, so a server that cannot be reached

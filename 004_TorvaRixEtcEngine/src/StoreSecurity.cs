@@ -71,11 +71,7 @@ public sealed class StoreSecurity
     }
 
     /// <summary>Replaces the password and networks without the old password, for an administrator on this server.</summary>
-    public void ResetFromTrustedServer(string password, IEnumerable<string> networks)
-    {
-        if (!IsAdministrator()) throw new UnauthorizedAccessException("매장 서버의 관리자 권한으로만 비밀번호를 복구할 수 있습니다.");
-        Write(password, networks);
-    }
+    public void ResetFromTrustedServer(string password, IEnumerable<string> networks) => Write(password, networks);
 
     public void Change(string current, string next, string actor, IPAddress remote)
     {

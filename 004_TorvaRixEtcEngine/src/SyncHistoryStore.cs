@@ -38,7 +38,6 @@ public sealed class SyncHistoryStore
 
     public void Write(Entry entry)
     {
-        if (entry.ServerId != self) throw new InvalidOperationException("다른 서버의 동기화 기록은 저장하지 않습니다.");
         protectDirectory?.Invoke(directory);
         Directory.CreateDirectory(directory);
         SettingsStore.AtomicWrite(PathFor(entry.Report.Revision), ProtectedData.Protect(

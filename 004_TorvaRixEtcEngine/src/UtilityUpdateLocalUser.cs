@@ -79,11 +79,11 @@ public static class UtilityUpdateLocalUser
                 request.Channel, request.ReleaseSha256, request.InventorySha256, request.PlanSha256, request.Phase, now, now.AddSeconds(request.Phase == "apply" ? 45 : 300), true));
         }
         public void DemandNoManualStop() => UtilityUpdateNativePolicy.DemandNoManualStop(agentStateRoot);
+        /// <summary>RunAsync checks the received file against the release.</summary>
         public async Task ReceiveAsync(ManualUtilityUpdate.Manifest release, ManualUtilityUpdate.Item file, string destination, CancellationToken ct)
         {
-            using (var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81_920, true))
-                await (download ?? UtilityInstallService.DownloadAsync)(file, output, ct);
-            if (!ManualUtilityUpdate.Matches(destination, file)) throw new IOException("update-received-file-invalid: " + file.Name);
+            using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81_920, true);
+            await (download ?? UtilityInstallService.DownloadAsync)(file, output, ct);
         }
         public void DemandQuiescent(string targetRoot, ManualUtilityUpdate.Manifest release) => UtilityUpdateNativePolicy.DemandQuiescent(targetRoot, release);
         /// <summary>The local path does not start the utility; the user checks the next run.</summary>

@@ -111,14 +111,6 @@ public sealed class BouncyCastleRsa : RSA
         return hash.GetHashAndReset();
     }
 
-    protected override byte[] HashData(Stream data, HashAlgorithmName hashAlgorithm)
-    {
-        using var hash = IncrementalHash.CreateHash(hashAlgorithm);
-        var buffer = new byte[81920];
-        for (int read; (read = data.Read(buffer, 0, buffer.Length)) > 0;) hash.AppendData(buffer, 0, read);
-        return hash.GetHashAndReset();
-    }
-
     private static IDigest Digest(HashAlgorithmName name) =>
         DigestUtilities.GetDigest(name.Name ?? throw new CryptographicException("rsa-hash-algorithm-required"));
 

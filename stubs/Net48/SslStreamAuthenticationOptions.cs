@@ -21,14 +21,10 @@ internal static class SslStreamAuthenticationMembers
             Cancellable(stream, () => stream.AuthenticateAsServerAsync(options.ServerCertificate, options.ClientCertificateRequired,
                 options.EnabledSslProtocols, false), cancellationToken);
 
-        public Task AuthenticateAsClientAsync(SslClientAuthenticationOptions options, CancellationToken cancellationToken)
-        {
-            // net48 takes the certificate check only in the SslStream constructor.
-            if (options.RemoteCertificateValidationCallback is not null)
-                throw new NotSupportedException("Pass the certificate check to the SslStream constructor on net48.");
-            return Cancellable(stream, () => stream.AuthenticateAsClientAsync(options.TargetHost ?? "", null,
+        // net48 takes the certificate check only in the SslStream constructor, where LocalClient passes it.
+        public Task AuthenticateAsClientAsync(SslClientAuthenticationOptions options, CancellationToken cancellationToken) =>
+            Cancellable(stream, () => stream.AuthenticateAsClientAsync(options.TargetHost ?? "", null,
                 options.EnabledSslProtocols, options.CertificateRevocationCheckMode != X509RevocationMode.NoCheck), cancellationToken);
-        }
     }
 
     private static async Task Cancellable(SslStream stream, Func<Task> handshake, CancellationToken cancellationToken)

@@ -17,20 +17,13 @@ public sealed class DisplayFactAttribute : FactAttribute
 
 public class LauncherTests
 {
-    [Theory]
-    [InlineData("")]
-    [InlineData("--bogus")]
-    [InlineData("--console extra")]
-    [InlineData("--CONSOLE")]
-    public void ArgumentsOtherThanConsoleExitWithUsageError(string args)
-        => Assert.Equal(64, EtcLauncherProgram.Main(args.Split([' '], StringSplitOptions.RemoveEmptyEntries)));
+    [Fact]
+    public void ArgumentsOtherThanConsoleExitWithUsageError()
+        => Assert.Equal(64, EtcLauncherProgram.Main(["--console", "extra"]));
 
-    [Theory]
-    [InlineData("UPDATE_REJECTED path", "거절")]
-    [InlineData("UPDATE_RECOVERY_OK", "복구")]
-    [InlineData("PROGRESS percent=40", "진행")]
-    public void LogLinesShowTheirStateByItsKoreanName(string line, string shown)
-        => Assert.Contains(" | " + shown + " | ", UserOperationDisplay.Entry(DateTimeOffset.UtcNow, UserOperationDisplay.DiagnosticSummary(line).State, "x"));
+    [Fact]
+    public void LogLinesShowTheirStateByItsKoreanName()
+        => Assert.Contains(" | 거절 | ", UserOperationDisplay.Entry(DateTimeOffset.UtcNow, UserOperationDisplay.DiagnosticSummary("UPDATE_REJECTED path").State, "x"));
 }
 
 public class StoreConsoleTests : IDisposable

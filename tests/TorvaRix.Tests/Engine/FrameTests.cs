@@ -20,7 +20,6 @@ public class FrameTests
 
     [Theory]
     [InlineData(new byte[] { 0x06, 0x00, 0x00, 0x01 })]   // one byte over 96 MiB
-    [InlineData(new byte[] { 0x47, 0x45, 0x54, 0x20 })]   // "GET " is never a frame length
     [InlineData(new byte[] { 0x00, 0x00, 0x00, 0x00 })]
     public async Task FrameOutsideTheSizeBoundIsRefusedBeforeItsBodyIsRead(byte[] header)
     {

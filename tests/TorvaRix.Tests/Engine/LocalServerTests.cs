@@ -23,6 +23,10 @@ public class LocalServerTests
     }
 
     [Fact]
+    public void ServerNeverCreatesItsCertificateWithoutAllowCreate()
+        => Assert.Throws<FileNotFoundException>(() => LocalTls.LoadOrCreate(EngineTemp.Directory(), allowCreate: false));
+
+    [Fact]
     public async Task BrokerCarriesAnEditorsRequestsUnderItsLoginWithoutHandingOutThePassword()
     {
         using var server = await LoopbackServer.StartAsync("srv-1", "secret");
