@@ -230,6 +230,27 @@ public sealed class WindowsAgentMaintenanceRuntime : IAgentMaintenanceRuntime
   if(raw.StartTime.ToUniversalTime().Ticks!=p.StartTicks||!Same(raw.MainModule?.FileName??"",p.Path))throw new IOException("PID reused or path changed");
   raw.Kill();if(!raw.WaitForExit(10_000))throw new IOException("Owned process stop incomplete");
  }
+ /// <summary>
+ /// Starts the server through its SYSTEM task. Unless the registration is kept as it stands, the task is first
+ /// (re)registered to run this executable with --server at boot. Either way it must be an owned task for it.
+ /// </summary>
+ internal static void StartServerTask(string executable,bool keepRegistration)
+ {
+  if(!keepRegistration)Scheduler(s=>{dynamic folder=s.GetFolder("\\");dynamic? task=null;try{task=folder.RegisterTask(TaskName,ServerTaskXml(executable),6,null,null,TaskLogonServiceAccount,null);return 0;}finally{if(task!=null)Marshal.FinalReleaseComObject(task);Marshal.FinalReleaseComObject(folder);}});
+  if(TaskValue() is not {} value||!Same(TaskExecutable(value)!,executable))throw new IOException("Owned server task for this Agent required");
+  Scheduler(s=>{dynamic folder=s.GetFolder("\\");dynamic? task=null,run=null;try{task=folder.GetTask(TaskName);run=task.Run(null);return 0;}finally{if(run!=null)Marshal.FinalReleaseComObject(run);if(task!=null)Marshal.FinalReleaseComObject(task);Marshal.FinalReleaseComObject(folder);}});
+ }
+ /// <summary>
+ /// One Exec of the executable with --server as LocalSystem at boot: the form TaskExecutable accepts as owned.
+ /// </summary>
+ static string ServerTaskXml(string executable)
+ {
+  XNamespace t="http://schemas.microsoft.com/windows/2004/02/mit/task";
+  return new XElement(t+"Task",new XAttribute("version","1.2"),new XElement(t+"Triggers",new XElement(t+"BootTrigger",new XElement(t+"Enabled",true))),
+   new XElement(t+"Principals",new XElement(t+"Principal",new XAttribute("id","Author"),new XElement(t+"UserId","S-1-5-18"),new XElement(t+"RunLevel","HighestAvailable"))),
+   new XElement(t+"Settings",new XElement(t+"MultipleInstancesPolicy","IgnoreNew"),new XElement(t+"DisallowStartIfOnBatteries",false),new XElement(t+"StopIfGoingOnBatteries",false),new XElement(t+"ExecutionTimeLimit","PT0S"),new XElement(t+"Enabled",true)),
+   new XElement(t+"Actions",new XAttribute("Context","Author"),new XElement(t+"Exec",new XElement(t+"Command",executable),new XElement(t+"Arguments","--server"),new XElement(t+"WorkingDirectory",Path.GetDirectoryName(executable))))).ToString();
+ }
  public void RestoreRegistration(AgentRegistration expected,AgentRegistration original)
  {
   var current=Registrations().Single(x=>x.Kind==expected.Kind&&x.Key==expected.Key);if(original.Kind!=expected.Kind||original.Key!=expected.Key)throw new IOException("Registration key mismatch");

@@ -53,7 +53,7 @@ public sealed record AgentStartupReadiness(
             if (process.HasExited || value.GetProperty("executable").GetString()
                     is not { } claimed || !string.Equals(claimed, executable,
                         StringComparison.OrdinalIgnoreCase)
-                    || !string.Equals(process.MainModule?.FileName, executable,
+                    || !string.Equals(process.ImageFileName, executable,
                         StringComparison.OrdinalIgnoreCase)
                     || since is { } earliest && process.StartTime.ToUniversalTime() <
                         earliest.UtcDateTime.AddSeconds(-2)) return Unknown;
@@ -70,7 +70,7 @@ public sealed record AgentStartupReadiness(
             {
                 if (!value.TryGetProperty("startedAt", out var started)
                     || !DateTimeOffset.TryParse(started.GetString(), out var startedAt)
-                    || startedAt.UtcTicks != process.StartTime.ToUniversalTime().Ticks
+                    || startedAt.UtcTicks != process.HostStartTime.ToUniversalTime().Ticks
                     || (expectedRoot is not null
                         && (!value.TryGetProperty("etcRoot", out var root)
                             || !Path.GetFullPath(root.GetString()!).Equals(Path.GetFullPath(expectedRoot),

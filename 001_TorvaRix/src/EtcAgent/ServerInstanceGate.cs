@@ -125,6 +125,9 @@ internal static class ServerInstanceGate
     /// </summary>
     internal static Lease Acquire(string name)
     {
+        // Mono has no kernel32: HostNamedMutex (stubs/Host) holds the name, and a bound name counts as created.
+        if (!OperatingSystem.IsWindows()) return HostNamedMutex.Bind(name) is { } held
+            ? new(new(nint.Zero, false), true, true, false, held) : new(new(nint.Zero, false), false, false, false);
         if (!ConvertStringSecurityDescriptorToSecurityDescriptorW(
                 SecurityDescriptor, SddlRevision1, out var descriptor, out _))
             throw new Win32Exception(Marshal.GetLastWin32Error(), "Server mutex security descriptor creation failed");
@@ -170,7 +173,8 @@ internal static class ServerInstanceGate
         SafeWaitHandle handle,
         bool owned,
         bool created,
-        bool abandoned) : IDisposable
+        bool abandoned,
+        IDisposable? hostMutex = null) : IDisposable
     {
         internal bool Owned { get; } = owned;
         internal bool Created { get; } = created;
@@ -186,12 +190,13 @@ internal static class ServerInstanceGate
             if (mutex.IsClosed) return;
             try
             {
-                if (Owned && !ReleaseMutex(mutex))
+                if (Owned && hostMutex is null && !ReleaseMutex(mutex))
                     throw new Win32Exception(Marshal.GetLastWin32Error(), "Server mutex release failed");
             }
             finally
             {
                 mutex.Dispose();
+                hostMutex?.Dispose();
             }
         }
     }
