@@ -88,7 +88,7 @@ namespace TorvaRix.EtcEngine
                 {
                     name,
                     display = name,
-                    executable = $@"${{ETC_ROOT}}\{Executables[name]}",
+                    path = $@"${{ETC_ROOT}}\{Executables[name]}",
                     settingsDir = $@"${{ETC_ROOT}}\{name}",
                     preservePathOnUpdate = false,
                     terminateBeforeRun = false,

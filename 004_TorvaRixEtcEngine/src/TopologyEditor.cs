@@ -506,7 +506,8 @@ public sealed class TopologyEditor : UserControl
                 }
                 // The returned network takes over the local SourceHash before it replaces config
                 // and is saved.
-                outcome.Network.SourceHash = config.SourceHash;
+                // On the server PC the primary has already saved this roster into the same root: its save is taken over.
+                outcome.Network.SourceHash = NetworkSettings.Load(root) is var current && ServerSync.RosterHash(current) == ServerSync.RosterHash(outcome.Network) ? current.SourceHash : config.SourceHash;
                 config = outcome.Network;
                 config.Save(root);
                 saved(config);

@@ -86,6 +86,26 @@ public class StoreConsoleTests : IDisposable
     }
 
     [DisplayFact]
+    public void RegisteringTheServerFromItsOwnConsoleKeepsTheRosterItSaved()
+    {
+        // On the server PC the console and the primary share one ETC root.
+        using var server = Engine.LoopbackServer.StartAsync("srv-1", "secret").GetAwaiter().GetResult();
+        NetworkSettings? saved = null; string? problem = null;
+        var unconfirmed = new NetworkSettings { Nodes = [server.Node with { ServerId = null, CertificateSha256 = null }] };
+        using var editor = new TopologyEditor(server.Root, unconfirmed, () => new LocalClient(managementPassword: () => "secret", approveFirstConnection: (_, _) => true),
+            network => saved = network, showProblem: message => problem = message);
+        using var form = new Form();
+        form.Controls.Add(editor);
+        form.Show();
+        Descendants(editor).OfType<Button>().First(b => b.Text == "매장 서버 등록").PerformClick();
+        PumpUntil(() => saved is not null || problem is not null);
+        Assert.Null(problem);
+        Assert.Equal(["srv-1"], NetworkSettings.Load(server.Root).Targets.Select(n => n.ServerId));
+    }
+
+    private static IEnumerable<Control> Descendants(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+    [DisplayFact]
     public void ArpPickerReturnsOnlyTheTickedPeers()
     {
         var peers = new List<ArpPeer> { new("192.0.2.10", "00-11-22-33-44-55", "192.0.2.2", "현재 PC"), new("192.0.2.20", "00-11-22-33-44-66", "eth0", "ARP") };

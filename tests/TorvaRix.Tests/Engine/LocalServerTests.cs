@@ -23,6 +23,17 @@ public class LocalServerTests
     }
 
     [Fact]
+    public async Task TheConsolesDefaultExecutionSettingsAreSaved()
+    {
+        using var server = await LoopbackServer.StartAsync("srv-1", "secret");
+        var settings = UtilityCatalog.DefaultExecutionSettings("all");
+        // Read before the first save: the file is missing, so its expected hash is null.
+        var request = new ApplyRequest(Guid.NewGuid().ToString("N"), "all", [settings], new() { [settings.Path] = null! });
+        var saved = await new LocalClient(managementPassword: () => "secret").SendNodeAsync(server.Node, new WireRequest("apply", Apply: request));
+        Assert.Equal("saved", saved.Response.Result!.Status);
+    }
+
+    [Fact]
     public void ServerNeverCreatesItsCertificateWithoutAllowCreate()
         => Assert.Throws<FileNotFoundException>(() => LocalTls.LoadOrCreate(EngineTemp.Directory(), allowCreate: false));
 

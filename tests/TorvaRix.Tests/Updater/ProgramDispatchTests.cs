@@ -75,21 +75,7 @@ public class ProgramDispatchTests
     [Fact]
     public void ShowCoreOpensTheCoreInstallWindow()
     {
-        TestDisplay.Ensure();
-        string? title = null; string[] buttons = []; var code = -1;
-        EventHandler? idle = null;
-        idle = (_, _) =>
-        {
-            if (Application.OpenForms.Count == 0) return;
-            Application.Idle -= idle;
-            var form = Application.OpenForms[0];
-            title = form.Text; buttons = form.Controls.OfType<Button>().Select(b => b.Text).ToArray();
-            form.Close();
-        };
-        var thread = new Thread(() => { Application.Idle += idle; code = Run("--show-core", Path.GetTempPath()).Code; });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(1)));
+        var (code, title, buttons) = TestDisplay.FirstWindow(() => Run("--show-core", Path.GetTempPath()).Code);
         // Closed before any run: exit code 2.
         Assert.Equal(2, code);
         Assert.StartsWith("ETC 코어 설치 / 업데이트 v", title);
@@ -115,5 +101,26 @@ static class TestDisplay
             for (var wait = 0; wait < 100 && !File.Exists($"/tmp/.X11-unix/X{number}"); wait++) Thread.Sleep(100);
             Environment.SetEnvironmentVariable("DISPLAY", ":" + number);
         }
+    }
+
+    /// <summary>Runs a program's window on an STA thread and closes its first window once shown.</summary>
+    internal static (int Code, string? Title, string[] Buttons) FirstWindow(Func<int> run)
+    {
+        Ensure();
+        string? title = null; string[] buttons = []; var code = -1;
+        EventHandler? idle = null;
+        idle = (_, _) =>
+        {
+            if (Application.OpenForms.Count == 0) return;
+            Application.Idle -= idle;
+            var form = Application.OpenForms[0];
+            title = form.Text; buttons = form.Controls.OfType<Button>().Select(b => b.Text).ToArray();
+            form.Close();
+        };
+        var thread = new Thread(() => { Application.Idle += idle; code = run(); });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromMinutes(1)));
+        return (code, title, buttons);
     }
 }
