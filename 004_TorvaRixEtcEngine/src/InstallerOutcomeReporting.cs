@@ -143,7 +143,9 @@ public static class InstallerOutcomeReporting
                 // Once the cap is reached, the loop stops only after an acknowledged operation.
                 if (acknowledged + held >= maximumReports && IsAcknowledged(operation, directory)) break;
             }
-        return new InstallerReportResult(acknowledged, held, "flush-attempted");
+        // The report worker ends on "acknowledged" or "no-outcomes": only once no outcome is left without its receipt.
+        var pending = Directory.Exists(directory) && Directory.EnumerateFiles(directory, "*.json").Any(path => Guid.TryParseExact(Path.GetFileNameWithoutExtension(path), "N", out _) && !IsAcknowledged(Path.GetFileNameWithoutExtension(path), directory));
+        return new InstallerReportResult(acknowledged, held, pending ? "flush-attempted" : acknowledged > 0 ? "acknowledged" : "no-outcomes");
     }
     private sealed record WireScope(string ActorDeviceId, string SourceSha256, string PayloadSha256);
 
@@ -173,8 +175,16 @@ public static class InstallerOutcomeReporting
         // once decoded.
         var protectedCredential = Convert.FromBase64String(credentialState.GetString()!); byte[] credential = ProtectedData.Unprotect(protectedCredential, null, DataProtectionScope.LocalMachine); string value;
         try { value = Encoding.UTF8.GetString(credential); } finally { CryptographicOperations.ZeroMemory(credential); }
-        using var transport = UtilityBlockTransport.FromExistingCredential(new AuthenticationHeaderValue("Bearer", value)); var api = StateProperty(root, "ApiBaseUrl");
-        // A built-in base address is used only when ApiBaseUrl is absent.
-        return await action(transport, new Uri(api.ValueKind == JsonValueKind.Undefined ? "https://agent-api.example" : api.GetString()!), deviceState.GetString()!);
+        using var transport = UtilityBlockTransport.FromExistingCredential(new AuthenticationHeaderValue("Bearer", value));
+        return await action(transport, ApiBase(root), deviceState.GetString()!);
     }
+
+    /// <summary>
+    /// The registered API base; no credential is read, so an unprivileged launcher can use it.
+    /// </summary>
+    public static Uri ExistingApiBase(string stateRoot) { using var doc = JsonDocument.Parse(Read(Path.Combine(stateRoot, "central-agent.json"), 65536)); return ApiBase(doc.RootElement); }
+    /// <summary>
+    /// A built-in base address is used only when ApiBaseUrl is absent.
+    /// </summary>
+    static Uri ApiBase(JsonElement state) { var api = StateProperty(state, "ApiBaseUrl"); return new Uri(api.ValueKind == JsonValueKind.Undefined ? "https://agent-api.example" : api.GetString()!); }
 }

@@ -12,14 +12,14 @@ namespace TorvaRix.Tests.Reporting;
 public class InstallerOutcomeFlushTests
 {
     [Fact]
-    public async Task FailedOutcomeIsReportedAndTheFlushGoesOn()
+    public async Task FailedOutcomeIsReportedAndTheWorkerEndsOnceAllAreAcknowledged()
     {
         var stateRoot = ReplyHandler.TempDirectory(); var directory = Directory.CreateDirectory(Path.Combine(stateRoot, "installer-outcomes")).FullName;
         var failed = Guid.NewGuid().ToString("N"); var installed = Guid.NewGuid().ToString("N"); var now = DateTimeOffset.UtcNow;
         InstallerOutcomeOutbox.Save(new InstallerOutcome(failed, "failed", stateRoot, true, now, now, ReasonCode: "IOException"), directory, _ => { });
         InstallerOutcomeOutbox.Save(new InstallerOutcome(installed, "installed", stateRoot, true, now, now, FilesInstalled: true), directory, _ => { });
         var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var api = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/"; probe.Stop();
-        File.WriteAllText(Path.Combine(stateRoot, "central-agent.json"), JsonSerializer.Serialize(new { DeviceId = "device-1", ProtectedDeviceCredential = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("secret"), null, DataProtectionScope.LocalMachine)), ApiBaseUrl = api }));
+        MachineCredentialFile.Write(Path.Combine(stateRoot, "central-agent.json"), JsonSerializer.Serialize(new { DeviceId = "device-1", ProtectedDeviceCredential = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("secret"), null, DataProtectionScope.LocalMachine)), ApiBaseUrl = api }));
         var observations = new List<UpdateObservation>(); var bearers = new List<string?>();
         using var listener = new HttpListener(); listener.Prefixes.Add(api); listener.Start();
         _ = Task.Run(async () =>
@@ -35,9 +35,13 @@ public class InstallerOutcomeFlushTests
             }
         });
 
-        var result = await InstallerOutcomeReporting.TryExistingAgentAsync(stateRoot, directory);
+        var log = new List<string>();
 
-        Assert.Equal((2, 0), (result.Acknowledged, result.Held));
+        // The report worker's loop: one flush acknowledges both, so it ends without waiting for a retry.
+        var code = await SilentCoreInstall.RunReportWorkerAsync(() => InstallerOutcomeReporting.TryExistingAgentAsync(stateRoot, directory), _ => throw new InvalidOperationException("retry"), log.Add);
+
+        Assert.Equal(0, code);
+        Assert.Equal(["INSTALLER_REPORT acknowledged=2 held=0 status=acknowledged"], log);
         Assert.True(InstallerOutcomeReporting.IsAcknowledged(failed, directory) && InstallerOutcomeReporting.IsAcknowledged(installed, directory));
         Assert.All(bearers, bearer => Assert.Equal("Bearer secret", bearer));
         // The embedded observation keeps the outbox schema: a failed outcome is a failed event with a reason.

@@ -1,0 +1,138 @@
+#!/usr/bin/env python3
+"""Stand-in for the central update and report service (../shared/JOBS.md section 6), which can't be had here.
+
+It serves only what the update jobs call, from the folder given as the first argument:
+  E1   GET  /downloads/etc-core/latest.json and its files         <folder>/etc-core/<the four core files>
+  E18  GET  /downloads/etc-agent/latest.json and its files        <folder>/etc-agent/ETCLauncher.exe [ETCAgentUpdater.exe]
+  E17  GET  /downloads/etc-utilities/manual/<utility>/latest.json <folder>/etc-utilities/<utility>/<its files>
+       GET  /updates/etc-utilities/<utility>/<file>
+  E13  POST /api/v1/agent/installer-operation-outcomes            -> InstallerReportAck
+  E19  POST /api/v1/agent/update-observations                     -> UpdateObservationAck
+A manifest is published the first time it is asked for: it is written as latest.json beside the files, with
+their real sizes, SHA-256 and file versions, and served from there until that file is deleted. A file
+changed after publication is served as it now is, so the client sees a hash that no longer matches.
+Reports need the bearer credential of <folder>/device.json (written by central.sh with central-agent.json);
+each ack is computed from the request: the hash of the bytes received and the ids they carry. Received
+reports are kept in <folder>/received/.
+"""
+import datetime, hashlib, http.server, json, os, ssl, struct, sys, urllib.parse
+
+FOLDER = os.path.abspath(sys.argv[1])
+CORE = "https://www.etc-updates.example/downloads/etc-core/"
+FILES = "https://api.updates.example/updates/etc-utilities/"
+
+
+def sha256(data):
+    return hashlib.sha256(data).hexdigest().upper()
+
+
+def file_version(data):
+    """The FileVersion of a Windows image, from its VS_FIXEDFILEINFO block."""
+    at = data.find(b"\xbd\x04\xef\xfe")
+    if at < 0:
+        return None
+    high, low = struct.unpack_from("<II", data, at + 8)
+    return "%d.%d.%d.%d" % (high >> 16, high & 0xFFFF, low >> 16, low & 0xFFFF)
+
+
+def read(directory, name):
+    with open(os.path.join(directory, name), "rb") as f:
+        return f.read()
+
+
+def entry(directory, name, url):
+    data = read(directory, name)
+    return {"name": name, "url": url + urllib.parse.quote(name), "sha256": sha256(data), "size": len(data)}
+
+
+def core_manifest(directory):
+    files = [entry(directory, name, CORE) for name in sorted(os.listdir(directory))]
+    version = lambda name: file_version(read(directory, name))
+    return {"version": version("EtcAgent.exe"), "files": files,
+            "updaterVersion": version("EtcAgentUpdater.exe"), "launcherVersion": version("EtcLauncher.exe")}
+
+
+def launcher_manifest(directory):
+    manifest = {"pilotStoreId": None, "expiresAt": None}
+    for label, name in (("launcher", "ETCLauncher.exe"), ("finalizer", "ETCAgentUpdater.exe")):
+        if os.path.exists(os.path.join(directory, name)):
+            data = read(directory, name)
+            manifest.update({label + "Version": file_version(data), label + "Url": "/downloads/etc-agent/" + name,
+                             label + "Sha256": sha256(data), label + "Size": len(data)})
+    return manifest
+
+
+def utility_manifest(directory, utility):
+    files = [entry(directory, name, FILES + utility + "/") for name in sorted(os.listdir(directory))]
+    release = sha256(json.dumps(files, sort_keys=True).encode())[:32].lower()
+    return {"utility": utility, "version": file_version(read(directory, utility + ".exe")), "files": files,
+            "releaseId": utility + "-" + release, "schemaVersion": 2, "replacesLegacySha256": None, "channel": "stable"}
+
+
+class Central(http.server.BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
+    def reply(self, status, body=b"", kind="application/octet-stream"):
+        self.send_response(status)
+        self.send_header("Content-Type", kind)
+        self.send_header("Content-Length", str(len(body)))
+        self.end_headers()
+        self.wfile.write(body)
+
+    def do_GET(self):
+        parts = urllib.parse.unquote(urllib.parse.urlsplit(self.path).path).split("/")[1:]
+        if ".." in parts or "" in parts or "latest.json" in parts[:-1]:
+            return self.reply(404)
+        if parts[:2] == ["downloads", "etc-core"] and len(parts) == 3:
+            directory, build = os.path.join(FOLDER, "etc-core"), core_manifest
+        elif parts[:2] == ["downloads", "etc-agent"] and len(parts) == 3:
+            directory, build = os.path.join(FOLDER, "etc-agent"), launcher_manifest
+        elif parts[:3] == ["downloads", "etc-utilities", "manual"] and parts[4:] == ["latest.json"]:
+            directory = os.path.join(FOLDER, "etc-utilities", parts[3])
+            build = lambda d: utility_manifest(d, parts[3])
+        elif parts[:2] == ["updates", "etc-utilities"] and len(parts) == 4:
+            directory, build = os.path.join(FOLDER, "etc-utilities", parts[2]), None
+        else:
+            return self.reply(404)
+        path = os.path.join(directory, parts[-1])
+        if parts[-1] == "latest.json" and os.path.isdir(directory) and not os.path.exists(path):
+            published = json.dumps(build(directory), ensure_ascii=False).encode()
+            with open(path, "wb") as f:
+                f.write(published)
+        if not os.path.isfile(path):
+            return self.reply(404)
+        self.reply(200, read(directory, parts[-1]), "application/json" if parts[-1] == "latest.json" else "application/octet-stream")
+
+    def do_POST(self):
+        body = self.rfile.read(int(self.headers.get("Content-Length", "0")))
+        with open(os.path.join(FOLDER, "device.json")) as f:
+            device = json.load(f)
+        if self.headers.get("Authorization") != "Bearer " + device["credential"]:
+            return self.reply(401)
+        try:
+            report = json.loads(body)
+        except ValueError:
+            return self.reply(400)
+        recorded = datetime.datetime.now(datetime.timezone.utc).isoformat()
+        if self.path == "/api/v1/agent/installer-operation-outcomes":
+            if report.get("actorDeviceId") != device["deviceId"]:
+                return self.reply(403)
+            key, ack = report["operationId"], {"operationId": report["operationId"]}
+        elif self.path == "/api/v1/agent/update-observations":
+            key, ack = report["eventId"], {"eventId": report["eventId"], "operationId": report["operationId"]}
+        else:
+            return self.reply(404)
+        os.makedirs(os.path.join(FOLDER, "received"), exist_ok=True)
+        with open(os.path.join(FOLDER, "received", self.path.rsplit("/", 1)[1] + "-" + os.path.basename(key) + ".json"), "wb") as f:
+            f.write(body)
+        ack.update({"schemaVersion": 1, "accepted": True, "actorDeviceId": device["deviceId"],
+                    "payloadSha256": sha256(body), "serverRecordedAt": recorded})
+        self.reply(200, json.dumps(ack).encode(), "application/json")
+
+
+if __name__ == "__main__":
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 443), Central)
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(os.path.join(FOLDER, "tls", "server.pem"), os.path.join(FOLDER, "tls", "server.key"))
+    server.socket = context.wrap_socket(server.socket, server_side=True)
+    server.serve_forever()

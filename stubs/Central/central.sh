@@ -1,0 +1,54 @@
+#!/usr/bin/env bash
+# Sets up this machine for the central service stand-in (central.py) and starts or stops it.
+#   central.sh start <folder>   /etc/hosts entries for the central hosts the code names, a local CA made here and
+#                               trusted by Mono (cert-sync --user), a server certificate for those hosts, a device
+#                               registration (central-agent.json written through the project's MachineCredentialFile,
+#                               its credential kept in <folder>/device.json as the bearer token the stand-in expects),
+#                               then the stand-in on port 443 serving <folder>
+#   central.sh stop <folder>    stops the stand-in started for <folder>
+# The central registration itself is a sign-in service and is not rebuilt. Needs root, openssl, mono-devel (cert-sync,
+# csharp) and the programs built by the README's command.
+set -euo pipefail
+command=${1:-}; folder=$(mkdir -p "${2:?folder}" && cd "$2" && pwd)
+here=$(cd "$(dirname "$0")" && pwd)
+if [ "$command" = stop ]; then
+  [ -f "$folder/server.pid" ] && kill "$(cat "$folder/server.pid")" 2>/dev/null || true
+  rm -f "$folder/server.pid"; exit 0
+fi
+[ "$command" = start ] || { echo "usage: central.sh start|stop <folder>" >&2; exit 64; }
+hosts="www.etc-updates.example www.updates.example api.updates.example agent-portal.example www.agent-portal.example api.agent-portal.example agent-api.example"
+for host in $hosts; do
+  grep -qE "^127\.0\.0\.1[[:space:]]+$host([[:space:]]|\$)" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
+done
+tls=$folder/tls; mkdir -p "$tls"
+if [ ! -f "$tls/server.pem" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=TorvaRix central stand-in CA" \
+    -keyout "$tls/ca.key" -out "$tls/ca.pem" 2>/dev/null
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=www.etc-updates.example" -keyout "$tls/server.key" -out "$tls/server.csr" 2>/dev/null
+  printf 'subjectAltName=%s\n' "$(printf 'DNS:%s,' $hosts | sed 's/,$//')" > "$tls/server.ext"
+  openssl x509 -req -in "$tls/server.csr" -CA "$tls/ca.pem" -CAkey "$tls/ca.key" -CAcreateserial -days 30 \
+    -extfile "$tls/server.ext" -out "$tls/server.pem" 2>/dev/null
+  cert-sync --user "$tls/ca.pem" >/dev/null
+fi
+if [ ! -f "$folder/device.json" ]; then
+  umask 077
+  printf '{"deviceId":"%s","credential":"%s"}\n' "$(openssl rand -hex 16)" "$(openssl rand -hex 32)" > "$folder/device.json"
+fi
+device=$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["deviceId"])' "$folder/device.json")
+credential=$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["credential"])' "$folder/device.json")
+updater=$here/../../programs/ETCAgentUpdater/bin/Debug/net48/ETCAgentUpdater.exe
+written=$(DEVICE=$device CREDENTIAL=$credential MONO_PATH=$(dirname "$updater") csharp -r:"$updater" -r:System.Security <<'CS' 2>&1
+var state = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "TorvaRix", "ETCAgent");
+var secret = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(System.Environment.GetEnvironmentVariable("CREDENTIAL")), null, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+TorvaRix.EtcEngine.MachineCredentialFile.Write(System.IO.Path.Combine(state, "central-agent.json"), "{\"DeviceId\":\"" + System.Environment.GetEnvironmentVariable("DEVICE") + "\",\"ProtectedDeviceCredential\":\"" + System.Convert.ToBase64String(secret) + "\",\"ApiBaseUrl\":\"https://agent-portal.example\",\"OrganizationId\":\"stand-in-store\"}");
+CS
+)
+[ -z "$written" ] || { echo "central-agent.json not written: $written" >&2; exit 1; }
+"$0" stop "$folder"
+nohup python3 "$here/central.py" "$folder" > "$folder/server.log" 2>&1 &
+echo $! > "$folder/server.pid"
+for _ in $(seq 50); do
+  (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && { echo "central stand-in serving $folder on https://*.example:443 (pid $(cat "$folder/server.pid"))"; exit 0; }
+  sleep 0.1
+done
+echo "central stand-in did not start; see $folder/server.log" >&2; exit 1
