@@ -8,6 +8,7 @@ It serves only what the update jobs call, from the folder given as the first arg
        GET  /updates/etc-utilities/<utility>/<file>
   E13  POST /api/v1/agent/installer-operation-outcomes            -> InstallerReportAck
   E19  POST /api/v1/agent/update-observations                     -> UpdateObservationAck
+A utility file also lists, as baselines, its hashes in that utility's earlier releases.
 A manifest is published the first time it is asked for: it is written as latest.json beside the files, with
 their real sizes, SHA-256 and file versions, and served from there until that file is deleted. A file
 changed after publication is served as it now is, so the client sees a hash that no longer matches.
@@ -63,7 +64,16 @@ def launcher_manifest(directory):
 
 
 def utility_manifest(directory, utility):
-    files = [entry(directory, name, FILES + utility + "/") for name in sorted(os.listdir(directory))]
+    """Each file lists as baselines the hashes it had in this utility's earlier releases (kept in .published),
+    the builds a store may hold that this release replaces."""
+    history_path = os.path.join(directory, ".published")
+    history = json.load(open(history_path)) if os.path.exists(history_path) else {}
+    files = [entry(directory, name, FILES + utility + "/") for name in sorted(os.listdir(directory)) if name != ".published"]
+    for item in files:
+        item["baselineSha256"] = [h for h in history.get(item["name"], []) if h != item["sha256"]] or None
+        history[item["name"]] = sorted(set(history.get(item["name"], []) + [item["sha256"]]))
+    with open(history_path, "w") as f:
+        json.dump(history, f)
     release = sha256(json.dumps(files, sort_keys=True).encode())[:32].lower()
     return {"utility": utility, "version": file_version(read(directory, utility + ".exe")), "files": files,
             "releaseId": utility + "-" + release, "schemaVersion": 2, "replacesLegacySha256": None, "channel": "stable"}

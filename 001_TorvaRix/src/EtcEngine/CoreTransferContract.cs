@@ -42,6 +42,7 @@ public static class CoreTransferContract
         using var buffer = new MemoryStream();
         using var writer = new Utf8JsonWriter(buffer);
         Write(writer, document.RootElement);
+        writer.Flush();
         return buffer.ToArray();
     }
     public static string Digest(object value) => Convert.ToHexString(SHA256.HashData(Canonical(value)));

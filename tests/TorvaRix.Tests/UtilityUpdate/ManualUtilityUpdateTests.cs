@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using SU.Updates;
+using TorvaRix.EtcEngine;
 using Xunit;
 
 namespace TorvaRix.Tests.UtilityUpdate;
@@ -15,6 +16,10 @@ public class ManualUtilityUpdateTests : IDisposable
         new(name, $"https://api.updates.example/updates/etc-utilities/{utility}/1.2.3.4/{name}", Hex(bytes), bytes.Length);
     internal static ManualUtilityUpdate.Manifest Release(byte[] bytes, int schema = 2, string channel = "test", string? releaseId = "R-1") =>
         new("FireChanger", "1.2.3.4", [FileItem("FireChanger", "FireChanger.exe", bytes)], releaseId, schema, null, channel);
+
+    [Fact]
+    public void ReleaseDigestBindsTheReleaseContent() =>
+        Assert.NotEqual(UtilityUpdateOperation.ReleaseDigest(Release([1, 2, 3])), UtilityUpdateOperation.ReleaseDigest(Release([4, 5, 6])));
 
     [Theory]
     [InlineData(1, "stable", null)]
