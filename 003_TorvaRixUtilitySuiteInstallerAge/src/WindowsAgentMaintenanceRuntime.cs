@@ -1,9 +1,10 @@
 using System.Collections; using System.Diagnostics;using System.Runtime.InteropServices;using System.Security.AccessControl;using System.Security.Principal;using System.Text.Json;using System.Xml.Linq;using Microsoft.Win32;using TorvaRix.EtcEngine;
+using TorvaRix.EtcAgentInstaller;
 namespace TorvaRix.UtilitySuiteInstaller.AgentMaintenance;
 public sealed class WindowsAgentMaintenanceRuntime : IAgentMaintenanceRuntime
 {
  bool executableOnly;Action<string>? childProgress;
- const string Canonical=@"D:\SYSLINK\TorvaRix\ETCAgent",TaskName="TorvaRix ETC Server Agent",RunName="TorvaRix ETC Agent Tray",RuleName="TorvaRix ETC Local Settings";
+ const string Canonical=AgentInstallation.DirectoryPath,TaskName="TorvaRix ETC Server Agent",RunName="TorvaRix ETC Agent Tray",RuleName="TorvaRix ETC Local Settings";
  const int TaskCreateOrUpdateIgnoreTriggers=38,TaskLogonServiceAccount=5;
  static readonly object QueryGate=new();
  static Task<AgentState>? query;
@@ -232,10 +233,21 @@ public sealed class WindowsAgentMaintenanceRuntime : IAgentMaintenanceRuntime
  }
  public void RestoreRegistration(AgentRegistration expected,AgentRegistration original)
  {
+  if(!SwapRegistration(expected,original))return;
+  // The registration is read back after writing; any difference from the original throws.
+  if(Registrations().Single(x=>x.Kind==original.Kind&&x.Key==original.Key)!=original)throw new IOException("Registration readback failed");
+ }
+ /// <summary>
+ /// Writes original where expected still stands and returns false when original already stands.
+ /// The setup registers the Agent's startup through it and reads it back itself, because Windows
+ /// rewrites the XML of a task it registers.
+ /// </summary>
+ internal static bool SwapRegistration(AgentRegistration expected,AgentRegistration original)
+ {
   var current=Registrations().Single(x=>x.Kind==expected.Kind&&x.Key==expected.Key);if(original.Kind!=expected.Kind||original.Key!=expected.Key)throw new IOException("Registration key mismatch");
   // Compare-and-swap. If the registration already equals the original, nothing is done. Otherwise
   // it must still equal the expected value, or the restore refuses to overwrite it.
-  if(current==original)return;if(current!=expected)throw new IOException("Registration CAS mismatch");
+  if(current==original)return false;if(current!=expected)throw new IOException("Registration CAS mismatch");
   if(expected.Kind=="task")
   {if(expected.Key!=TaskName)throw new IOException("Foreign task");Scheduler(s=>{dynamic folder=s.GetFolder("\\");try{if(original.Value==null){if(expected.Value!=null)folder.DeleteTask(TaskName,0);}else{var doc=JsonSerializer.Deserialize<TaskData>(original.Value)!;
     if(!Same(TaskExecutable(original.Value)!,Path.Combine(Canonical,"ETCAgent.exe")))throw new IOException("Task restore foreign");
@@ -250,8 +262,44 @@ public sealed class WindowsAgentMaintenanceRuntime : IAgentMaintenanceRuntime
   }else if(expected.Kind=="firewall")
   {if(expected.Key!=RuleName)throw new IOException("Foreign firewall");Com<int>("HNetCfg.FwPolicy2",(dynamic p)=>{if(expected.Value!=null)p.Rules.Remove(RuleName);if(original.Value is not null){using var doc=JsonDocument.Parse(original.Value);dynamic rule=Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule")!)!;try{foreach(var property in FirewallProperties){var value=doc.RootElement.GetProperty(property);if(property=="Interfaces")continue;object? parsed=value.ValueKind==JsonValueKind.True?true:value.ValueKind==JsonValueKind.False?false:value.ValueKind==JsonValueKind.Number?value.GetInt32():value.GetString();rule.GetType().InvokeMember(property,System.Reflection.BindingFlags.SetProperty,null,rule,new[]{parsed});}p.Rules.Add(rule);}finally{Marshal.FinalReleaseComObject(rule);}}return 0;});}
   else throw new IOException("Unknown registration");
-  // The registration is read back after writing; any difference from the original throws.
-  if(Registrations().Single(x=>x.Kind==original.Kind&&x.Key==original.Key)!=original)throw new IOException("Registration readback failed");
+  return true;
+ }
+ /// <summary>
+ /// The startup an installed target gets, in the shapes Capture reads: the task running
+ /// "--server" as SYSTEM from boot, the HKLM tray Run value and the inbound rule for the Agent's
+ /// local port 47831.
+ /// </summary>
+ internal static AgentRegistration[] StartupRegistrations(string target)
+ {
+  XNamespace t="http://schemas.microsoft.com/windows/2004/02/mit/task";
+  var task=new XDocument(new XElement(t+"Task",new XAttribute("version","1.2"),new XElement(t+"Triggers",new XElement(t+"BootTrigger",new XElement(t+"Enabled",true))),
+   new XElement(t+"Principals",new XElement(t+"Principal",new XAttribute("id","Author"),new XElement(t+"UserId","S-1-5-18"),new XElement(t+"RunLevel","HighestAvailable"))),
+   // Without ExecutionTimeLimit PT0S the scheduler would stop the server after three days.
+   new XElement(t+"Settings",new XElement(t+"MultipleInstancesPolicy","IgnoreNew"),new XElement(t+"DisallowStartIfOnBatteries",false),new XElement(t+"StopIfGoingOnBatteries",false),new XElement(t+"ExecutionTimeLimit","PT0S")),
+   new XElement(t+"Actions",new XAttribute("Context","Author"),new XElement(t+"Exec",new XElement(t+"Command",target),new XElement(t+"Arguments","--server"),new XElement(t+"WorkingDirectory",Path.GetDirectoryName(target))))));
+  // Values in FirewallProperties order: protocol 6 is TCP, direction 1 inbound, profiles all, action 1 allow.
+  var rule=FirewallProperties.Zip(new object?[]{RuleName,"TorvaRix ETC Agent 로컬 설정 (TCP 47831)",target,null,6,"47831","*","*","LocalSubnet",1,null,"All",true,null,0x7FFFFFFF,false,1,0,null,null,null,null,null,0},(name,value)=>(name,value)).ToDictionary(x=>x.name,x=>x.value);
+  return [new("task",TaskName,Serialize(new TaskData(task.ToString(),null!,true))),new("run","LocalMachine:Registry64",Serialize(new RunData(1,"\""+target+"\" --tray"))),new("firewall",RuleName,Serialize(rule))];
+ }
+ /// <summary>
+ /// The setup's machine-state probe: Capture's rows as AgentTransitionPlanner reads them. The task
+ /// counts as running while a SYSTEM server runs (the task is its only SYSTEM start), and the
+ /// registration evidence to preserve is the device binding or any protected identity file.
+ /// </summary>
+ internal static AgentMachineState MachineState(AgentState s,string operatorSid,int operatorSession,bool pendingHandoff)
+ {
+  var image=s.Files.Single(x=>Path.GetFileName(x.Path).Equals("ETCAgent.exe",StringComparison.OrdinalIgnoreCase));
+  var images=image.Sha256==null?new AgentImage[0]:[new AgentImage(image.Path,image.Sha256,FileVersionInfo.GetVersionInfo(image.Path).FileVersion??"",AgentTransitionPlanner.DataRoot(s.CanonicalDirectory,s.CanonicalDirectory))];
+  string? Value(string kind)=>s.Registrations.SingleOrDefault(x=>x.Kind==kind)?.Value;
+  var task=Value("task") is {} taskValue?JsonSerializer.Deserialize<TaskData>(taskValue)!:null;
+  var runs=s.Registrations.Where(x=>x.Kind=="run").Select(x=>(x.Key,Data:x.Value==null?null:JsonSerializer.Deserialize<RunData>(x.Value))).Select(x=>new StartupRun(x.Key.StartsWith("LocalMachine:")?"HKLM":"HKCU",x.Data?.Value,x.Data?.Kind??0)).ToArray();
+  FirewallRuleState? firewall=null;
+  if(Value("firewall") is {} ruleValue){using var doc=JsonDocument.Parse(ruleValue);var r=doc.RootElement;string? S(string n)=>r.GetProperty(n).GetString();int N(string n)=>r.GetProperty(n).GetInt32();bool B(string n)=>r.GetProperty(n).GetBoolean();
+   firewall=new FirewallRuleState(S("Name"),S("ApplicationName"),S("Description"),S("Grouping"),N("Direction"),N("Action"),B("Enabled"),N("Protocol"),S("LocalPorts"),S("RemotePorts"),S("LocalAddresses"),S("RemoteAddresses"),N("Profiles"),S("InterfaceTypes"),B("EdgeTraversal"));}
+  var protectedFiles=(s.ProtectedFiles??[]).ToDictionary(x=>x.Path,x=>Convert.FromHexString(x.Sha256),StringComparer.OrdinalIgnoreCase);
+  return new AgentMachineState(images,s.Processes.Select(p=>new OwnedAgentProcess(p.Pid,p.StartTicks,p.Path,p.Role,p.SessionId,p.OwnerSid)).ToArray(),
+   task==null?null:new StartupTask(task.Xml,task.Security,TaskExecutable(Value("task"))!,task.Enabled,s.Processes.Any(p=>p.Role=="server"&&p.OwnerSid=="S-1-5-18")),
+   runs,firewall,protectedFiles,s.DeviceBindingSha256!=null||protectedFiles.Count>0,pendingHandoff,s.StartupVerified||s.LocalReady,operatorSid,operatorSession,[],s.DeviceBindingSha256);
  }
  public static bool CanRestoreWorker(string ownerSid,int ownerSession,string actorSid,int actorSession,bool actorAdministrator)
  {

@@ -13,6 +13,7 @@ sealed class FakeAgentRuntime(string canonical, bool executableOnly = false) : I
     internal AgentProcess[] Processes = [];
     internal string[] Blockers = [];
     internal bool ManualStop;
+    internal AgentFile[]? Protected;
     internal string SetupProof = "journal.json|proof";
     internal string Exe => Path.Combine(canonical, "ETCAgent.exe");
 
@@ -21,7 +22,7 @@ sealed class FakeAgentRuntime(string canonical, bool executableOnly = false) : I
 
     public AgentState Capture(string etcRoot) => new(canonical, AgentMaintenanceService.Safe(etcRoot),
         [.. new[] { Exe, Path.Combine(canonical, "etc-root.txt") }.Select(p => new AgentFile(p, AgentMaintenanceService.FileHashOrNull(p)))],
-        Registrations, Processes, ManualStop, true, Blockers, StartupVerified: true);
+        Registrations, Processes, ManualStop, true, Blockers, Protected, StartupVerified: true);
     public AgentState CaptureForAuthorizedUpdate(string etcRoot) => Capture(etcRoot);
     public AgentOwnerBinding[] StartupOwnerBindings(AgentState state) => [.. state.Processes.Select(p => new AgentOwnerBinding(p.Role, p.OwnerSid)).Distinct()];
     public void Protect(string directory) { }
