@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Text.Json;
 using System.Windows.Forms;
 using TorvaRix.EtcEngine;
+using TorvaRix.Tests.Updater;
 using Xunit;
 
 namespace TorvaRix.Tests.Console;
@@ -20,6 +22,31 @@ public class LauncherTests
     [Fact]
     public void ArgumentsOtherThanConsoleExitWithUsageError()
         => Assert.Equal(64, EtcLauncherProgram.Main(["--console", "extra"]));
+
+    [Fact]
+    public void EditorSessionAnswersEachLineOfItsStdinUntilClose()
+    {
+        TestDisplay.Ensure();
+        var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hsession-" + Guid.NewGuid().ToString("N"))).FullName;
+        try
+        {
+            // EtcLauncher.exe as its editors start it: the ETC root as working directory, requests on stdin.
+            var launcher = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "TorvaRix.Tests"), Path.Combine("programs", "EtcLauncher")), "EtcLauncher.exe");
+            using var process = Process.Start(new ProcessStartInfo("mono", $"\"{launcher}\" --editor-session DeskTop")
+            { UseShellExecute = false, WorkingDirectory = root, RedirectStandardInput = true, RedirectStandardOutput = true })!;
+            byte[] image = [1, 2, 3, 4];
+            var file = new SettingFile("DeskTop/Images/1920x1080/a.png", "", EngineJson.Hash(image), image.Length);
+            process.StandardInput.WriteLine(JsonSerializer.Serialize(new EditorSubmission("stage-image", Image: new ImageChunk(file, 0, image)), EngineJson.OptionsCompact));
+            process.StandardInput.WriteLine("not json");
+            process.StandardInput.WriteLine("{\"action\":\"close\"}");
+            var replies = process.StandardOutput.ReadToEnd().Split(['\n'], StringSplitOptions.RemoveEmptyEntries);
+            Assert.True(process.WaitForExit(60000));
+            Assert.Equal(0, process.ExitCode);
+            Assert.Equal(["ready", "staged", "failed"], replies.Select(line => JsonSerializer.Deserialize<EditorReply>(line, EngineJson.Options)!.Status));
+            Assert.True(File.Exists(Path.Combine(root, "Settings", "Controller", "ImageTransfers", file.Sha256)));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 
     [Fact]
     public void LogLinesShowTheirStateByItsKoreanName()
