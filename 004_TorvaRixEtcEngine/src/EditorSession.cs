@@ -215,6 +215,9 @@ public static class EditorSession
                     {
                         access?.Dispose();
                         access = ManagementDialogs.Authenticate(root, null, utility);
+                        // The session runs no message loop, so a closed dialog leaves no Windows Forms
+                        // context for the blocking waits below to wait on (Mono keeps it installed).
+                        SynchronizationContext.SetSynchronizationContext(null);
                     }
                     if (access == null)
                     {
@@ -318,6 +321,7 @@ public static class EditorSession
                     // submitted.
                     authenticated = true;
                     store.ShowDialog();
+                    SynchronizationContext.SetSynchronizationContext(null);
                     if (replied)
                         continue;
                     var results = store.SubmissionResults;
