@@ -249,6 +249,7 @@ public sealed class WindowsAgentMaintenanceRuntime : IAgentMaintenanceRuntime
   XNamespace t="http://schemas.microsoft.com/windows/2004/02/mit/task";
   return new XElement(t+"Task",new XAttribute("version","1.2"),new XElement(t+"Triggers",new XElement(t+"BootTrigger",new XElement(t+"Enabled",true))),
    new XElement(t+"Principals",new XElement(t+"Principal",new XAttribute("id","Author"),new XElement(t+"UserId","S-1-5-18"),new XElement(t+"RunLevel","HighestAvailable"))),
+   // Without ExecutionTimeLimit PT0S the scheduler would stop the server after three days.
    new XElement(t+"Settings",new XElement(t+"MultipleInstancesPolicy","IgnoreNew"),new XElement(t+"DisallowStartIfOnBatteries",false),new XElement(t+"StopIfGoingOnBatteries",false),new XElement(t+"ExecutionTimeLimit","PT0S"),new XElement(t+"Enabled",true)),
    new XElement(t+"Actions",new XAttribute("Context","Author"),new XElement(t+"Exec",new XElement(t+"Command",executable),new XElement(t+"Arguments","--server"),new XElement(t+"WorkingDirectory",Path.GetDirectoryName(executable))))).ToString();
  }
@@ -292,15 +293,9 @@ public sealed class WindowsAgentMaintenanceRuntime : IAgentMaintenanceRuntime
  /// </summary>
  internal static AgentRegistration[] StartupRegistrations(string target)
  {
-  XNamespace t="http://schemas.microsoft.com/windows/2004/02/mit/task";
-  var task=new XDocument(new XElement(t+"Task",new XAttribute("version","1.2"),new XElement(t+"Triggers",new XElement(t+"BootTrigger",new XElement(t+"Enabled",true))),
-   new XElement(t+"Principals",new XElement(t+"Principal",new XAttribute("id","Author"),new XElement(t+"UserId","S-1-5-18"),new XElement(t+"RunLevel","HighestAvailable"))),
-   // Without ExecutionTimeLimit PT0S the scheduler would stop the server after three days.
-   new XElement(t+"Settings",new XElement(t+"MultipleInstancesPolicy","IgnoreNew"),new XElement(t+"DisallowStartIfOnBatteries",false),new XElement(t+"StopIfGoingOnBatteries",false),new XElement(t+"ExecutionTimeLimit","PT0S")),
-   new XElement(t+"Actions",new XAttribute("Context","Author"),new XElement(t+"Exec",new XElement(t+"Command",target),new XElement(t+"Arguments","--server"),new XElement(t+"WorkingDirectory",Path.GetDirectoryName(target))))));
   // Values in FirewallProperties order: protocol 6 is TCP, direction 1 inbound, profiles all, action 1 allow.
   var rule=FirewallProperties.Zip(new object?[]{RuleName,"TorvaRix ETC Agent 로컬 설정 (TCP 47831)",target,null,6,"47831","*","*","LocalSubnet",1,null,"All",true,null,0x7FFFFFFF,false,1,0,null,null,null,null,null,0},(name,value)=>(name,value)).ToDictionary(x=>x.name,x=>x.value);
-  return [new("task",TaskName,Serialize(new TaskData(task.ToString(),null!,true))),new("run","LocalMachine:Registry64",Serialize(new RunData(1,"\""+target+"\" --tray"))),new("firewall",RuleName,Serialize(rule))];
+  return [new("task",TaskName,Serialize(new TaskData(ServerTaskXml(target),null!,true))),new("run","LocalMachine:Registry64",Serialize(new RunData(1,"\""+target+"\" --tray"))),new("firewall",RuleName,Serialize(rule))];
  }
  /// <summary>
  /// The setup's machine-state probe: Capture's rows as AgentTransitionPlanner reads them. The task
