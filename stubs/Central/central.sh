@@ -22,7 +22,7 @@ for host in $hosts; do
 done
 tls=$folder/tls; mkdir -p "$tls"
 if [ ! -f "$tls/server.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=TorvaRix central stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=TorvaRix central stand-in CA $(openssl rand -hex 4)" \
     -keyout "$tls/ca.key" -out "$tls/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=www.etc-updates.example" -keyout "$tls/server.key" -out "$tls/server.csr" 2>/dev/null
   printf 'subjectAltName=%s\n' "$(printf 'DNS:%s,' $hosts | sed 's/,$//')" > "$tls/server.ext"
@@ -37,10 +37,14 @@ fi
 device=$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["deviceId"])' "$folder/device.json")
 credential=$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["credential"])' "$folder/device.json")
 updater=$here/../../programs/ETCAgentUpdater/bin/Debug/net48/ETCAgentUpdater.exe
-written=$(DEVICE=$device CREDENTIAL=$credential MONO_PATH=$(dirname "$updater") csharp -r:"$updater" -r:System.Security <<'CS' 2>&1
+# The updater is one Costura file: its libraries resolve only once its module initializer has run, so it is loaded
+# and called by reflection (a -r: reference would make Mono look them up, and miss them, before that).
+written=$(DEVICE=$device CREDENTIAL=$credential UPDATER=$updater csharp -r:System.Security <<'CS' 2>&1
+var updater = System.Reflection.Assembly.LoadFrom(System.Environment.GetEnvironmentVariable("UPDATER"));
+System.Runtime.CompilerServices.RuntimeHelpers.RunModuleConstructor(updater.ManifestModule.ModuleHandle);
 var state = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "TorvaRix", "ETCAgent");
 var secret = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(System.Environment.GetEnvironmentVariable("CREDENTIAL")), null, System.Security.Cryptography.DataProtectionScope.LocalMachine);
-TorvaRix.EtcEngine.MachineCredentialFile.Write(System.IO.Path.Combine(state, "central-agent.json"), "{\"DeviceId\":\"" + System.Environment.GetEnvironmentVariable("DEVICE") + "\",\"ProtectedDeviceCredential\":\"" + System.Convert.ToBase64String(secret) + "\",\"ApiBaseUrl\":\"https://agent-portal.example\",\"OrganizationId\":\"stand-in-store\"}");
+var nothing = updater.GetType("TorvaRix.EtcEngine.MachineCredentialFile").GetMethod("Write").Invoke(null, new object[] { System.IO.Path.Combine(state, "central-agent.json"), "{\"DeviceId\":\"" + System.Environment.GetEnvironmentVariable("DEVICE") + "\",\"ProtectedDeviceCredential\":\"" + System.Convert.ToBase64String(secret) + "\",\"ApiBaseUrl\":\"https://agent-portal.example\",\"OrganizationId\":\"stand-in-store\"}" });
 CS
 )
 [ -z "$written" ] || { echo "central-agent.json not written: $written" >&2; exit 1; }
