@@ -8,6 +8,8 @@ It serves only what the update jobs call, from the folder given as the first arg
        GET  /updates/etc-utilities/<utility>/<file>
   E13  POST /api/v1/agent/installer-operation-outcomes            -> InstallerReportAck
   E19  POST /api/v1/agent/update-observations                     -> UpdateObservationAck
+  E11  POST /api/v2/etc-agent/update-operations/local-candidates  -> LocalCandidateStatus
+  E12  GET  /api/v2/etc-agent/update-operations/local-candidates/<operation>
 A utility file also lists, as baselines, its hashes in that utility's earlier releases.
 A manifest is published the first time it is asked for: it is written as latest.json beside the files, with
 their real sizes, SHA-256 and file versions, and served from there until that file is deleted. A file
@@ -15,8 +17,12 @@ changed after publication is served as it now is, so the client sees a hash that
 Reports need the bearer credential of <folder>/device.json (written by central.sh with central-agent.json);
 each ack is computed from the request: the hash of the bytes received and the ids they carry. Received
 reports are kept in <folder>/received/.
+A local TEST candidate is registered only when its release digest and block manifests match the release sent; it
+gets an ETCC- operation id, kept with its status in <folder>/candidates/<operation>.json. Approving it and ending its
+command are the central operator's acts: `central.py <folder> candidate <operation> <status>` (central.sh candidate)
+sets them, and E12 reports what was registered and set.
 """
-import datetime, hashlib, http.server, json, os, ssl, struct, sys, urllib.parse
+import datetime, hashlib, http.server, json, os, re, ssl, struct, sys, urllib.parse, uuid
 
 FOLDER = os.path.abspath(sys.argv[1])
 CORE = "https://www.etc-updates.example/downloads/etc-core/"
@@ -79,6 +85,85 @@ def utility_manifest(directory, utility):
             "releaseId": utility + "-" + release, "schemaVersion": 2, "replacesLegacySha256": None, "channel": "stable"}
 
 
+CANDIDATES = "/api/v2/etc-agent/update-operations/local-candidates"
+# What the operator may set: approving or rejecting a candidate, then the state of the command an approval issued.
+CANDIDATE_STATES = ("approved", "rejected")
+COMMAND_STATES = ("queued", "running", "awaiting-report", "completed", "failed", "cancelled", "expired")
+
+
+def canonical(value):
+    """The bytes CoreTransferContract.Canonical hashes: object keys in ordinal order at every depth, no spaces, and
+    strings escaped as System.Text.Json's default encoder writes them."""
+    if isinstance(value, dict):
+        return "{" + ",".join(canonical(k) + ":" + canonical(value[k]) for k in sorted(value)) + "}"
+    if isinstance(value, list):
+        return "[" + ",".join(canonical(v) for v in value) + "]"
+    if isinstance(value, str):
+        short = {"\\": "\\\\", "\b": "\\b", "\f": "\\f", "\n": "\\n", "\r": "\\r", "\t": "\\t"}
+        text = value.encode("utf-16-le")
+        units = struct.unpack("<%dH" % (len(text) // 2), text)
+        return '"' + "".join(short.get(chr(u), chr(u) if 0x20 <= u < 0x7F and chr(u) not in "\"&'<>+`" else "\\u%04X" % u)
+                             for u in units) + '"'
+    return json.dumps(value)
+
+
+def release_digest(release):
+    """UtilityUpdateOperation.ReleaseDigest for a utility release, Digest of the whole release for the core."""
+    if release.get("product") == "core":
+        bound = release
+    else:
+        bound = {k: release[k] for k in ("schemaVersion", "utility", "version", "releaseId", "channel", "replacesLegacySha256")}
+        bound["files"] = [{k: f[k] for k in ("name", "url", "sha256", "size", "baselineSha256")} for f in release["files"]]
+    return sha256(canonical(bound).encode())
+
+
+def candidate_problem(request):
+    """Why a registration is refused, or None: the digests sent must be those of the release sent."""
+    sha = lambda v: isinstance(v, str) and re.fullmatch(r"[0-9A-Fa-f]{64}", v) is not None
+    release, blocks = request["release"], request["blockManifests"]
+    if request["schemaVersion"] != 2 or not request["candidateRequestId"] or not sha(request["sourceFreezeSha256"]):
+        return "candidate-request-invalid"
+    if release["channel"] != "test" or release_digest(release) != request["releaseSha256"]:
+        return "candidate-release-digest-conflict"
+    if sorted(blocks) != sorted(f["name"] for f in release["files"]) or any(
+            blocks[f["name"]]["sha256"] != f["sha256"] or blocks[f["name"]]["length"] != f["size"] for f in release["files"]):
+        return "candidate-block-manifest-conflict"
+    return None
+
+
+def read_candidate(operation):
+    path = os.path.join(FOLDER, "candidates", operation + ".json")
+    return json.load(open(path)) if os.path.isfile(path) else None
+
+
+def write_candidate(status):
+    path = os.path.join(FOLDER, "candidates", status["operationId"] + ".json")
+    with open(path + ".tmp", "w") as f:
+        json.dump(status, f, ensure_ascii=False)
+    os.replace(path + ".tmp", path)
+
+
+def candidate_answer(status):
+    return json.dumps({k: status[k] for k in ("operationId", "status", "releaseSha256", "message", "commandStatus",
+                                              "outcome", "failureCode")}).encode()
+
+
+def set_candidate(operation, state):
+    """The operator's act: approve or reject a registered candidate, or move the command its approval issued."""
+    status = read_candidate(operation)
+    if status is None:
+        sys.exit("no candidate operation " + operation)
+    if state in CANDIDATE_STATES and status["commandStatus"] is None:
+        status["status"] = state
+        status["commandStatus"] = "queued" if state == "approved" else None
+    elif state in COMMAND_STATES and status["status"] == "approved":
+        status["commandStatus"] = state
+    else:
+        sys.exit("%s: %s/%s can't become %s" % (operation, status["status"], status["commandStatus"], state))
+    write_candidate(status)
+    print(candidate_answer(status).decode())
+
+
 class Central(http.server.BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
 
@@ -90,6 +175,8 @@ class Central(http.server.BaseHTTPRequestHandler):
         self.wfile.write(body)
 
     def do_GET(self):
+        if self.path.startswith(CANDIDATES + "/"):
+            return self.candidate_status()
         parts = urllib.parse.unquote(urllib.parse.urlsplit(self.path).path).split("/")[1:]
         if ".." in parts or "" in parts or "latest.json" in parts[:-1]:
             return self.reply(404)
@@ -114,6 +201,8 @@ class Central(http.server.BaseHTTPRequestHandler):
         self.reply(200, read(directory, parts[-1]), "application/json" if parts[-1] == "latest.json" else "application/octet-stream")
 
     def do_POST(self):
+        if self.path == CANDIDATES:
+            return self.register_candidate()
         body = self.rfile.read(int(self.headers.get("Content-Length", "0")))
         with open(os.path.join(FOLDER, "device.json")) as f:
             device = json.load(f)
@@ -139,8 +228,66 @@ class Central(http.server.BaseHTTPRequestHandler):
                     "payloadSha256": sha256(body), "serverRecordedAt": recorded})
         self.reply(200, json.dumps(ack).encode(), "application/json")
 
+    def device(self):
+        """The registered device when the request carries its bearer credential, else None."""
+        with open(os.path.join(FOLDER, "device.json")) as f:
+            device = json.load(f)
+        return device if self.headers.get("Authorization") == "Bearer " + device["credential"] else None
+
+    def body(self):
+        """The request body, sent with a length or chunked (as PostAsJsonAsync sends it)."""
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length", "0")))
+        body = b""
+        while True:
+            size = int(self.rfile.readline().split(b";")[0], 16)
+            body += self.rfile.read(size)
+            self.rfile.readline()
+            if size == 0:
+                return body
+
+    def register_candidate(self):
+        body = self.body()
+        device = self.device()
+        if device is None:
+            return self.reply(401)
+        try:
+            request = json.loads(body)
+            problem = candidate_problem(request)
+        except (ValueError, KeyError, TypeError, AttributeError):
+            problem = "candidate-request-invalid"
+        if problem:
+            return self.reply(422, json.dumps({"reasonCode": problem}).encode(), "application/json")
+        os.makedirs(os.path.join(FOLDER, "candidates"), exist_ok=True)
+        for name in sorted(n for n in os.listdir(os.path.join(FOLDER, "candidates")) if n.endswith(".json")):
+            status = read_candidate(name[:-5])
+            # A request id this device already registered (the client lost the answer) gets its own operation back.
+            if status["candidateRequestId"] == request["candidateRequestId"] and status["actorDeviceId"] == device["deviceId"]:
+                if status["releaseSha256"] != request["releaseSha256"]:
+                    return self.reply(409)
+                return self.reply(200, candidate_answer(status), "application/json")
+        status = {"operationId": "ETCC-" + uuid.uuid4().hex, "status": "registered", "releaseSha256": request["releaseSha256"],
+                  "message": None, "commandStatus": None, "outcome": None, "failureCode": None,
+                  "candidateRequestId": request["candidateRequestId"], "actorDeviceId": device["deviceId"],
+                  "sourceFreezeSha256": request["sourceFreezeSha256"], "release": request["release"],
+                  "registeredAt": datetime.datetime.now(datetime.timezone.utc).isoformat()}
+        write_candidate(status)
+        self.reply(200, candidate_answer(status), "application/json")
+
+    def candidate_status(self):
+        device = self.device()
+        if device is None:
+            return self.reply(401)
+        operation = urllib.parse.unquote(self.path[len(CANDIDATES) + 1:])
+        status = read_candidate(operation) if re.fullmatch(r"ETCC-[0-9a-f]{32}", operation) else None
+        if status is None or status["actorDeviceId"] != device["deviceId"]:
+            return self.reply(404)
+        self.reply(200, candidate_answer(status), "application/json")
+
 
 if __name__ == "__main__":
+    if sys.argv[2:3] == ["candidate"]:
+        sys.exit(set_candidate(sys.argv[3], sys.argv[4]))
     server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 443), Central)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(os.path.join(FOLDER, "tls", "server.pem"), os.path.join(FOLDER, "tls", "server.key"))

@@ -5,7 +5,12 @@
 #                               registration (central-agent.json written through the project's MachineCredentialFile,
 #                               its credential kept in <folder>/device.json as the bearer token the stand-in expects),
 #                               then the stand-in on port 443 serving <folder>
+#                               [api-host]: the host of the registered ApiBaseUrl (default agent-portal.example;
+#                               a local TEST candidate registers only with vendor-updates.example or its www. host)
 #   central.sh stop <folder>    stops the stand-in started for <folder>
+#   central.sh candidate <folder> <operation> <status>   the central operator's act on a registered local TEST
+#                               candidate: approved or rejected, then its command queued, running, awaiting-report,
+#                               completed, failed, cancelled or expired
 # The central registration itself is a sign-in service and is not rebuilt. Needs root, openssl, mono-devel (cert-sync,
 # csharp) and the programs built by the README's command.
 set -euo pipefail
@@ -15,8 +20,12 @@ if [ "$command" = stop ]; then
   [ -f "$folder/server.pid" ] && kill "$(cat "$folder/server.pid")" 2>/dev/null || true
   rm -f "$folder/server.pid"; exit 0
 fi
-[ "$command" = start ] || { echo "usage: central.sh start|stop <folder>" >&2; exit 64; }
+if [ "$command" = candidate ]; then
+  exec python3 "$here/central.py" "$folder" candidate "${3:?operation}" "${4:?status}"
+fi
+[ "$command" = start ] || { echo "usage: central.sh start|stop|candidate <folder> ..." >&2; exit 64; }
 hosts="www.etc-updates.example www.updates.example api.updates.example agent-portal.example www.agent-portal.example api.agent-portal.example agent-api.example"
+hosts="$hosts vendor-updates.example www.vendor-updates.example"; export API_HOST=${3:-agent-portal.example}
 for host in $hosts; do
   grep -qE "^127\.0\.0\.1[[:space:]]+$host([[:space:]]|\$)" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 done
@@ -44,7 +53,7 @@ var updater = System.Reflection.Assembly.LoadFrom(System.Environment.GetEnvironm
 System.Runtime.CompilerServices.RuntimeHelpers.RunModuleConstructor(updater.ManifestModule.ModuleHandle);
 var state = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "TorvaRix", "ETCAgent");
 var secret = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(System.Environment.GetEnvironmentVariable("CREDENTIAL")), null, System.Security.Cryptography.DataProtectionScope.LocalMachine);
-var nothing = updater.GetType("TorvaRix.EtcEngine.MachineCredentialFile").GetMethod("Write").Invoke(null, new object[] { System.IO.Path.Combine(state, "central-agent.json"), "{\"DeviceId\":\"" + System.Environment.GetEnvironmentVariable("DEVICE") + "\",\"ProtectedDeviceCredential\":\"" + System.Convert.ToBase64String(secret) + "\",\"ApiBaseUrl\":\"https://agent-portal.example\",\"OrganizationId\":\"stand-in-store\"}" });
+var nothing = updater.GetType("TorvaRix.EtcEngine.MachineCredentialFile").GetMethod("Write").Invoke(null, new object[] { System.IO.Path.Combine(state, "central-agent.json"), "{\"DeviceId\":\"" + System.Environment.GetEnvironmentVariable("DEVICE") + "\",\"ProtectedDeviceCredential\":\"" + System.Convert.ToBase64String(secret) + "\",\"ApiBaseUrl\":\"https://" + System.Environment.GetEnvironmentVariable("API_HOST") + "\",\"OrganizationId\":\"stand-in-store\"}" });
 CS
 )
 [ -z "$written" ] || { echo "central-agent.json not written: $written" >&2; exit 1; }

@@ -1,4 +1,7 @@
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SU.Updates;
@@ -113,5 +116,55 @@ public class UtilityUpdateFlowTests : IDisposable
         Assert.Equal("FireChanger", UtilityUpdateLocalCandidate.Preview(candidate).Candidate.Product);
         File.AppendAllText(Path.Combine(top, "candidate", "payload", "FireChanger", "FireChanger.exe"), "!");
         Assert.Equal("candidate-local-file-changed", Assert.Throws<IOException>(() => UtilityUpdateLocalCandidate.Preview(candidate)).Message);
+    }
+
+    [Fact]
+    public async Task LocalCandidateIsRegisteredOnceThenQueriedAndRetriedOnlyAfterItsCommandEnded()
+    {
+        var input = Directory.CreateDirectory(Path.Combine(top, "input")).FullName; File.WriteAllBytes(Path.Combine(input, "FireChanger.exe"), payload);
+        var preview = UtilityUpdateLocalCandidate.Preview(await UtilityUpdateLocalCandidate.BuildUtilityAsync(input, Path.Combine(top, "candidate"), Release(payload), new string('A', 64)));
+        MachineCredentialFile.Write(Path.Combine(Directory.CreateDirectory(State).FullName, "central-agent.json"), JsonSerializer.Serialize(new { DeviceId = "device-1",
+            ProtectedDeviceCredential = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("secret"), null, DataProtectionScope.LocalMachine)), ApiBaseUrl = "https://vendor-updates.example" }));
+        // The central service is an HttpListener; the registration reaches it through a proxy (https_proxy) that tunnels
+        // to the only host it accepts and ends TLS with this test's certificate.
+        var requests = new List<string>(); var command = "running";
+        using var certificate = LocalTls.LoadOrCreate(Path.Combine(top, "tls"), allowCreate: true);
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        using var central = new HttpListener(); central.Prefixes.Add("http://*:" + port + "/"); central.Start();
+        _ = Task.Run(async () => { while (true)
+        {
+            var context = await central.GetContextAsync(); requests.Add(context.Request.HttpMethod); var posted = context.Request.HttpMethod == "POST";
+            var status = new LocalCandidateStatus(posted ? "ETCC-" + requests.Count(r => r == "POST") : context.Request.Url!.Segments.Last(), "approved", preview.Candidate.ReleaseSha256, CommandStatus: posted ? "queued" : command);
+            var answer = JsonSerializer.SerializeToUtf8Bytes(status, Web); context.Response.ContentLength64 = answer.Length; context.Response.OutputStream.Write(answer, 0, answer.Length); context.Response.Close();
+        } });
+        var proxy = new TcpListener(IPAddress.Loopback, 0); proxy.Start();
+        _ = Task.Run(async () => { while (true) { var tunnel = (await proxy.AcceptTcpClientAsync()).GetStream(); _ = Task.Run(async () =>
+        {
+            for (var head = ""; !head.EndsWith("\r\n\r\n"); ) head += (char)tunnel.ReadByte();
+            await tunnel.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\n\r\n"), 0, 19);
+            using var tls = new SslStream(tunnel); await tls.AuthenticateAsServerAsync(certificate);
+            using var forward = new TcpClient(); await forward.ConnectAsync(IPAddress.Loopback, port);
+            await Task.WhenAny(tls.CopyToAsync(forward.GetStream()), forward.GetStream().CopyToAsync(tls));
+        }); } });
+        // Mono's TLS asks ServicePointManager about the certificate once its default settings say so.
+        var settings = Type.GetType("Mono.Security.Interface.MonoTlsSettings, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true)!;
+        var (defaults, useCallback, validation) = (settings.GetProperty("DefaultSettings")!.GetValue(null), settings.GetProperty("UseServicePointManagerCallback")!, ServicePointManager.ServerCertificateValidationCallback);
+        Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port); useCallback.SetValue(defaults, true);
+        ServicePointManager.ServerCertificateValidationCallback = (_, presented, _, errors) => errors == SslPolicyErrors.None || presented?.GetCertHashString() == certificate.GetCertHashString();
+        try
+        {
+            Assert.Equal("ETCC-1", (await UtilityUpdateLocalCandidate.RegisterOrQueryAsync(State, Root, preview)).OperationId);
+            var queried = await UtilityUpdateLocalCandidate.RegisterOrQueryAsync(State, Root, preview);
+            Assert.Equal(("ETCC-1", "running"), (queried.OperationId, queried.CommandStatus));
+            Assert.StartsWith("원 명령의 종료를 확인하지 못했습니다.", (await Assert.ThrowsAsync<IOException>(() => UtilityUpdateLocalCandidate.RetryAsNewRequestAsync(State, Root, preview))).Message);
+            command = "completed";
+            Assert.Equal("ETCC-2", (await UtilityUpdateLocalCandidate.RetryAsNewRequestAsync(State, Root, preview)).OperationId);
+            Assert.Equal(["POST", "GET", "GET", "GET", "POST"], requests);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("https_proxy", null); useCallback.SetValue(defaults, null);
+            ServicePointManager.ServerCertificateValidationCallback = validation; proxy.Stop();
+        }
     }
 }

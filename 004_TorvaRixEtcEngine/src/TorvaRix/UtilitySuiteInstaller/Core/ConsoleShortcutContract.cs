@@ -11,7 +11,7 @@ public static class ConsoleShortcutContract
 
     public static void ValidateForRoot(string path, string targetRoot)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("console-shortcut-windows-required");
+        // Off Windows (Mono has no COM) the shortcut is read by the WScriptShell stand-in (stubs/Host).
         if (!Path.IsPathFullyQualified(path) || !Path.IsPathFullyQualified(targetRoot) ||
             !Path.GetFileName(path).Equals(Name, StringComparison.Ordinal))
             throw new InvalidDataException("console-shortcut-path-invalid");
@@ -33,7 +33,7 @@ public static class ConsoleShortcutContract
         dynamic? link = null;
         try
         {
-            shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell") ??
+            shell = !OperatingSystem.IsWindows() ? new WScriptShell() : Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell") ??
                 throw new IOException("console-shortcut-reader-unavailable"));
             link = shell!.CreateShortcut(path);
             var targetPath = (string)link.TargetPath;
