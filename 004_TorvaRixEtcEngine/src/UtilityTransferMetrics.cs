@@ -27,6 +27,7 @@ public static class UtilityTransferMetrics
                     || !string.Equals(row.GetProperty("manifestSha256").GetString(), manifestSha256, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("transfer-metrics-scope-conflict");
             }
-        await new TransferLogSegments(directory).FlushAsync(endpoint, transport.Client, 4, ct);
+        // Each call uploads at most 4 segments (one per stored block), so it repeats until none is left unacknowledged.
+        while (await new TransferLogSegments(directory).FlushAsync(endpoint, transport.Client, 4, ct) > 0) { }
     }
 }

@@ -8,6 +8,10 @@ It serves only what the update jobs call, from the folder given as the first arg
        GET  /updates/etc-utilities/<utility>/<file>
   E13  POST /api/v1/agent/installer-operation-outcomes            -> InstallerReportAck
   E19  POST /api/v1/agent/update-observations                     -> UpdateObservationAck
+  E4   POST /api/v1/etc-agent/commands/<cmd>/transfer-plan         -> UtilityTransferPlanResponse, signed approval
+  E5   GET  /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/state     -> UtilityTransferState
+  E6   GET  /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/blocks/<n> -> the block cut from the file
+  E7/8 POST /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/metrics|failures -> BenchmarkUploadResponse
 A utility file also lists, as baselines, its hashes in that utility's earlier releases.
 A manifest is published the first time it is asked for: it is written as latest.json beside the files, with
 their real sizes, SHA-256 and file versions, and served from there until that file is deleted. A file
@@ -15,8 +19,13 @@ changed after publication is served as it now is, so the client sees a hash that
 Reports need the bearer credential of <folder>/device.json (written by central.sh with central-agent.json);
 each ack is computed from the request: the hash of the bytes received and the ids they carry. Received
 reports are kept in <folder>/received/.
+Block transfer of the core files (E4-E8): a command's first plan for a file of etc-core publishes that file's block
+manifest, from its real bytes, in <folder>/transfer-grants/<cmd>/ (a block changed afterwards is served as it now is,
+which the client's block verifier refuses); each plan is a grant there with an approval signed RSA-PSS-SHA256 with the
+stand-in's transfer key, <folder>/transfer-authority/key.pem (central.sh makes it and pins it for the updater). Each
+uploaded segment row is acked with the hash of the bytes received, and kept in <folder>/received/.
 """
-import datetime, hashlib, http.server, json, os, ssl, struct, sys, urllib.parse
+import base64, datetime, hashlib, http.server, json, os, ssl, struct, subprocess, sys, urllib.parse
 
 FOLDER = os.path.abspath(sys.argv[1])
 CORE = "https://www.etc-updates.example/downloads/etc-core/"
@@ -79,6 +88,134 @@ def utility_manifest(directory, utility):
             "releaseId": utility + "-" + release, "schemaVersion": 2, "replacesLegacySha256": None, "channel": "stable"}
 
 
+TRANSFER = "/api/v1/etc-agent/commands/"
+STORE = "stand-in-store"  # the OrganizationId central.sh registers in central-agent.json
+BLOCK_BYTES = 1024 * 1024
+GRANT_MINUTES = 30
+
+
+def utc(moment):
+    return moment.strftime("%Y-%m-%dT%H:%M:%SZ")
+
+
+def transfer_authority():
+    """The pin of the stand-in's transfer key (KeyId, PublicKeyPem, PublicKeySha256, ConfigurationReference)."""
+    with open(os.path.join(FOLDER, "transfer-authority", "pin.json")) as f:
+        return json.load(f)
+
+
+def transfer_sign(message):
+    """RSA-PSS-SHA256 over message (the salt as long as the hash) with the stand-in's transfer key."""
+    key = os.path.join(FOLDER, "transfer-authority", "key.pem")
+    return subprocess.run(["openssl", "dgst", "-sha256", "-sign", key, "-sigopt", "rsa_padding_mode:pss",
+                           "-sigopt", "rsa_pss_saltlen:32"], input=message, capture_output=True, check=True).stdout
+
+
+def block_manifest(data, block_bytes=BLOCK_BYTES):
+    blocks = [{"index": i, "offset": offset, "length": len(data[offset:offset + block_bytes]),
+               "sha256": sha256(data[offset:offset + block_bytes])}
+              for i, offset in enumerate(range(0, len(data), block_bytes))]
+    return {"length": len(data), "blockBytes": block_bytes, "sha256": sha256(data), "blocks": blocks}
+
+
+def grant_path(command, reference):
+    if any(part in ("", ".", "..") or "/" in part or "\0" in part for part in (command, reference)):
+        return None
+    return os.path.join(FOLDER, "transfer-grants", command, reference + ".json")
+
+
+def transfer_plan(command, request, device, origin):
+    """E4: a grant for this attempt on one file of etc-core, with the approval the client's verifier reads."""
+    name = request["fileName"]
+    if os.path.basename(name) != name or not os.path.isfile(os.path.join(FOLDER, "etc-core", name)):
+        return 404, None
+    frozen = os.path.join(FOLDER, "transfer-grants", command, name + ".manifest.json")
+    if not os.path.exists(frozen):
+        os.makedirs(os.path.dirname(frozen), exist_ok=True)
+        with open(frozen, "w") as f:
+            json.dump(block_manifest(read(os.path.join(FOLDER, "etc-core"), name)), f)
+    with open(frozen, "rb") as f:
+        manifest_bytes = f.read()
+    manifest = json.loads(manifest_bytes)
+    if manifest["sha256"] != request["expectedSha256"].upper():
+        return 409, None
+    attempt = request["transferAttemptId"]
+    reference = "TA-" + sha256("\n".join((command, attempt, name)).encode())[:32]
+    path = grant_path(command, reference)
+    now = datetime.datetime.now(datetime.timezone.utc).replace(microsecond=0)
+    if os.path.exists(path):
+        with open(path) as f:
+            grant = json.load(f)
+        if grant["expiresAt"] > utc(now):
+            return 200, grant["plan"]
+    authority, expires = transfer_authority(), utc(now + datetime.timedelta(minutes=GRANT_MINUTES))
+    approval = json.dumps({
+        "schemaVersion": 1, "productId": "Utility", "operationId": command, "approvalReference": reference,
+        "wholeSha256": manifest["sha256"], "blockManifestSha256": sha256(manifest_bytes),
+        "issuedAt": utc(now), "expiresAt": expires, "networkMode": 0,
+        "targets": [{"storeId": STORE, "nodeId": request["nodeId"], "existingDeviceId": device["deviceId"]}]}).encode()
+    signature = transfer_sign(b"VELVEVIO.Shared.Updates.RelayPlan/v1\n" + approval)
+    base = origin + TRANSFER + urllib.parse.quote(command, safe="") + "/transfer-grants/" + reference
+    plan = {"schemaVersion": 1, "operationId": command, "approvalReference": reference, "registeredAttemptId": attempt,
+            "manifestBytesBase64": base64.b64encode(manifest_bytes).decode(),
+            "approvalBytesBase64": base64.b64encode(approval).decode(),
+            "signatureBase64": base64.b64encode(signature).decode(), "issuerKeyId": authority["KeyId"],
+            "algorithm": "RSA-PSS-SHA256", "publicKeySha256": authority["PublicKeySha256"],
+            "blockUrls": [base + "/blocks/%d" % block["index"] for block in manifest["blocks"]],
+            "stateRevision": 1, "expiresAt": expires,
+            "trustConfigurationReference": authority["ConfigurationReference"]}
+    with open(path, "w") as f:
+        json.dump({"fileName": name, "manifest": frozen, "stateRevision": 1, "expiresAt": expires, "plan": plan}, f)
+    return 200, plan
+
+
+def transfer_state(grant):
+    """E5: the grant's state with its revision and this stand-in's clock."""
+    now = utc(datetime.datetime.now(datetime.timezone.utc))
+    plan = grant["plan"]
+    return {"schemaVersion": 1, "operationId": plan["operationId"], "approvalReference": plan["approvalReference"],
+            "registeredAttemptId": plan["registeredAttemptId"], "stateRevision": grant["stateRevision"],
+            "active": now < grant["expiresAt"], "reason": "approved" if now < grant["expiresAt"] else "expired",
+            "serverObservedAt": now, "expiresAt": grant["expiresAt"]}
+
+
+def transfer_block(grant, index):
+    """E6: block <index> of the published manifest, cut from the file as it is now."""
+    with open(grant["manifest"]) as f:
+        blocks = json.load(f)["blocks"]
+    if not index.isdigit() or int(index) >= len(blocks):
+        return None
+    block = blocks[int(index)]
+    with open(os.path.join(FOLDER, "etc-core", grant["fileName"]), "rb") as f:
+        f.seek(block["offset"])
+        return f.read(block["length"])
+
+
+def transfer_segments(grant, kind, batch):
+    """E7/E8: each sample is acked with the SHA-256 of the bytes received, when they are a row of this grant's
+    attempt under the id it names; any other is rejected. The rows are kept in <folder>/received/."""
+    accepted, rejected, rows = [], [], []
+    plan = grant["plan"]
+    for sample in batch["samples"]:
+        original = base64.b64decode(sample.get("originalJsonBase64") or "")
+        try:
+            row = json.loads(original)
+        except ValueError:
+            row = {}
+        scope = row.get("context", row) if isinstance(row, dict) else {}
+        if sha256(original) != sample["payloadSha256"] or row.get("sampleId") != sample["sampleId"]:
+            rejected.append({"sampleId": sample["sampleId"], "reasonCode": "payload-mismatch"})
+        elif scope.get("operationId") != plan["operationId"] or scope.get("attemptId") != plan["registeredAttemptId"]:
+            rejected.append({"sampleId": sample["sampleId"], "reasonCode": "grant-scope-mismatch"})
+        else:
+            accepted.append({"sampleId": sample["sampleId"], "payloadSha256": sha256(original)})
+            rows.append(original)
+    os.makedirs(os.path.join(FOLDER, "received"), exist_ok=True)
+    with open(os.path.join(FOLDER, "received", "transfer-%s-%s.jsonl" % (kind, plan["approvalReference"])), "ab") as f:
+        f.write(b"".join(row + b"\n" for row in rows))
+    return {"accepted": accepted, "rejected": rejected}
+
+
 class Central(http.server.BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
 
@@ -89,7 +226,39 @@ class Central(http.server.BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(body)
 
+    def transfer(self, method, body=None):
+        """E4-E8, under the bearer credential of <folder>/device.json."""
+        with open(os.path.join(FOLDER, "device.json")) as f:
+            device = json.load(f)
+        if self.headers.get("Authorization") != "Bearer " + device["credential"]:
+            return self.reply(401)
+        if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
+            body = b""
+            while size := int(self.rfile.readline().split(b";")[0], 16):
+                body += self.rfile.read(size)
+                self.rfile.readline()
+            self.rfile.readline()
+        parts = [urllib.parse.unquote(part) for part in urllib.parse.urlsplit(self.path).path[len(TRANSFER):].split("/")]
+        if method == "POST" and parts[1:] == ["transfer-plan"]:
+            status, plan = transfer_plan(parts[0], json.loads(body), device, "https://" + self.headers["Host"])
+            return self.reply(status, json.dumps(plan).encode() if plan else b"", "application/json")
+        path = grant_path(parts[0], parts[2]) if len(parts) >= 4 and parts[1] == "transfer-grants" else None
+        if path is None or not os.path.isfile(path):
+            return self.reply(404)
+        with open(path) as f:
+            grant = json.load(f)
+        if method == "GET" and parts[3:] == ["state"]:
+            return self.reply(200, json.dumps(transfer_state(grant)).encode(), "application/json")
+        if method == "GET" and parts[3] == "blocks" and len(parts) == 5:
+            block = transfer_block(grant, parts[4])
+            return self.reply(404) if block is None else self.reply(200, block)
+        if method == "POST" and parts[3:] in (["metrics"], ["failures"]):
+            return self.reply(200, json.dumps(transfer_segments(grant, parts[3], json.loads(body))).encode(), "application/json")
+        self.reply(404)
+
     def do_GET(self):
+        if self.path.startswith(TRANSFER):
+            return self.transfer("GET")
         parts = urllib.parse.unquote(urllib.parse.urlsplit(self.path).path).split("/")[1:]
         if ".." in parts or "" in parts or "latest.json" in parts[:-1]:
             return self.reply(404)
@@ -115,6 +284,8 @@ class Central(http.server.BaseHTTPRequestHandler):
 
     def do_POST(self):
         body = self.rfile.read(int(self.headers.get("Content-Length", "0")))
+        if self.path.startswith(TRANSFER):
+            return self.transfer("POST", body)
         with open(os.path.join(FOLDER, "device.json")) as f:
             device = json.load(f)
         if self.headers.get("Authorization") != "Bearer " + device["credential"]:

@@ -5,6 +5,9 @@
 #                               registration (central-agent.json written through the project's MachineCredentialFile,
 #                               its credential kept in <folder>/device.json as the bearer token the stand-in expects),
 #                               then the stand-in on port 443 serving <folder>
+#                               it also makes the stand-in's transfer key (<folder>/transfer-authority/key.pem, RSA 3072)
+#                               that signs the transfer plans, and writes its pin for the updater
+#                               (transfer-authority-pin.json beside central-agent.json)
 #   central.sh stop <folder>    stops the stand-in started for <folder>
 # The central registration itself is a sign-in service and is not rebuilt. Needs root, openssl, mono-devel (cert-sync,
 # csharp) and the programs built by the README's command.
@@ -48,6 +51,16 @@ var nothing = updater.GetType("TorvaRix.EtcEngine.MachineCredentialFile").GetMet
 CS
 )
 [ -z "$written" ] || { echo "central-agent.json not written: $written" >&2; exit 1; }
+authority=$folder/transfer-authority
+if [ ! -f "$authority/pin.json" ]; then
+  (umask 077; mkdir -p "$authority"; openssl genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:3072 -out "$authority/key.pem" 2>/dev/null)
+  openssl pkey -in "$authority/key.pem" -pubout -out "$authority/public.pem"
+  fingerprint=$(openssl pkey -in "$authority/key.pem" -pubout -outform DER | sha256sum | cut -c1-64 | tr a-f A-F)
+  python3 -c 'import json,sys; key="stand-in-"+sys.argv[2][:16].lower(); print(json.dumps({"KeyId":key,"PublicKeyPem":open(sys.argv[1]).read(),"PublicKeySha256":sys.argv[2],"ConfigurationReference":"etc-transfer-authority/"+key}))' \
+    "$authority/public.pem" "$fingerprint" > "$authority/pin.json"
+fi
+state=$(csharp -e 'print(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData))')/TorvaRix/ETCAgent
+cp "$authority/pin.json" "$state/transfer-authority-pin.json"
 "$0" stop "$folder"
 nohup python3 "$here/central.py" "$folder" > "$folder/server.log" 2>&1 &
 echo $! > "$folder/server.pid"
