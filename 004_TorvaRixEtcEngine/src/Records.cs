@@ -47,7 +47,7 @@ namespace TorvaRix.EtcEngine
             // The ValidateUtility call above has already rejected unknown names. So a
             // single-utility scope always yields exactly one entry, in the casing stored in Names.
             var selected = scope is "all" or "Controller" ? Names : Names.Where(n => n.Equals(scope, StringComparison.OrdinalIgnoreCase)).ToArray();
-            object defaultArguments = new
+            var defaultArguments = new
             {
                 schemaVersion = 2,
                 steps = new object[]
@@ -84,6 +84,8 @@ namespace TorvaRix.EtcEngine
                 update_policy = "Sequential",
                 settings_root = @"${ETC_ROOT}\Settings",
                 wpf = wpfArguments,
+                suClientFinalization = new { enabled = false, executeFinalizer = false, logPath = @"C:\Windows\Temp\_SuClient.txt", pollSeconds = 2, allowedExecutablePaths = Array.Empty<string>(),
+                    taskPlan = new { schemaVersion = 2, tasks = defaultArguments.steps, shortcutRules = Array.Empty<object>() } },
                 utilities = selected.Select((name, index) => new
                 {
                     name,

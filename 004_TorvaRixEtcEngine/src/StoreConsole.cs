@@ -550,7 +550,7 @@ public sealed partial class StoreConsole : Form
             // Turning observation off also clears executeFinalizer, so finalization can never stay
             // armed without observation.
             if(!observeSuClient.Checked)policy["executeFinalizer"]=false;
-            var bytes=ExecutionSchema.SetCommon(root,root["startupFlow"]!.GetValue<string>());
+            var bytes=ExecutionSchema.SetCommon(root,ExecutionSchema.CommonMode(root)!);
             working[working.IndexOf(file)]=new(file.Path,Convert.ToBase64String(bytes),EngineJson.Hash(bytes));
             if(editingPath==file.Path)SetEditorText(Encoding.UTF8.GetString(bytes));
             status.Text=observeSuClient.Checked?"Su-client 완료 감지 관찰 사용 · 로그만 기록하며 Starter.bat와 후처리는 변경하지 않습니다. 서버 저장을 눌러 적용하세요.":"Su-client 완료 감지 관찰 사용 안 함 · 서버 저장을 눌러 적용하세요.";
@@ -572,7 +572,7 @@ public sealed partial class StoreConsole : Form
             // stored policy is not changed.
             if(executeSuClientFinalizer.Checked&&!observeSuClient.Checked){executeSuClientFinalizer.Checked=false;throw new InvalidOperationException("먼저 Su-client 감지 관찰을 켜세요.");}
             policy["executeFinalizer"]=executeSuClientFinalizer.Checked;
-            var bytes=ExecutionSchema.SetCommon(root,root["startupFlow"]!.GetValue<string>());
+            var bytes=ExecutionSchema.SetCommon(root,ExecutionSchema.CommonMode(root)!);
             working[working.IndexOf(file)]=new(file.Path,Convert.ToBase64String(bytes),EngineJson.Hash(bytes));
             if(editingPath==file.Path)SetEditorText(Encoding.UTF8.GetString(bytes));
             status.Text=executeSuClientFinalizer.Checked?"후처리 시험 사용 · EA/EAC·게임 보정·바로가기·OTT를 설정 순서대로 실행합니다. 서버 저장을 눌러 적용하세요.":"후처리 실행 안 함 · 감지 로그만 유지합니다. 서버 저장을 눌러 적용하세요.";
@@ -697,7 +697,7 @@ public sealed partial class StoreConsole : Form
                 rules.Add(new JsonObject{["id"]=identifier,["sourceRelativePath"]=source.Replace('\\','/'),["targetFileName"]=target,["enabled"]=Convert.ToBoolean(row.Cells["enabled"].Value),["conditionMode"]="All",["installationMarkers"]=markers});
             }
             policy["legacyFallbackOnPreflightFailure"]=legacy.Checked;
-            var bytes=ExecutionSchema.SetCommon(root,root["startupFlow"]!.GetValue<string>());
+            var bytes=ExecutionSchema.SetCommon(root,ExecutionSchema.CommonMode(root)!);
             // The draft is replaced only here, after all validation has passed. A throw earlier
             // leaves working exactly as it was.
             working[working.IndexOf(file)]=new(file.Path,Convert.ToBase64String(bytes),EngineJson.Hash(bytes));

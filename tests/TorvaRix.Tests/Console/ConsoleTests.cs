@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using TorvaRix.EtcEngine;
 using TorvaRix.Tests.Updater;
@@ -128,6 +129,38 @@ public class StoreConsoleTests : IDisposable
         PumpUntil(() => saved is not null || problem is not null);
         Assert.Null(problem);
         Assert.Equal(["srv-1"], NetworkSettings.Load(server.Root).Targets.Select(n => n.ServerId));
+    }
+
+    [DisplayFact]
+    public void FinalizationTasksOpenOnTheDefaultSettingsAndWriteTheirPlanIntoTheDraft()
+    {
+        using var console = StoreConsole.CreateRoleFixture(root, false, null);
+        var grid = Find<DataGridView>(console, "utilities");
+        console.Show();
+        PumpUntil(() => grid.Rows.Count == UtilityCatalog.Names.Length && !console.UseWaitCursor);
+        string[] pages = [];
+        EventHandler idle = (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Owner == console) is not { } dialog) return;
+            if (dialog.Name != "SuSettingConfig") { dialog.Close(); return; }   // the console's error box
+            if (pages.Length > 0) return;
+            var tabs = Descendants(dialog).OfType<TabControl>().Single();
+            pages = tabs.TabPages.Cast<TabPage>().Select(page => page.Text).ToArray();
+            tabs.TabPages[0].Controls.OfType<DataGridView>().Single().Rows[3].Cells["enabled"].Value = true;
+            tabs.SelectedIndex = 1;
+            Descendants(dialog).OfType<Button>().Single(b => b.Text == "규칙 추가").PerformClick();
+            Descendants(dialog).OfType<Button>().Single(b => b.Text == "설정에 반영").PerformClick();
+        };
+        Application.Idle += idle;
+        Descendants(console).OfType<Button>().Single(b => b.Text == "후처리 작업 설정").PerformClick();
+        Application.Idle -= idle;
+        Assert.Equal(["01 작업 선택", "02 바로가기 규칙", "03 적용 안내"], pages);
+        // The draft shown in the file editor now holds the plan: the default tasks, the change and the added rule.
+        var plan = JsonNode.Parse(Descendants(console).OfType<TextBox>().Single(t => t.Multiline && !t.ReadOnly).Text)!["suClientFinalization"]!["taskPlan"]!;
+        var tasks = plan["tasks"]!.AsArray();
+        Assert.Equal(8, tasks.Count);
+        Assert.Equal(("game.bncc.apply", true), (tasks[3]!["id"]!.GetValue<string>(), tasks[3]!["enabled"]!.GetValue<bool>()));
+        Assert.Equal("new-shortcut", plan["shortcutRules"]![0]!["id"]!.GetValue<string>());
     }
 
     private static IEnumerable<Control> Descendants(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
