@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
@@ -19,6 +20,13 @@ public static class InstallPlanner
     public const string CanonicalDirectory = """D:\ELVATRO\TorvaRix\ETCAgent""";
     public static string AgentVersion { get; private set; } = "2.6.5.9";
     public static string AgentSha256 { get; private set; } = "79AAE53CF96B0D3C580E20B9333D724125FF1071D00C847DB4AFCF6C4938E492";
+    // A program built with programs/ReleaseAgent.targets carries this release's ETCAgent.exe version and SHA-256 as
+    // assembly metadata: the setup's payload and the installed image the updater knows.
+    static InstallPlanner()
+    {
+        var built = typeof(InstallPlanner).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().ToDictionary(x => x.Key, x => x.Value);
+        if (built.TryGetValue("AgentSha256", out var sha)) BindVerifiedTestPayload(built["AgentVersion"], sha);
+    }
 
     [StructLayout(LayoutKind.Sequential)] internal struct RetainedLogInfo
     {

@@ -46,10 +46,6 @@ static class SetupProgram
             Console.WriteLine(Usage);
             return options.Help ? 0 : 64;
         }
-        // The build records the embedded ETCAgent.exe's own version and SHA-256; the planner checks
-        // the payload against them.
-        var built = typeof(SetupProgram).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().ToDictionary(x => x.Key, x => x.Value);
-        if (built.TryGetValue("AgentSha256", out var sha)) InstallPlanner.BindVerifiedTestPayload(built["AgentVersion"], sha);
         try
         {
             if (options.VerifyPayload) return VerifyPayload();
