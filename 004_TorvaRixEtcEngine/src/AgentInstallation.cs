@@ -135,7 +135,7 @@ public sealed class AgentRecoveryPause:IDisposable
             var processPath=Environment.ProcessPath??throw new IOException("pause-owner-image-missing");
             // PID, start ticks, image path and hash together distinguish the live owner from a
             // reused PID.
-            var own=new Owner(operationId,current.Id,current.StartTime.ToUniversalTime().Ticks,processPath,Hash(processPath),expectedAgentSha256.ToUpperInvariant());
+            var own=new Owner(operationId,current.Id,current.HostStartTime.ToUniversalTime().Ticks,processPath,Hash(processPath),expectedAgentSha256.ToUpperInvariant());
             SettingsStore.AtomicWrite(RecordPath,System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(own));
             return new AgentRecoveryPause(gate,own);
         }catch{gate.Dispose();throw;}
@@ -152,7 +152,7 @@ public sealed class AgentRecoveryPause:IDisposable
         // Records over 16384 bytes are rejected before they are deserialized.
         try{Guard(recordPath);if(new FileInfo(recordPath).Length>16384)return "unknown";var value=System.Text.Json.JsonSerializer.Deserialize<Owner>(File.ReadAllBytes(recordPath));
             if(value==null||!HashFormat(value.ExpectedAgentSha256)||!HashFormat(value.Sha256))return "unknown";using var process=Process.GetProcessById(value.Pid);
-            if(process.StartTime.ToUniversalTime().Ticks!=value.StartTicks||!string.Equals(process.MainModule?.FileName,value.Path,StringComparison.OrdinalIgnoreCase)||Hash(value.Path)!=value.Sha256)return "unknown";
+            if(process.HostStartTime.ToUniversalTime().Ticks!=value.StartTicks||!string.Equals(process.ImageFileName,value.Path,StringComparison.OrdinalIgnoreCase)||Hash(value.Path)!=value.Sha256)return "unknown";
             // The stored hash is uppercase and the comparison is ordinal, so callers must pass
             // uppercase hex.
             return value.ExpectedAgentSha256==executableSha256?"ready-start":"paused";

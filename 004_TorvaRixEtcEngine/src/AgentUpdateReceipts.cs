@@ -386,7 +386,7 @@ public static class AgentUpdateReceipts
             // Comparing UTC start ticks keeps a reused PID from matching. The module path is
             // compared case-insensitively.
             return !process.HasExited && process.StartTime.ToUniversalTime().Ticks == startTicks &&
-                string.Equals(process.MainModule?.FileName, path, StringComparison.OrdinalIgnoreCase);
+                string.Equals(process.ImageFileName, path, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }

@@ -86,7 +86,9 @@ public static class InstallPlanner
             || path.StartsWith(@"\\", StringComparison.Ordinal)
             || path.IndexOfAny(['"', '\r', '\n']) >= 0)
             throw new IOException("로컬 절대 경로를 지정해 주세요.");
-        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+        // Made full twice: under Mono's MONO_IOMAP a relative path (D:\ELVATRO\… here) keeps its backslashes until it
+        // is made full again, as every later GetFullPath of it does.
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Path.GetFullPath(path)));
         if (full.Equals(Path.TrimEndingDirectorySeparator(Path.GetPathRoot(full)!), StringComparison.OrdinalIgnoreCase))
             throw new IOException("드라이브 전체를 대상으로 지정할 수 없습니다.");
         // Walks up from the path to the drive root. Parts that do not exist yet are skipped, and

@@ -426,7 +426,7 @@ static class Program {
                 foreach (var item in expectedProcessImages)
                     if (item.Value is not null && CoreInstaller.HashCoreFile(item.Key) != item.Value)
                         throw new IOException("legacy-process-image-changed-before-stop");
-                RunTask("/End",true);StopAgentProcesses(expectedProcessImages);Thread.Sleep(1200);
+                if(OperatingSystem.IsWindows()) RunTask("/End",true);StopAgentProcesses(expectedProcessImages);Thread.Sleep(1200);
             }
             // The manual-stop state is read again because it may have changed while the agent was
             // stopping.
@@ -562,8 +562,8 @@ static class Program {
     /// </summary>
     internal static void RunTask(string action,bool ignore){var psi=new ProcessStartInfo("schtasks.exe"){UseShellExecute=false,CreateNoWindow=true};psi.ArgumentList.Add(action);psi.ArgumentList.Add("/TN");psi.ArgumentList.Add(TaskName);using var p=Process.Start(psi)??throw new InvalidOperationException("작업 실행 실패");if(!p.WaitForExit(15000)){try{p.Kill();p.WaitForExit(5000);}catch {}throw new TimeoutException("작업 스케줄러 응답 시간 초과");}if(p.ExitCode!=0&&!ignore)throw new InvalidOperationException($"작업 스케줄러 오류 {p.ExitCode}");}
     private static void StopAgentProcesses(IReadOnlyDictionary<string, string?> expectedImages){
-        foreach(var process in Process.GetProcessesByName("ETCAgent")) using(process){
-            var image = process.MainModule?.FileName;
+        foreach(var process in Process.GetProcessesByName(OperatingSystem.IsWindows() ? "ETCAgent" : Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().MainModule!.FileName))) using(process){
+            var image = process.ImageFileName;
             // One process whose image cannot be read blocks the whole stop rather than being
             // skipped.
             if (image is null) throw new IOException("legacy-process-owner-unavailable; stop blocked");
@@ -577,7 +577,8 @@ static class Program {
                 !AgentUpdateReceipts.ProcessMatches(process.Id, startTicks, image))
                 throw new IOException("legacy-process-owner-changed; stop blocked");
             process.Kill();
-            if(!process.WaitForExit(10000)) throw new IOException("선택한 설치 위치의 Agent 종료 실패");}}
+            // Mono's WaitForExit on a process this one did not start ends false once it is gone; HasExited reads it.
+            if(!(OperatingSystem.IsWindows() ? process.WaitForExit(10000) : SpinWait.SpinUntil(() => process.HasExited, 10000))) throw new IOException("선택한 설치 위치의 Agent 종료 실패");}}
 
     static int StartTrayInActiveSessions(string target) => StartInActiveSessions(target, "--tray");
 
@@ -585,7 +586,7 @@ static class Program {
     {
         var started=0;
         // Failed enumeration counts as no sessions started.
-        if(!WTSEnumerateSessions(nint.Zero,0,1,out var list,out var count)) return 0;
+        if(!OperatingSystem.IsWindows() || !WTSEnumerateSessions(nint.Zero,0,1,out var list,out var count)) return 0;
         try {
             var size=Marshal.SizeOf<WTS_SESSION_INFO>();
             for(var index=0;index<count;index++){

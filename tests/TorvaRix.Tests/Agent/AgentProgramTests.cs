@@ -109,13 +109,13 @@ public class AgentProgramTests : IDisposable
     {
         // The pause is held by this live process, for an agent image other than the one starting.
         using var self = Process.GetCurrentProcess();
-        var owner = self.MainModule!.FileName;
+        var owner = self.ImageFileName!;
         string Sha(Stream stream) => BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "");
         string ownerSha; using (var image = File.OpenRead(owner)) ownerSha = Sha(image);
         Directory.CreateDirectory(Path.Combine(State, "recovery-control"));
         File.WriteAllText(Path.Combine(State, "recovery-control", "update-pause.json"), JsonSerializer.Serialize(new
         {
-            OperationId = "op-1", Pid = self.Id, StartTicks = self.StartTime.ToUniversalTime().Ticks, Path = owner, Sha256 = ownerSha,
+            OperationId = "op-1", Pid = self.Id, StartTicks = self.HostStartTime.ToUniversalTime().Ticks, Path = owner, Sha256 = ownerSha,
             ExpectedAgentSha256 = new string('A', 64)
         }));
 
