@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
@@ -19,6 +20,13 @@ public static class InstallPlanner
     public const string CanonicalDirectory = """D:\ELVATRO\TorvaRix\ETCAgent""";
     public static string AgentVersion { get; private set; } = "2.6.5.9";
     public static string AgentSha256 { get; private set; } = "79AAE53CF96B0D3C580E20B9333D724125FF1071D00C847DB4AFCF6C4938E492";
+    // A program built with programs/ReleaseAgent.targets carries this release's ETCAgent.exe version and SHA-256 as
+    // assembly metadata: the setup's payload and the installed image the updater knows.
+    static InstallPlanner()
+    {
+        var built = typeof(InstallPlanner).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().ToDictionary(x => x.Key, x => x.Value);
+        if (built.TryGetValue("AgentSha256", out var sha)) BindVerifiedTestPayload(built["AgentVersion"], sha);
+    }
 
     [StructLayout(LayoutKind.Sequential)] internal struct RetainedLogInfo
     {
@@ -78,7 +86,9 @@ public static class InstallPlanner
             || path.StartsWith(@"\\", StringComparison.Ordinal)
             || path.IndexOfAny(['"', '\r', '\n']) >= 0)
             throw new IOException("로컬 절대 경로를 지정해 주세요.");
-        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+        // Made full twice: under Mono's MONO_IOMAP a relative path (D:\ELVATRO\… here) keeps its backslashes until it
+        // is made full again, as every later GetFullPath of it does.
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Path.GetFullPath(path)));
         if (full.Equals(Path.TrimEndingDirectorySeparator(Path.GetPathRoot(full)!), StringComparison.OrdinalIgnoreCase))
             throw new IOException("드라이브 전체를 대상으로 지정할 수 없습니다.");
         // Walks up from the path to the drive root. Parts that do not exist yet are skipped, and
