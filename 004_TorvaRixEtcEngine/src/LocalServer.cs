@@ -70,7 +70,7 @@ public sealed class LocalServer
             if(first.AsSpan().SequenceEqual("GET "u8))
             {
                 var relay=relayProvider??relayProviderSource?.Invoke()??throw new UnauthorizedAccessException("ordered-relay-disabled");
-                await relay.HandleHttpAsync(secure,first,timeout.Token);return;
+                await relay.HandleHttpAsync(secure,first,timeout.Token);log($"LAN_RELAY actor={actor}");return;
             }
             var request=await Frame.ReadAsync<WireRequest>(secure,timeout.Token,prefix:first);
             if(request.Action=="identity"&&request.Continue)

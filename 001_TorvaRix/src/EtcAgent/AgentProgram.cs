@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using TorvaRix.EtcEngine;
 using TorvaRix.UtilitySuiteInstaller.AgentMaintenance;
@@ -75,16 +77,60 @@ static class AgentProgram
         string serverId;
         using (var identity = JsonDocument.Parse(File.ReadAllBytes(identityFile))) serverId = identity.RootElement.GetProperty("serverId").GetString()!;
         var listening = false;
+        using var relay = Relay(state, security, root, serverId, log);
         // Given the root, LocalServer makes its UtilityInstallService and collects the network inventory itself.
         var server = new LocalServer(new SettingsStore(root, Path.Combine(root, "Settings", "Controller", "operations")), NetworkSettings.Load(root).ListenPort,
             line => { listening |= line.StartsWith("LAN_LISTEN ", StringComparison.Ordinal); log(line); },
             identify: () => new PeerIdentity(serverId, Environment.MachineName, ServerTopology.LocalAddresses()),
-            security: new StoreSecurity(security), etcRoot: root);
+            security: new StoreSecurity(security), etcRoot: root, relayProvider: relay?.Provider);
         var run = server.RunAsync(stop);
         // RunAsync logs LAN_LISTEN once its listener has started, before it first waits.
         if (listening) WriteReady(Path.Combine(state, "server-ready.json"), executable, root, security, log);
+        var relaying = relay?.RunAsync(log, stop) ?? Task.CompletedTask;
         try { run.GetAwaiter().GetResult(); }
         catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        relaying.GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// The ordered LAN relay (A3) of a PC registered centrally: its worker polls the relay control API with the device
+    /// credential, seeds the first node from central's blocks and prefetches later nodes from the preceding server; its
+    /// provider serves the blocks on the LAN port. This server's relay address is its own roster entry's, and a route
+    /// is taken only between servers of the saved roster. Null without a registration; a registration the relay can't
+    /// be built from (e.g. this server not yet in the roster) is logged and the server runs without it.
+    /// </summary>
+    private static RelayPrefetchWorker? Relay(string state, string security, string root, string serverId, Action<string> log)
+    {
+        string registration = Path.Combine(state, "central-agent.json"), pin = Path.Combine(state, "transfer-authority-pin.json");
+        if (!File.Exists(registration) || !File.Exists(pin)) return null;
+        try
+        {
+            using var agent = JsonDocument.Parse(MachineCredentialFile.Read(registration));
+            string Field(string name) => agent.RootElement.GetProperty(name).GetString()!;
+            var secret = ProtectedData.Unprotect(Convert.FromBase64String(Field("ProtectedDeviceCredential")), null, DataProtectionScope.LocalMachine);
+            string credential;
+            try { credential = Encoding.UTF8.GetString(secret); } finally { CryptographicOperations.ZeroMemory(secret); }
+            var api = InstallerOutcomeReporting.ExistingApiBase(state);
+            // RelayControlClient's paths are relative, so the client carries the registered API base.
+            var central = UtilityBlockTransport.FromExistingCredential(new AuthenticationHeaderValue("Bearer", credential)).Client;
+            central.BaseAddress = api;
+            var certificate = LocalTls.LoadExisting(security);
+            static string Url(ConnectionAddress address) => new Uri($"https://{address.Key}/api/v1/etc-relay/").AbsoluteUri;
+            var local = new RelayNode(Field("OrganizationId"), serverId, Field("DeviceId"), null, "",
+                Url(ServerTopology.Candidates(NetworkSettings.Load(root).Targets.Single(node => node.ServerId == serverId)).First()), LocalTls.Fingerprint(certificate)!);
+            // A roster server, pinned by its certificate, at one of its allowed addresses.
+            bool Rostered(RelayNode node) => NetworkSettings.Load(root).Targets.Any(n => n.ServerId == node.ServerId &&
+                string.Equals(n.CertificateSha256, node.CertificateSha256, StringComparison.OrdinalIgnoreCase) && n.Addresses.Any(a => a.Allowed && Url(a) == node.SourceUrl));
+            log($"RELAY_HOST source={local.SourceUrl} device={local.DeviceId}");
+            return new RelayPrefetchWorker(new RelayControlClient(central), UtilityTransferClient.LoadPinnedTrust(pin)!, local, certificate, Path.Combine(state, "ordered-relay"),
+                centralOrigin: api, bootstrapBlock: (bootstrap, index, ct) => RelayControlClient.ReadOriginBlockAsync(central, bootstrap, index, ct),
+                routePolicy: route => Rostered(route.Source) && Rostered(route.Recipient));
+        }
+        catch (Exception error)
+        {
+            log($"RELAY_HOST_UNAVAILABLE type={error.GetType().Name} detail={error.Message}");
+            return null;
+        }
     }
 
     /// <summary>The schema-2 startup attestation that AgentStartupReadiness reads.</summary>

@@ -1,11 +1,15 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using TorvaRix.EtcAgent;
 using TorvaRix.EtcEngine;
 using TorvaRix.Tests.Updater;
+using VELVEVIO.Shared.Updates.Blocks;
 using Xunit;
 
 namespace TorvaRix.Tests.Agent;
@@ -39,14 +43,18 @@ public class AgentProgramTests : IDisposable
 
     int Run(params string[] args) => AgentProgram.Run(args, Exe, State, mutex, stop.Token);
 
-    /// <summary>Starts --server on a free port and waits for its server-ready.json.</summary>
-    (Task<int> Server, int Port, JsonElement Ready) StartServer()
+    static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        new NetworkSettings { ListenPort = port }.Save(Root);
+        try { return ((IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); }
+    }
+
+    /// <summary>Starts --server on a free port (or the given one, with that roster) and waits for its server-ready.json.</summary>
+    (Task<int> Server, int Port, JsonElement Ready) StartServer(int? listen = null, List<ServerNode>? roster = null)
+    {
+        var port = listen ?? FreePort();
+        new NetworkSettings { ListenPort = port, Nodes = roster ?? [] }.Save(Root);
         var server = Task.Run(() => Run("--server"));
         var ready = Path.Combine(State, "server-ready.json");
         for (var wait = 0; wait < 300 && !File.Exists(ready) && !server.IsCompleted; wait++) Thread.Sleep(100);
@@ -102,6 +110,123 @@ public class AgentProgramTests : IDisposable
         Assert.Equal(("kept-server", fingerprint), await Identify(port));
         Assert.Equal(identity, File.ReadAllText(Path.Combine(Security, "server-identity.json")));
         Assert.Equal("kept", File.ReadAllText(Path.Combine(State, "server.marker")));
+    }
+
+    /// <summary>
+    /// A server registered centrally (central-agent.json and the transfer pin) hosts the ordered relay: polled over its
+    /// registered API base with its device credential, it takes the route central signs from the preceding roster
+    /// server, fetches each block from that server's relay provider and keeps the durable copy; its own LAN port
+    /// answers a relay request with its provider's status.
+    /// </summary>
+    [Fact]
+    public async Task ARegisteredServerPrefetchesEveryBlockFromThePrecedingServer()
+    {
+        using var authority = RSA.Create(2048);
+        var key = authority.ExportSubjectPublicKeyInfo();
+        var trust = new UtilityTransferTrust("key-1", "-----BEGIN PUBLIC KEY-----\n" + Convert.ToBase64String(key) + "\n-----END PUBLIC KEY-----\n", OrderedRelayContract.Hash(key), "etc-transfer-authority/key-1");
+        using var certificateA = LocalTls.LoadOrCreate(Path.Combine(top, "server-a"), allowCreate: true);
+        string pinB; using (var certificateB = LocalTls.LoadOrCreate(Security, allowCreate: true)) pinB = LocalTls.Fingerprint(certificateB)!;
+        File.WriteAllText(Path.Combine(Security, "server-identity.json"), "{\"serverId\":\"server-b\",\"hardwareKey\":\"000000000000000000000000\",\"createdAt\":\"2020-01-01T00:00:00+00:00\"}");
+        File.WriteAllBytes(Path.Combine(State, "transfer-authority-pin.json"), JsonSerializer.SerializeToUtf8Bytes(trust, OrderedRelayContract.Json));
+        // Both servers on this machine's own LAN address (a relay route never names a loopback one).
+        var address = ServerTopology.LocalAddresses()[0].Address;
+        int portA = FreePort(), portB = FreePort();
+        RelayNode Node(string name, int port, string pin) => new("store-1", "server-" + name, "device-" + name, "command-" + name, Guid.NewGuid().ToString("N"), $"https://{address}:{port}/api/v1/etc-relay/", pin);
+        RelayNode a = Node("a", portA, LocalTls.Fingerprint(certificateA)!), b = Node("b", portB, pinB);
+        var content = new byte[100000]; new Random(17).NextBytes(content);
+        File.WriteAllBytes(Path.Combine(top, "EtcAgent.exe"), content);
+        var manifest = await BlockManifest.CreateAsync(Path.Combine(top, "EtcAgent.exe"), 65536);
+        var manifestBytes = JsonSerializer.SerializeToUtf8Bytes(manifest, OrderedRelayContract.Json);
+        var session = Guid.NewGuid().ToString("N");
+
+        // Server A: its relay provider holds every block.
+        using var blocksA = new RelayDurableBlocks(Path.Combine(top, "relay-a"), manifest);
+        foreach (var block in manifest.Blocks) await blocksA.CommitAsync(block.Index, content.Skip((int)block.Offset).Take(block.Length).ToArray(), default);
+        var providerA = new RelayPeerProvider(trust, (_, _) => Task.FromResult(true));
+        providerA.Register(session, a, OrderedRelayContract.Hash(manifestBytes), blocksA);
+        var listenerA = new TcpListener(IPAddress.Any, portA); listenerA.Start();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                while (true)
+                {
+                    using var peer = await listenerA.AcceptTcpClientAsync();
+                    using var tls = new SslStream(peer.GetStream());
+                    await tls.AuthenticateAsServerAsync(certificateA, false, SslProtocols.Tls12, false);
+                    var first = new byte[4];
+                    for (var read = 0; read < 4;) read += await tls.ReadAsync(first, read, 4 - read);
+                    await providerA.HandleHttpAsync(tls, first, stop.Token);
+                }
+            }
+            catch (Exception) { }
+        });
+
+        // Central: the signed route from A to B, A's source status, and an ack computed from each report received.
+        var reports = new List<RelaySourceReport>();
+        var centralPort = FreePort();
+        using var central = new HttpListener();
+        central.Prefixes.Add($"http://127.0.0.1:{centralPort}/");
+        central.Start();
+        byte[]? Answer(string path, byte[] body)
+        {
+            var now = DateTimeOffset.UtcNow;
+            switch (path.Split('/').Last())
+            {
+                case "prefetch-poll":
+                    var route = JsonSerializer.SerializeToUtf8Bytes(new RelayEnvelope(1, OrderedRelayContract.Protocol, "Utility", session, 1, [a, b], "store-lan", "nearest-preceding-ready-with-catch-up", a, "grant-a", b, "approval-b",
+                        manifest.Sha256, OrderedRelayContract.Hash(manifestBytes), Convert.ToBase64String(manifestBytes), 1, [], now.ToString("O"), now.AddSeconds(15).ToString("O"), "key-1", b.CommandId, b.TransferAttemptId), OrderedRelayContract.Json);
+                    var signature = authority.SignData(RelayApprovalVerifier.SignatureInput(route), HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
+                    return JsonSerializer.SerializeToUtf8Bytes(new RelaySignedEnvelope(Convert.ToBase64String(route), Convert.ToBase64String(signature), "key-1", "RSA-PSS-SHA256", trust.PublicKeySha256), OrderedRelayContract.Json);
+                case "status":
+                    var held = new RelaySourceReport(1, a.TransferAttemptId, 1, now.ToString("O"), [.. manifest.Blocks.Select(block => block.Index)], true);
+                    return JsonSerializer.SerializeToUtf8Bytes(new RelaySourceState(session, 1, "active", "ready", now.ToString("O"), now.AddMinutes(5).ToString("O"), a, "grant-a", manifest.Sha256, OrderedRelayContract.Hash(manifestBytes),
+                        held, b, "approval-b", 1, OrderedRelayContract.Protocol, b.CommandId, b.TransferAttemptId, true, false, false), OrderedRelayContract.Json);
+                case "source-reports":
+                    var report = JsonSerializer.Deserialize<RelaySourceReport>(body, OrderedRelayContract.Json)!;
+                    lock (reports) reports.Add(report);
+                    return JsonSerializer.SerializeToUtf8Bytes(new RelayReportAck(true, false, session, b.DeviceId, report.Sequence, OrderedRelayContract.Hash(body), 1, now.ToString("O"), "active", "stored"), OrderedRelayContract.Json);
+                default:
+                    return null;   // no member discovery and no source bootstrap for this server: 204
+            }
+        }
+        _ = Task.Run(async () =>
+        {
+            while (central.IsListening)
+            {
+                var context = await central.GetContextAsync();
+                var body = new MemoryStream(); context.Request.InputStream.CopyTo(body);
+                var answer = context.Request.Headers["Authorization"] == "Bearer secret" ? Answer(context.Request.Url.AbsolutePath, body.ToArray()) : [];
+                context.Response.StatusCode = answer is null ? 204 : answer.Length == 0 ? 401 : 200;
+                if (answer is { Length: > 0 }) context.Response.OutputStream.Write(answer, 0, answer.Length);
+                context.Response.Close();
+            }
+        });
+        MachineCredentialFile.Write(Path.Combine(State, "central-agent.json"), JsonSerializer.Serialize(new
+        {
+            DeviceId = "device-b", ProtectedDeviceCredential = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("secret"), null, DataProtectionScope.LocalMachine)),
+            ApiBaseUrl = $"http://127.0.0.1:{centralPort}/", OrganizationId = "store-1"
+        }));
+
+        try
+        {
+            StartServer(portB, [new ServerNode("server-a", "a", [new ConnectionAddress(address, portA)], null, a.CertificateSha256), new ServerNode("server-b", "b", [new ConnectionAddress(address, portB)], null, pinB)]);
+            for (var wait = 0; wait < 300 && !reports.ToArray().Any(report => report.WholeHashVerified); wait++) await Task.Delay(100);
+            using (var copy = new FileStream(Path.Combine(State, "ordered-relay", session, b.TransferAttemptId, "blocks.partial"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                var bytes = new byte[copy.Length]; copy.Read(bytes, 0, bytes.Length);
+                Assert.Equal(content, bytes);
+            }
+
+            using var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, portB);
+            using var relay = new SslStream(client.GetStream(), false, (_, _, _, _) => true);
+            await relay.AuthenticateAsClientAsync("server-b");
+            var request = Encoding.ASCII.GetBytes($"GET /api/v1/etc-relay/sessions/{session}/blocks/0 HTTP/1.1\r\nHost: {address}:{portB}\r\n\r\n");
+            await relay.WriteAsync(request, 0, request.Length);
+            Assert.Equal("HTTP/1.1 403 Forbidden", new StreamReader(relay, Encoding.ASCII).ReadLine());
+        }
+        finally { listenerA.Stop(); }
     }
 
     [Fact]
