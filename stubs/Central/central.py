@@ -14,6 +14,9 @@ It serves only what the update jobs call, from the folder given as the first arg
   E5   GET  /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/state     -> UtilityTransferState
   E6   GET  /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/blocks/<n> -> the block cut from the file
   E7/8 POST /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/metrics|failures -> BenchmarkUploadResponse
+  E16  POST /api/v1/etc-agent/relay/member-discovery-poll|source-bootstrap-poll|prefetch-poll -> signed documents or 204
+       GET  /api/v1/etc-agent/relay/sessions/<s>/sources/<device>/status -> RelaySourceState
+       POST /api/v1/etc-agent/relay/sessions/<s>/source-reports    -> RelayReportAck
 A utility file also lists, as baselines, its hashes in that utility's earlier releases.
 A manifest is published the first time it is asked for: it is written as latest.json beside the files, with
 their real sizes, SHA-256 and file versions, and served from there until that file is deleted. A file
@@ -30,8 +33,15 @@ manifest, from its real bytes, in <folder>/transfer-grants/<cmd>/ (a block chang
 which the client's block verifier refuses); each plan is a grant there with an approval signed RSA-PSS-SHA256 with the
 stand-in's transfer key, <folder>/transfer-authority/key.pem (central.sh makes it and pins it for the updater). Each
 uploaded segment row is acked with the hash of the bytes received, and kept in <folder>/received/.
+The ordered LAN relay (E16) serves one session, which `central.py <folder> relay <file> <state folder>...` (central.sh
+relay) starts for one file of etc-core and the registered store servers in that order, kept in <folder>/relay/. Each
+server asks under its own device credential (central.sh register adds one per server): its member document, the first
+server's source bootstrap (its origin grant, an E4 plan whose blocks E6 cuts from the file), each later server's route
+from the nearest preceding server that reported its lowest missing block, and the source's status. All are signed
+with the transfer key; each server's last report is kept and acked from the bytes received; 204 when nothing is
+pending. <folder>/received/relay-<session>.log lists the routes, statuses and reports.
 """
-import base64, datetime, hashlib, http.server, json, os, re, ssl, struct, subprocess, sys, urllib.parse, uuid
+import base64, datetime, hashlib, http.server, ipaddress, json, os, re, ssl, struct, subprocess, sys, urllib.parse, uuid
 
 FOLDER = os.path.abspath(sys.argv[1])
 CORE = "https://www.etc-updates.example/downloads/etc-core/"
@@ -299,6 +309,203 @@ def transfer_segments(grant, kind, batch):
     return {"accepted": accepted, "rejected": rejected}
 
 
+RELAY = "/api/v1/etc-agent/relay/"
+RELAY_PROTOCOL = "su-ordered-relay-v1"
+RELAY_SECONDS = 15  # a member document's and a route's lifetime: the client's verifiers take up to 15 s
+RELAY_BOOTSTRAP_SECONDS = 30
+RELAY_SESSION_MINUTES = 60
+
+
+def registered_devices():
+    """Each device registration central.sh wrote: <folder>/device.json (start) and <folder>/devices/ (register)."""
+    directory = os.path.join(FOLDER, "devices")
+    names = sorted(os.listdir(directory)) if os.path.isdir(directory) else []
+    devices = []
+    for path in [os.path.join(FOLDER, "device.json")] + [os.path.join(directory, name) for name in names]:
+        if os.path.exists(path):
+            with open(path) as f:
+                devices.append(json.load(f))
+    return devices
+
+
+def relay_session():
+    path = os.path.join(FOLDER, "relay", "session.json")
+    if not os.path.exists(path):
+        return None
+    with open(path) as f:
+        return json.load(f)
+
+
+def relay_start(name, states):
+    """central.sh relay: one session for <folder>/etc-core/<name> over the registered servers whose state folders
+    (%ProgramData%\\TorvaRix\\ETCAgent) are given, in that order. Each server is taken as it registered and as its
+    store's roster has it: the device (central-agent.json), the server id (server-identity.json), and the address and
+    certificate pin of its entry in the roster of its ETC root (server-ready.json names the root). The first server's
+    origin grant is the transfer plan of E4 for its own command."""
+    path = os.path.join(FOLDER, "etc-core", name)
+    if os.path.basename(name) != name or not os.path.isfile(path):
+        sys.exit("no file %s in %s/etc-core" % (name, FOLDER))
+    nodes, origin = [], None
+    for state in states:
+        with open(os.path.join(state, "central-agent.json")) as f:
+            agent = json.load(f)
+        if agent["DeviceId"] not in [device["deviceId"] for device in registered_devices()]:
+            sys.exit("%s is not registered with this stand-in (central.sh register)" % state)
+        with open(os.path.join(state, "management-security", "server-identity.json")) as f:
+            server = json.load(f)["serverId"]
+        with open(os.path.join(state, "server-ready.json")) as f:
+            root = json.load(f)["etcRoot"]
+        with open(os.path.join(root, "Settings", "Controller", "local-network.json")) as f:
+            entry = next(node for node in json.load(f)["nodes"] if node["serverId"] == server)
+        # As ServerTopology.Candidates orders this server's own addresses: allowed ones, by priority, then address.
+        allowed = [a for a in entry["addresses"] if a["enabled"] and (not a["external"] or a["allowExternal"])]
+        order = lambda a: (a["priority"], int(ipaddress.IPv4Address(a["host"])) if a["host"].count(".") == 3 else 2 ** 32)
+        address = sorted(allowed, key=order)[0]
+        nodes.append({"organizationId": agent["OrganizationId"], "serverId": server, "deviceId": agent["DeviceId"],
+                      "commandId": "ETCR-" + os.urandom(8).hex(), "transferAttemptId": os.urandom(16).hex(),
+                      "sourceUrl": "https://%s:%d/api/v1/etc-relay/" % (address["host"], address["port"]),
+                      "certificateSha256": entry["certificateSha256"]})
+        origin = origin or "https://" + urllib.parse.urlsplit(agent.get("ApiBaseUrl", "https://agent-api.example")).netloc
+    request = {"fileName": name, "expectedSha256": sha256(read(os.path.join(FOLDER, "etc-core"), name)),
+               "transferAttemptId": nodes[0]["transferAttemptId"], "nodeId": nodes[0]["serverId"]}
+    _, plan = transfer_plan(nodes[0]["commandId"], request, {"deviceId": nodes[0]["deviceId"]}, origin)
+    session_id = os.urandom(16).hex()
+    now = datetime.datetime.now(datetime.timezone.utc)
+    manifest = json.loads(base64.b64decode(plan["manifestBytesBase64"]))
+    session = {"relaySessionId": session_id, "fileName": name, "origin": origin, "request": request, "nodes": nodes,
+               "approvals": [plan["approvalReference"]] + ["RA-" + sha256((session_id + node["commandId"]).encode())[:32]
+                                                           for node in nodes[1:]],
+               "packageSha256": manifest["sha256"], "manifestSha256": sha256(base64.b64decode(plan["manifestBytesBase64"])),
+               "manifestBytesBase64": plan["manifestBytesBase64"], "blocks": len(manifest["blocks"]),
+               "createdAt": utc(now), "expiresAt": utc(now + datetime.timedelta(minutes=RELAY_SESSION_MINUTES))}
+    os.makedirs(os.path.join(FOLDER, "relay", session_id), exist_ok=True)
+    with open(os.path.join(FOLDER, "relay", "session.json"), "w") as f:
+        json.dump(session, f, indent=1)
+    print("relay session %s: %s in %d blocks, %s" % (session_id, name, session["blocks"],
+                                                     " -> ".join(node["sourceUrl"] for node in nodes)))
+
+
+def relay_signed(document):
+    """A RelaySignedEnvelope: the document's bytes signed RSA-PSS-SHA256 with the transfer key, as
+    RelayApprovalVerifier.SignatureInput frames them."""
+    data = json.dumps(document).encode()
+    authority = transfer_authority()
+    return {"envelopeBytesBase64": base64.b64encode(data).decode(),
+            "signatureBase64": base64.b64encode(transfer_sign(b"VELVEVIO.Shared.Updates.RelayPlan/v1\n" + data)).decode(),
+            "issuerKeyId": authority["KeyId"], "algorithm": "RSA-PSS-SHA256", "publicKeySha256": authority["PublicKeySha256"]}
+
+
+def relay_document(session, now, seconds):
+    """The fields every signed relay document carries."""
+    return {"schemaVersion": 1, "protocol": RELAY_PROTOCOL, "product": "Utility", "relaySessionId": session["relaySessionId"],
+            "approvedOrderRevision": 1, "orderedNodes": session["nodes"], "scope": "store-lan",
+            "packageSha256": session["packageSha256"], "manifestSha256": session["manifestSha256"],
+            "manifestBytesBase64": session["manifestBytesBase64"], "stateRevision": 1, "issuedAt": utc(now),
+            "expiresAt": utc(now + datetime.timedelta(seconds=seconds)), "issuerKeyId": transfer_authority()["KeyId"]}
+
+
+def relay_report(session, index):
+    """The last source report the server at index sent: {report, receivedAt, payloadSha256}, or None."""
+    path = os.path.join(FOLDER, "relay", session["relaySessionId"], session["nodes"][index]["deviceId"] + ".json")
+    if not os.path.exists(path):
+        return None
+    with open(path) as f:
+        return json.load(f)
+
+
+def relay_log(session, line):
+    os.makedirs(os.path.join(FOLDER, "received"), exist_ok=True)
+    with open(os.path.join(FOLDER, "received", "relay-%s.log" % session["relaySessionId"]), "a") as f:
+        f.write("%s %s\n" % (utc(datetime.datetime.now(datetime.timezone.utc)), line))
+
+
+def relay_member(session, index, now):
+    """The member document of the server at index, its receive state computed from its last report."""
+    last = relay_report(session, index)
+    report = last["report"] if last else None
+    if index == 0:
+        state, satisfied = "origin-source", True
+    elif report and report["wholeHashVerified"]:
+        observed = datetime.datetime.fromisoformat(report["observedAt"])
+        received = datetime.datetime.fromisoformat(last["receivedAt"].replace("Z", "+00:00"))
+        satisfied = abs((now - observed).total_seconds()) <= RELAY_SECONDS and (now - received).total_seconds() <= RELAY_SECONDS
+        state = "prefetch-complete" if satisfied else "prefetch-stale"
+    else:
+        state, satisfied = "receiving" if report and report["durableIndexes"] else "prefetch-required", False
+    document = relay_document(session, now, RELAY_SECONDS)
+    document.update({"purpose": "member-session-discovery-only", "orderIndex": index, "role": "recipient" if index else "source",
+                     "ownNode": session["nodes"][index], "ownApprovalReference": session["approvals"][index],
+                     "fileName": session["fileName"], "prefetchRequired": index > 0, "prefetchSatisfied": satisfied,
+                     "receiveState": state, "controlState": "active", "reason": "relay-" + state, "ownReport": report,
+                     "ownReportReceivedAt": last["receivedAt"] if last else None, "sessionExpiresAt": session["expiresAt"]})
+    return relay_signed(document)
+
+
+def relay_bootstrap(session, now):
+    """The first server's source bootstrap: its origin grant's plan (E4), whose blocks it fetches from E6."""
+    _, plan = transfer_plan(session["nodes"][0]["commandId"], session["request"],
+                            {"deviceId": session["nodes"][0]["deviceId"]}, session["origin"])
+    document = relay_document(session, now, RELAY_BOOTSTRAP_SECONDS)
+    document.update({"purpose": "source-bootstrap-only", "source": session["nodes"][0], "sourceGrantId": plan["approvalReference"],
+                     "fileName": session["fileName"], "originTransferPlan": plan, "cacheOnly": False,
+                     "expiresAt": min(document["expiresAt"], plan["expiresAt"])})
+    return relay_signed(document)
+
+
+def relay_route(session, index, now):
+    """The route of the server at index for its lowest missing block: from the nearest preceding server whose last
+    report holds that block. None when it holds every block or no preceding server has that block yet."""
+    def held(j):
+        last = relay_report(session, j)
+        return set(last["report"]["durableIndexes"]) if last else set()
+    missing = [block for block in range(session["blocks"]) if block not in held(index)]
+    source = next((j for j in range(index - 1, -1, -1) if missing and missing[0] in held(j)), None)
+    if source is None:
+        return None, None
+    document = relay_document(session, now, RELAY_SECONDS)
+    document.update({"selectionPolicy": "nearest-preceding-ready-with-catch-up", "source": session["nodes"][source],
+                     "sourceGrantId": session["approvals"][source], "recipient": session["nodes"][index],
+                     "approvalReference": session["approvals"][index], "skippedOrderIndexes": list(range(index - 1, source, -1)),
+                     "operationId": session["nodes"][index]["commandId"], "transferAttemptId": session["nodes"][index]["transferAttemptId"]})
+    return relay_signed(document), (source, missing[0])
+
+
+def relay_status(session, recipient, source, now):
+    """A source's status as the server asking sees it, that server as the recipient (the source itself asks with its
+    own node there, StateAsync names only the source). The report is the source's last one."""
+    last = relay_report(session, source)
+    nodes = session["nodes"]
+    return {"schemaVersion": 1, "protocol": RELAY_PROTOCOL, "relaySessionId": session["relaySessionId"], "stateRevision": 1,
+            "controlState": "active", "reason": "relay-active", "serverObservedAt": utc(now), "expiresAt": session["expiresAt"],
+            "source": nodes[source], "sourceGrantId": session["approvals"][source], "packageSha256": session["packageSha256"],
+            "manifestSha256": session["manifestSha256"], "report": last["report"] if last else None,
+            "recipient": nodes[recipient], "approvalReference": session["approvals"][recipient],
+            "operationId": nodes[recipient]["commandId"], "transferAttemptId": nodes[recipient]["transferAttemptId"],
+            "active": True, "paused": False, "revoked": False}
+
+
+def relay_source_report(session, index, body, now):
+    """Stores the report of the server at index when its sequence is above the last stored (an older one is not
+    stored, the same one again is a duplicate); the ack names what was received, its sequence and the SHA-256 of its
+    bytes. None for a report of another attempt than the server's in the session."""
+    report = json.loads(body)
+    node = session["nodes"][index]
+    last = relay_report(session, index)
+    ack = {"accepted": True, "duplicate": False, "relaySessionId": session["relaySessionId"], "sourceDeviceId": node["deviceId"],
+           "sequence": report["sequence"], "payloadSha256": sha256(body), "stateRevision": 1, "serverRecordedAt": utc(now),
+           "controlState": "active", "reason": "relay-source-report-stored"}
+    if report.get("transferAttemptId") != node["transferAttemptId"]:
+        return None
+    if last and report["sequence"] == last["report"]["sequence"] and last["payloadSha256"] == ack["payloadSha256"]:
+        ack.update(duplicate=True, serverRecordedAt=last["receivedAt"], reason="relay-source-report-duplicate")
+    elif last and report["sequence"] <= last["report"]["sequence"]:
+        ack.update(accepted=False, serverRecordedAt=None, reason="relay-source-report-stale-not-stored")
+    else:
+        with open(os.path.join(FOLDER, "relay", session["relaySessionId"], node["deviceId"] + ".json"), "w") as f:
+            json.dump({"report": report, "receivedAt": utc(now), "payloadSha256": ack["payloadSha256"]}, f)
+    return ack
+
+
 class Central(http.server.BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
 
@@ -333,7 +540,52 @@ class Central(http.server.BaseHTTPRequestHandler):
             return self.reply(200, json.dumps(transfer_segments(grant, parts[3], json.loads(body))).encode(), "application/json")
         self.reply(404)
 
+    def relay(self, method):
+        """E16, for the servers of the session central.sh relay started, each under its own device credential: 204
+        when nothing is pending for the caller."""
+        body = self.body() if method == "POST" else b""
+        device = self.device()
+        if device is None:
+            return self.reply(401)
+        session = relay_session()
+        now = datetime.datetime.now(datetime.timezone.utc).replace(microsecond=0)
+        order = [node["deviceId"] for node in session["nodes"]] if session and utc(now) < session["expiresAt"] else []
+        parts = urllib.parse.urlsplit(self.path).path[len(RELAY):].split("/")
+        polls = method == "POST" and len(parts) == 1
+        if device["deviceId"] not in order:
+            return self.reply(204 if polls else 404)
+        index, answer = order.index(device["deviceId"]), None
+        if polls and parts == ["member-discovery-poll"]:
+            answer = {"schemaVersion": 1, "protocol": RELAY_PROTOCOL, "items": [relay_member(session, index, now)]}
+        elif polls and parts == ["source-bootstrap-poll"]:
+            last = relay_report(session, 0)
+            if index == 0 and not (last and last["report"]["wholeHashVerified"]):
+                answer = {"schemaVersion": 1, "protocol": RELAY_PROTOCOL, "items": [relay_bootstrap(session, now)]}
+        elif polls and parts == ["prefetch-poll"]:
+            answer, chosen = relay_route(session, index, now)
+            if answer:
+                relay_log(session, "route %s <- %s block %d" % (order[index], order[chosen[0]], chosen[1]))
+        elif parts[:2] != ["sessions", session["relaySessionId"]]:
+            return self.reply(404)
+        elif method == "GET" and len(parts) == 5 and parts[2] == "sources" and parts[4] == "status" and parts[3] in order:
+            answer = relay_status(session, index, order.index(parts[3]), now)
+            relay_log(session, "status %s of source %s" % (order[index], parts[3]))
+        elif method == "POST" and parts[2:] == ["source-reports"]:
+            answer = relay_source_report(session, index, body, now)
+            if answer is None:
+                return self.reply(409)
+            report = json.loads(body)
+            relay_log(session, "report %s sequence %d blocks %s%s" % (order[index], report["sequence"], report["durableIndexes"],
+                                                                   " whole" if report["wholeHashVerified"] else ""))
+        else:
+            return self.reply(404)
+        if answer is None:
+            return self.reply(204)
+        self.reply(200, json.dumps(answer).encode(), "application/json")
+
     def do_GET(self):
+        if self.path.startswith(RELAY):
+            return self.relay("GET")
         if self.path.startswith(CANDIDATES + "/"):
             return self.candidate_status()
         if self.path.startswith(TRANSFER):
@@ -364,6 +616,8 @@ class Central(http.server.BaseHTTPRequestHandler):
     def do_POST(self):
         if self.path == CANDIDATES:
             return self.register_candidate()
+        if self.path.startswith(RELAY):
+            return self.relay("POST")
         if self.path.startswith(TRANSFER):
             return self.transfer("POST")
         body = self.rfile.read(int(self.headers.get("Content-Length", "0")))
@@ -392,10 +646,9 @@ class Central(http.server.BaseHTTPRequestHandler):
         self.reply(200, json.dumps(ack).encode(), "application/json")
 
     def device(self):
-        """The registered device when the request carries its bearer credential, else None."""
-        with open(os.path.join(FOLDER, "device.json")) as f:
-            device = json.load(f)
-        return device if self.headers.get("Authorization") == "Bearer " + device["credential"] else None
+        """The registered device whose bearer credential the request carries, else None."""
+        return next((device for device in registered_devices()
+                     if self.headers.get("Authorization") == "Bearer " + device["credential"]), None)
 
     def body(self):
         """The request body, sent with a length or chunked (as PostAsJsonAsync sends it)."""
@@ -451,6 +704,8 @@ class Central(http.server.BaseHTTPRequestHandler):
 if __name__ == "__main__":
     if sys.argv[2:3] == ["candidate"]:
         sys.exit(set_candidate(sys.argv[3], sys.argv[4]))
+    if sys.argv[2:3] == ["relay"]:
+        sys.exit(relay_start(sys.argv[3], sys.argv[4:]))
     server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 443), Central)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(os.path.join(FOLDER, "tls", "server.pem"), os.path.join(FOLDER, "tls", "server.key"))

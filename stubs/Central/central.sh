@@ -10,6 +10,12 @@
 #                               (transfer-authority-pin.json beside central-agent.json)
 #                               [api-host]: the host of the registered ApiBaseUrl (default agent-portal.example;
 #                               a local TEST candidate registers only with vendor-updates.example or its www. host)
+#   central.sh register <folder> <state folder> [api-host]   one more device registration, for the store server
+#                               whose %ProgramData%\TorvaRix\ETCAgent is <state folder> (a server in namespaces of its
+#                               own): its central-agent.json written there through MachineCredentialFile (the
+#                               credential kept in <folder>/devices/) and the transfer pin beside it
+#   central.sh relay <folder> <file> <state folder>...   starts the ordered relay session of <folder>/etc-core/<file>
+#                               over those registered servers, in that order; the running stand-in serves it
 #   central.sh stop <folder>    stops the stand-in started for <folder>
 #   central.sh candidate <folder> <operation> <status>   the central operator's act on a registered local TEST
 #                               candidate: approved or rejected, then its command queued, running, awaiting-report,
@@ -26,7 +32,39 @@ fi
 if [ "$command" = candidate ]; then
   exec python3 "$here/central.py" "$folder" candidate "${3:?operation}" "${4:?status}"
 fi
-[ "$command" = start ] || { echo "usage: central.sh start|stop|candidate <folder> ..." >&2; exit 64; }
+if [ "$command" = relay ]; then
+  exec python3 "$here/central.py" "$folder" relay "${3:?file}" "${@:4}"
+fi
+[ "$command" = start ] || [ "$command" = register ] ||
+  { echo "usage: central.sh start|register|relay|stop|candidate <folder> ..." >&2; exit 64; }
+# register <device file> <state folder>: that device (made when the file is missing) registered in the state folder
+register() {
+if [ ! -f "$1" ]; then
+  umask 077; mkdir -p "$(dirname "$1")"
+  printf '{"deviceId":"%s","credential":"%s"}\n' "$(openssl rand -hex 16)" "$(openssl rand -hex 32)" > "$1"
+fi
+device=$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["deviceId"])' "$1")
+credential=$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["credential"])' "$1")
+updater=$here/../../programs/ETCAgentUpdater/bin/Debug/net48/ETCAgentUpdater.exe
+# The updater is one Costura file: its libraries resolve only once its module initializer has run, so it is loaded
+# and called by reflection (a -r: reference would make Mono look them up, and miss them, before that).
+written=$(STATE=$2 DEVICE=$device CREDENTIAL=$credential UPDATER=$updater csharp -r:System.Security <<'CS' 2>&1
+var updater = System.Reflection.Assembly.LoadFrom(System.Environment.GetEnvironmentVariable("UPDATER"));
+System.Runtime.CompilerServices.RuntimeHelpers.RunModuleConstructor(updater.ManifestModule.ModuleHandle);
+var state = System.Environment.GetEnvironmentVariable("STATE");
+var secret = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(System.Environment.GetEnvironmentVariable("CREDENTIAL")), null, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+var nothing = updater.GetType("TorvaRix.EtcEngine.MachineCredentialFile").GetMethod("Write").Invoke(null, new object[] { System.IO.Path.Combine(state, "central-agent.json"), "{\"DeviceId\":\"" + System.Environment.GetEnvironmentVariable("DEVICE") + "\",\"ProtectedDeviceCredential\":\"" + System.Convert.ToBase64String(secret) + "\",\"ApiBaseUrl\":\"https://" + System.Environment.GetEnvironmentVariable("API_HOST") + "\",\"OrganizationId\":\"stand-in-store\"}" });
+CS
+)
+[ -z "$written" ] || { echo "central-agent.json not written: $written" >&2; exit 1; }
+}
+if [ "$command" = register ]; then
+  state=$(cd "${3:?state folder}" && pwd); export API_HOST=${4:-agent-portal.example}
+  [ -f "$folder/transfer-authority/pin.json" ] || { echo "start the stand-in for $folder first" >&2; exit 1; }
+  register "$folder/devices/$(printf %s "$state" | sha256sum | cut -c1-16).json" "$state"
+  cp "$folder/transfer-authority/pin.json" "$state/transfer-authority-pin.json"
+  echo "device $device registered in $state"; exit 0
+fi
 hosts="www.etc-updates.example www.updates.example api.updates.example agent-portal.example www.agent-portal.example api.agent-portal.example agent-api.example"
 hosts="$hosts vendor-updates.example www.vendor-updates.example"; export API_HOST=${3:-agent-portal.example}
 for host in $hosts; do
@@ -42,24 +80,8 @@ if [ ! -f "$tls/server.pem" ]; then
     -extfile "$tls/server.ext" -out "$tls/server.pem" 2>/dev/null
   cert-sync --user "$tls/ca.pem" >/dev/null
 fi
-if [ ! -f "$folder/device.json" ]; then
-  umask 077
-  printf '{"deviceId":"%s","credential":"%s"}\n' "$(openssl rand -hex 16)" "$(openssl rand -hex 32)" > "$folder/device.json"
-fi
-device=$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["deviceId"])' "$folder/device.json")
-credential=$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["credential"])' "$folder/device.json")
-updater=$here/../../programs/ETCAgentUpdater/bin/Debug/net48/ETCAgentUpdater.exe
-# The updater is one Costura file: its libraries resolve only once its module initializer has run, so it is loaded
-# and called by reflection (a -r: reference would make Mono look them up, and miss them, before that).
-written=$(DEVICE=$device CREDENTIAL=$credential UPDATER=$updater csharp -r:System.Security <<'CS' 2>&1
-var updater = System.Reflection.Assembly.LoadFrom(System.Environment.GetEnvironmentVariable("UPDATER"));
-System.Runtime.CompilerServices.RuntimeHelpers.RunModuleConstructor(updater.ManifestModule.ModuleHandle);
-var state = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "TorvaRix", "ETCAgent");
-var secret = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(System.Environment.GetEnvironmentVariable("CREDENTIAL")), null, System.Security.Cryptography.DataProtectionScope.LocalMachine);
-var nothing = updater.GetType("TorvaRix.EtcEngine.MachineCredentialFile").GetMethod("Write").Invoke(null, new object[] { System.IO.Path.Combine(state, "central-agent.json"), "{\"DeviceId\":\"" + System.Environment.GetEnvironmentVariable("DEVICE") + "\",\"ProtectedDeviceCredential\":\"" + System.Convert.ToBase64String(secret) + "\",\"ApiBaseUrl\":\"https://" + System.Environment.GetEnvironmentVariable("API_HOST") + "\",\"OrganizationId\":\"stand-in-store\"}" });
-CS
-)
-[ -z "$written" ] || { echo "central-agent.json not written: $written" >&2; exit 1; }
+state=$(csharp -e 'print(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData))')/TorvaRix/ETCAgent
+register "$folder/device.json" "$state"
 authority=$folder/transfer-authority
 if [ ! -f "$authority/pin.json" ]; then
   (umask 077; mkdir -p "$authority"; openssl genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:3072 -out "$authority/key.pem" 2>/dev/null)
@@ -68,7 +90,6 @@ if [ ! -f "$authority/pin.json" ]; then
   python3 -c 'import json,sys; key="stand-in-"+sys.argv[2][:16].lower(); print(json.dumps({"KeyId":key,"PublicKeyPem":open(sys.argv[1]).read(),"PublicKeySha256":sys.argv[2],"ConfigurationReference":"etc-transfer-authority/"+key}))' \
     "$authority/public.pem" "$fingerprint" > "$authority/pin.json"
 fi
-state=$(csharp -e 'print(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData))')/TorvaRix/ETCAgent
 cp "$authority/pin.json" "$state/transfer-authority-pin.json"
 "$0" stop "$folder"
 nohup python3 "$here/central.py" "$folder" > "$folder/server.log" 2>&1 &
