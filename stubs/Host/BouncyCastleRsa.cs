@@ -150,12 +150,14 @@ public sealed class BouncyCastleRsa : RSA
             var signer = PssSigner.CreateRawSigner(new RsaBlindedEngine(), digest);
             signer.Init(false, Public());
             signer.BlockUpdate(hash, 0, hash.Length);
-            return signer.VerifySignature(signature);
+            // A signature not below this key's modulus (made with another key) is a wrong signature, as on the host.
+            try { return signer.VerifySignature(signature); }
+            catch (DataLengthException) { return false; }
         }
         if (padding != RSASignaturePadding.Pkcs1) throw new CryptographicException("rsa-padding-unsupported");
         var block = new Pkcs1Encoding(new RsaBlindedEngine());
         block.Init(false, Public());
         try { return Org.BouncyCastle.Utilities.Arrays.FixedTimeEquals(block.ProcessBlock(signature, 0, signature.Length), DigestInfo(hash, hashAlgorithm)); }
-        catch (InvalidCipherTextException) { return false; }
+        catch (Exception error) when (error is InvalidCipherTextException or DataLengthException) { return false; }
     }
 }
