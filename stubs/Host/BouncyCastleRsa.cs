@@ -90,17 +90,18 @@ public sealed class BouncyCastleRsa : RSA
     public override RSAParameters ExportParameters(bool includePrivateParameters)
     {
         var key = Public();
-        // Lengths follow the host's export: D as long as the modulus, the CRT values half of it.
-        int size = (key.Modulus.BitLength + 7) / 8, half = (size + 1) / 2;
         var result = new RSAParameters { Modulus = key.Modulus.ToByteArrayUnsigned(), Exponent = key.Exponent.ToByteArrayUnsigned() };
         if (!includePrivateParameters) return result;
         var secret = Private();
-        result.D = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(size, secret.Exponent);
-        result.P = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(half, secret.P);
-        result.Q = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(half, secret.Q);
-        result.DP = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(half, secret.DP);
-        result.DQ = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(half, secret.DQ);
-        result.InverseQ = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(half, secret.QInv);
+        // Each value at its own length, not padded to the host's: Mono's PKCS#8 encoder (a certificate's PKCS#12 export)
+        // writes the bytes as they are, and BoringSSL refuses an INTEGER that starts 00 before a byte below 80, so the
+        // private key of about one key in fifty was lost on reading the file back.
+        result.D = secret.Exponent.ToByteArrayUnsigned();
+        result.P = secret.P.ToByteArrayUnsigned();
+        result.Q = secret.Q.ToByteArrayUnsigned();
+        result.DP = secret.DP.ToByteArrayUnsigned();
+        result.DQ = secret.DQ.ToByteArrayUnsigned();
+        result.InverseQ = secret.QInv.ToByteArrayUnsigned();
         return result;
     }
 
