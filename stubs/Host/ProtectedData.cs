@@ -1,16 +1,16 @@
 // Stand-in for the host's ProtectedData (DPAPI), whose keys Windows holds before any program starts. Mono makes its
 // key for each scope on the first Protect or Unprotect, with no check inside its lock: threads making that first call
 // at once each make and save a key of their own, and data protected under the key not kept can't be unprotected.
-// Declared in namespace TorvaRix, it is found before the host's by the project's calls. Under Mono the first call of
-// each scope runs alone; every other call, and every call on Windows, goes straight to the host's. Part 002 protects
-// nothing and leaves this file out.
+// Declared in namespace TorvaRix, it is found before the host's by the project's calls: the first call of each scope
+// runs alone (on Windows that changes nothing else), every later one goes straight to the host's. It asks no
+// Type.GetType("Mono.Runtime") at its first use: done there while tests first load this assembly on several threads,
+// that made Mono's loader crash more often. Part 002 protects nothing and leaves this file out.
 using System.Security.Cryptography;
 
 namespace TorvaRix;
 
 internal static class ProtectedData
 {
-    private static readonly bool Mono = Type.GetType("Mono.Runtime") is not null;
     // Indexed by scope: CurrentUser 0, LocalMachine 1; set once a call of that scope has made or loaded its key.
     private static readonly bool[] Made = new bool[2];
 
@@ -22,7 +22,7 @@ internal static class ProtectedData
 
     private static byte[] First(DataProtectionScope scope, Func<byte[]> call)
     {
-        if (!Mono || Volatile.Read(ref Made[(int)scope])) return call();
+        if (Volatile.Read(ref Made[(int)scope])) return call();
         lock (Made)
         {
             var result = call();
