@@ -62,11 +62,12 @@ public static class UtilityUpdateNativePolicy
         if(Interlocked.CompareExchange(ref processQueryInFlight,1,0)!=0)throw new IOException("utility-owner-query-already-inflight");
         // Processes are matched by file name first, then by full path. A process whose path or
         // start time can't be read, or whose path is null, counts as blocking rather than as
-        // unrelated.
-        var query=Task.Run(()=>{try{foreach(string target in targets){foreach(var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(target))){using(p){
+        // unrelated. The query has a thread of its own: Task.Run from a pool thread would queue it
+        // on that thread's local queue, which the pool serves only once its global queue is empty.
+        var query=Task.Factory.StartNew(()=>{try{foreach(string target in targets){foreach(var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(target))){using(p){
             string? path;try{path=p.MainModule?.FileName;_=p.StartTime.ToUniversalTime().Ticks;}catch{throw new IOException(blocked+" owner-unknown");}
             if(path==null||path.Equals(target,StringComparison.OrdinalIgnoreCase))throw new IOException(blocked);
-        }}}}finally{Interlocked.Exchange(ref processQueryInFlight,0);}});
+        }}}}finally{Interlocked.Exchange(ref processQueryInFlight,0);}},CancellationToken.None,TaskCreationOptions.LongRunning,TaskScheduler.Default);
         // The wait is capped at 3 seconds. On timeout the query keeps running and holds the
         // in-flight flag until it finishes, so calls made meanwhile fail with "already-inflight".
         // Faults are rethrown as IOException.

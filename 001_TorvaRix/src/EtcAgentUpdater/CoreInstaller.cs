@@ -977,7 +977,9 @@ internal static class CoreInstaller
         // the foreground CLI. Keep the guard bounded and never overlap blocked queriers.
         if(Interlocked.CompareExchange(ref runtimeQueryInFlight,1,0)!=0)
             throw new CoreServerOwnershipException("core-runtime-owner-query-inflight");
-        var task=Task.Run(()=>
+        // Its own thread, not Task.Run: from a pool thread that would queue the query on the
+        // thread's local queue, which the pool serves only once its global queue is empty.
+        var task=Task.Factory.StartNew(()=>
         {
             try
             {
@@ -997,7 +999,7 @@ internal static class CoreInstaller
                         }
             }
             finally { Interlocked.Exchange(ref runtimeQueryInFlight,0); }
-        });
+        },CancellationToken.None,TaskCreationOptions.LongRunning,TaskScheduler.Default);
         try
         {
             // The wait is bounded at 3 seconds. The task keeps running after a timeout.

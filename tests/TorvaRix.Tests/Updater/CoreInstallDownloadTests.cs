@@ -11,6 +11,10 @@ namespace TorvaRix.Tests.Updater;
 [Collection("updater console")]
 public class CoreInstallDownloadTests
 {
+    [Fact]
+    public Task RuntimeOwnerQueryRunsWhileThePoolIsBusy()
+        => UtilityUpdate.UtilityUpdateFlowTests.WhileThePoolIsBusy(() => CoreInstaller.DemandLauncherQuiescent(Path.GetTempPath()));
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

@@ -94,12 +94,18 @@ static class TestDisplay
     {
         lock (Gate)
         {
-            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
-            var number = Enumerable.Range(90, 100).First(n => !File.Exists($"/tmp/.X{n}-lock") && !File.Exists($"/tmp/.X11-unix/X{n}"));
-            var server = Process.Start(new ProcessStartInfo("Xvfb", $":{number} -screen 0 1280x800x24 -nolisten tcp -terminate") { UseShellExecute = false })!;
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { server.Kill(); } catch { } };
-            for (var wait = 0; wait < 100 && !File.Exists($"/tmp/.X11-unix/X{number}"); wait++) Thread.Sleep(100);
-            Environment.SetEnvironmentVariable("DISPLAY", ":" + number);
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+            {
+                var number = Enumerable.Range(90, 100).First(n => !File.Exists($"/tmp/.X{n}-lock") && !File.Exists($"/tmp/.X11-unix/X{n}"));
+                var server = Process.Start(new ProcessStartInfo("Xvfb", $":{number} -screen 0 1280x800x24 -nolisten tcp -terminate") { UseShellExecute = false })!;
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { server.Kill(); } catch { } };
+                for (var wait = 0; wait < 100 && !File.Exists($"/tmp/.X11-unix/X{number}"); wait++) Thread.Sleep(100);
+                Environment.SetEnvironmentVariable("DISPLAY", ":" + number);
+            }
+            // This process connects before the programs it starts and stays connected. Xvfb resets (or, with -terminate,
+            // ends) when its last client leaves, and refuses a connection made meanwhile: XplatUI's type initializer
+            // would then fail for every later window of the run.
+            _ = Screen.PrimaryScreen;
         }
     }
 

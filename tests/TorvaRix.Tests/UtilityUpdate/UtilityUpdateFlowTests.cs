@@ -87,6 +87,21 @@ public class UtilityUpdateFlowTests : IDisposable
         Assert.Equal(["admissions", "admissions", "receipts"], posted.Select(Path.GetFileName));
     }
 
+    /// <summary>
+    /// Runs query on a pool thread while the pool's global queue is never empty, as when the pool is busy: a query the
+    /// pool left waiting would time out.
+    /// </summary>
+    internal static async Task WhileThePoolIsBusy(Action query)
+    {
+        var busy = true; WaitCallback? requeue = null;
+        requeue = _ => { if (Volatile.Read(ref busy)) ThreadPool.QueueUserWorkItem(requeue!); };
+        for (var i = 0; i < 64; i++) ThreadPool.QueueUserWorkItem(requeue);
+        try { await Task.Run(query); } finally { Volatile.Write(ref busy, false); }
+    }
+
+    [Fact]
+    public Task OwnerQueryRunsWhileThePoolIsBusy() => WhileThePoolIsBusy(() => UtilityUpdateNativePolicy.DemandQuiescent(Root, Release(payload)));
+
     [Fact]
     public async Task MetricsUploadOnlyThisAttemptsSegments()
     {
