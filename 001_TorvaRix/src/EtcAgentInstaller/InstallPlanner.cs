@@ -187,7 +187,7 @@ public static class InstallPlanner
     {
         // Recheck the entire target immediately before writing. A name collision
         // from a concurrently copied release must never be overwritten.
-        var checked_ = Preflight(plan.DataRoot, plan.AgentDirectory, payload, plan.Sha256, false);
+        var checked_ = Preflight(plan.DataRoot, plan.AgentDirectory, payload, plan.Sha256, false, allowRetainedAgentLogs: true);
         // Checked again after creation, so a link that appears at this point stops the write.
         Directory.CreateDirectory(checked_.AgentDirectory);
         SafePath(checked_.AgentDirectory);
