@@ -96,8 +96,12 @@ public static class OwnedUpdateWorker
                 await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(5));
             }
         }
-        (string Text, bool Truncated) stdout = await output.WaitAsync(TimeSpan.FromSeconds(5));
-        (string Text, bool Truncated) stderr = await error.WaitAsync(TimeSpan.FromSeconds(5));
+        // A descendant that inherited the output pipes can hold them open after the child exits; a
+        // stream still open after the bounded wait is reported as truncated.
+        try { await Task.WhenAll(output, error).WaitAsync(TimeSpan.FromSeconds(5)); }
+        catch (TimeoutException) { }
+        (string Text, bool Truncated) stdout = output.IsCompleted ? await output : (string.Empty, true);
+        (string Text, bool Truncated) stderr = error.IsCompleted ? await error : (string.Empty, true);
         // After a kill, ExitCode is whatever the kill produced, so Interrupted is the reliable
         // signal.
         return new(process.ExitCode, interrupted, stdout.Text, stderr.Text, stdout.Truncated, stderr.Truncated);
