@@ -706,7 +706,7 @@ public sealed class AgentMaintenanceService
                 if (!receipt.Backups.TryGetValue(file.Path, out var backup) || Hash(Safe(backup)) != file.Sha256) throw new IOException("First Agent original backup unavailable");
             }
             var source = Safe(verifiedSetupPath);
-            if (Hash(source) != setupSha) throw new IOException("Setup source hash changed");
+            if (Hash(source) != setupSha.ToUpperInvariant()) throw new IOException("Setup source hash changed");
             var updates = Path.Combine(stateDirectory, "agent-executable-updates");
             Directory.CreateDirectory(updates); _runtime.Protect(updates); _runtime.VerifyProtected(updates);
             operationDirectory = Path.Combine(updates, Guid.NewGuid().ToString("N"));
