@@ -41,7 +41,7 @@ public sealed class WindowsAgentMaintenanceRuntime : IAgentMaintenanceRuntime
  static string? TaskValue()
  {return Scheduler(s=>{dynamic? folder=null,raw=null;try{folder=s.GetFolder("\\");try{raw=folder.GetTask(TaskName);}
   catch(Exception error) when(IsMissingScheduledTask(error)){return null;}
-  return Serialize(new TaskData(raw.Xml,(string)folder.GetSecurityDescriptor(7),(bool)raw.Enabled));}
+  return Serialize(new TaskData(raw.Xml,(string)raw.GetSecurityDescriptor(7),(bool)raw.Enabled));}
   finally{if(raw!=null)Marshal.FinalReleaseComObject(raw);if(folder!=null)Marshal.FinalReleaseComObject(folder);}});}
  /// <summary>
  /// Rules bound to specific interfaces are rejected; an empty interface array is stored as null.
@@ -196,7 +196,7 @@ public sealed class WindowsAgentMaintenanceRuntime : IAgentMaintenanceRuntime
   }
   // The observation directory is locked down and verified before the child is allowed to write
   // into it.
-  var observation=Path.Combine(State,"installer-child-observation");Protect(observation);VerifyProtected(observation);
+  var observation=Path.Combine(State,"installer-child-observation");Directory.CreateDirectory(observation);Protect(observation);VerifyProtected(observation);
   using var run=AgentSetupChildMonitor.StartWriting(new ProcessStartInfo(path){UseShellExecute=false,CreateNoWindow=true,ArgumentList={"--silent","--etc-root",etcRoot,"--wait-seconds","60",executableOnly?"--executable-only":"--silent"}},path,sha,observation,out var observationFile,out var exactChild,null);
   AgentSetupChildMonitor.ObserveWriting(run,path,sha,observation,childProgress,observationFile,exactChild);
   // A nonzero child exit is passed straight back, and no transaction proof is recorded.
