@@ -281,8 +281,8 @@ public sealed class DeviceContinuityClient
         if (!receipt.TryGetProperty("settingsScope", out JsonElement accepted) ||
             !DeviceCanonicalJson.Bytes(accepted).SequenceEqual(
                 DeviceCanonicalJson.Bytes(JsonSerializer.SerializeToElement(scope, Json)))) throw Invalid();
-        DateTimeOffset issued = DateTimeOffset.Parse(Text(receipt, "issuedAt")),
-            expires = DateTimeOffset.Parse(Text(receipt, "expiresAt"));
+        DateTimeOffset issued = DateTimeOffset.Parse(Text(receipt, "issuedAt"), CultureInfo.InvariantCulture),
+            expires = DateTimeOffset.Parse(Text(receipt, "expiresAt"), CultureInfo.InvariantCulture);
         // Same window as action proofs: 30 seconds issue skew, 2 seconds minimum remaining, 45
         // seconds maximum lifetime, 75 seconds maximum ahead.
         if (issued > Now.AddSeconds(30) || expires <= Now.AddSeconds(2) ||
