@@ -343,7 +343,7 @@ public static class EditorSession
                     // repeats the last submitted id.
                     write(request?.Action == "apply"
                         ? PublishFailure(error, error.Message, request.RequestId!,
-                            authenticated || request.RequestId == lastSubmittedRequestId)
+                            authenticated || (request.RequestId != null && request.RequestId == lastSubmittedRequestId))
                         : FailureReply(request, error.Message, lastSubmittedRequestId));
                 }
             }
