@@ -132,7 +132,7 @@ public static class InstallerOutcomeReporting
                         if (ack is null || !IsAcknowledged(operation, directory) || !AckMatches(ack, operation, deviceId, Hash(retainedWire))) throw new InvalidDataException("installer-report-ack-self-check");
                         acknowledged++; failure = null; break;
                     }
-                    catch (Exception error) when (error is HttpRequestException or TaskCanceledException or InvalidOperationException or InvalidDataException)
+                    catch (Exception error) when (error is HttpRequestException or TaskCanceledException or InvalidOperationException or InvalidDataException or JsonException)
                     {
                         failure = error;
                         if (attempt == 5) break;

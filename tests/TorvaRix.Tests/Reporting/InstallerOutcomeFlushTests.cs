@@ -24,10 +24,12 @@ public class InstallerOutcomeFlushTests
         using var listener = new HttpListener(); listener.Prefixes.Add(api); listener.Start();
         _ = Task.Run(async () =>
         {
-            for (var i = 0; i < 2; i++)
+            for (var i = 0; i < 3; i++)
             {
                 var context = await listener.GetContextAsync();
                 using var copy = new MemoryStream(); context.Request.InputStream.CopyTo(copy); var body = copy.ToArray();
+                // The first answer is a success status without an acknowledgement: that report is sent again.
+                if (i == 0) { context.Response.Close(Encoding.UTF8.GetBytes("not json"), false); continue; }
                 var envelope = JsonSerializer.Deserialize<InstallerReportEnvelope>(body, ReplyHandler.Web)!;
                 observations.Add(envelope.Observation); bearers.Add(context.Request.Headers["Authorization"]);
                 var ack = JsonSerializer.SerializeToUtf8Bytes(new InstallerReportAck(1, true, envelope.OperationId, envelope.ActorDeviceId, ReplyHandler.Sha256(body), DateTimeOffset.UtcNow), ReplyHandler.Web);
