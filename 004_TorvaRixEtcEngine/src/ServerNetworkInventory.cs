@@ -16,7 +16,7 @@ public static class ServerNetworkInventory
         {
             ct.ThrowIfCancellationRequested();
             var props = adapter.GetIPProperties();
-            var ipv4 = props.GetIPv4Properties();
+            var ipv4 = adapter.Supports(NetworkInterfaceComponent.IPv4) ? props.GetIPv4Properties() : null;
             var addresses = props.UnicastAddresses
                 .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !a.Address.ToString().StartsWith("169.254.", StringComparison.Ordinal))
                 .Select(a => new NetworkIp(a.Address.ToString(), a.HostPrefixLength, a.HostAddressState, null)).ToList();
