@@ -604,6 +604,8 @@ public sealed class SettingsStore
                 // REPLACING IT.
                 if(Normalize(f.Path).Equals(ControllerFile,StringComparison.OrdinalIgnoreCase)&&request.Utility is not("all"or"Controller")&&File.Exists(target))
                     bytes=MergeController(File.ReadAllBytes(target),bytes,request.Utility);
+                else if(Normalize(f.Path).Equals(ControllerFile,StringComparison.OrdinalIgnoreCase)&&File.Exists(target))
+                    bytes=KeepControllerSections(File.ReadAllBytes(target),bytes);
                 if(Normalize(f.Path).Equals(ControllerFile,StringComparison.OrdinalIgnoreCase))
                 {
                     var incomingDocument=ExecutionSchema.Parse(bytes);
@@ -741,6 +743,14 @@ public sealed class SettingsStore
         utilities.Add(selected.DeepClone());
         if((current["schemaVersion"]?.GetValue<int>()??1)!=2)return Encoding.UTF8.GetBytes(current.ToJsonString(EngineJson.Options));
         return ExecutionSchema.SetCommon(current,current["startupFlow"]!.GetValue<string>());
+    }
+    private static byte[] KeepControllerSections(byte[] before,byte[] after)
+    {
+        var current=JsonNode.Parse(before)!.AsObject();
+        var incoming=JsonNode.Parse(after)!.AsObject();
+        foreach(string key in new[]{"files","assets"})
+            if(!incoming.ContainsKey(key)&&current[key] is JsonNode node)incoming[key]=node.DeepClone();
+        return Encoding.UTF8.GetBytes(incoming.ToJsonString(EngineJson.Options));
     }
     /// <summary>
     /// WAITS WITHOUT A TIMEOUT, RETRYING EVERY 100 MS WHILE ANOTHER HANDLE HOLDS THE FILE. ONLY

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
 using TorvaRix.EtcEngine;
 using Xunit;
 
@@ -29,8 +31,22 @@ public class LocalServerTests
         var settings = UtilityCatalog.DefaultExecutionSettings("all");
         // Read before the first save: the file is missing, so its expected hash is null.
         var request = new ApplyRequest(Guid.NewGuid().ToString("N"), "all", [settings], new() { [settings.Path] = null! });
-        var saved = await new LocalClient(managementPassword: () => "secret").SendNodeAsync(server.Node, new WireRequest("apply", Apply: request));
+        var client = new LocalClient(managementPassword: () => "secret");
+        var saved = await client.SendNodeAsync(server.Node, new WireRequest("apply", Apply: request));
         Assert.Equal("saved", saved.Response.Result!.Status);
+
+        // A later change saved for the whole store keeps the stored sections that no console is sent.
+        var stored = Path.Combine(server.Root, "Settings", "Controller", "published-config.json");
+        var document = JsonNode.Parse(File.ReadAllBytes(stored))!;
+        document["assets"] = new JsonArray("logo.png");
+        File.WriteAllText(stored, document.ToJsonString());
+        var shown = (await client.SendNodeAsync(server.Node, new WireRequest("snapshot", "all"))).Response.Snapshot!.Files.Single(f => f.Path == settings.Path);
+        var edited = JsonNode.Parse(Convert.FromBase64String(shown.ContentBase64))!;
+        edited["utilities"]![0]!["retries"] = 2;
+        var bytes = Encoding.UTF8.GetBytes(edited.ToJsonString());
+        var change = new ApplyRequest(Guid.NewGuid().ToString("N"), "all", [new SettingFile(settings.Path, Convert.ToBase64String(bytes), EngineJson.Hash(bytes))], new() { [settings.Path] = shown.Sha256 });
+        Assert.Equal("saved", (await client.SendNodeAsync(server.Node, new WireRequest("apply", Apply: change))).Response.Result!.Status);
+        Assert.Equal("logo.png", JsonNode.Parse(File.ReadAllBytes(stored))!["assets"]![0]!.GetValue<string>());
     }
 
     [Fact]
