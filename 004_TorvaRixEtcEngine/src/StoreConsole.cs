@@ -637,7 +637,7 @@ public sealed partial class StoreConsole : Form
             foreach(var task in tasks.OfType<JsonObject>())
             {
                 var id=task["id"]?.GetValue<string>()??"";
-                grid.Rows.Add(task["enabled"]?.GetValue<bool>()??true,labels.GetValueOrDefault(id,id),id,task["required"]?.GetValue<bool>()??true,task["timeoutSeconds"]?.GetValue<int>()??60,task["failurePolicy"]?.GetValue<string>()??"Stop");
+                grid.Rows[grid.Rows.Add(task["enabled"]?.GetValue<bool>()??true,labels.GetValueOrDefault(id,id),id,task["required"]?.GetValue<bool>()??true,task["timeoutSeconds"]?.GetValue<int>()??60,task["failurePolicy"]?.GetValue<string>()??"Stop")].Tag=task;
             }
             tasksPage.Controls.Add(grid);
             var shortcuts=new DataGridView{Dock=DockStyle.Fill,AllowUserToAddRows=false,RowHeadersVisible=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,SelectionMode=DataGridViewSelectionMode.FullRowSelect};
@@ -667,9 +667,9 @@ public sealed partial class StoreConsole : Form
                 // Every timeout must be 1 to 3600 seconds. One bad row aborts the whole dialog
                 // result.
                 if(!int.TryParse(Convert.ToString(grid.Rows[i].Cells["timeout"].Value),out int timeout)||timeout<1||timeout>3600)throw new InvalidDataException($"{grid.Rows[i].Cells["label"].Value} 제한시간은 1~3600초여야 합니다.");
-                // Grid row i maps to tasks[i] because the rows were added in task order and the
-                // grid does not allow adding or deleting rows.
-                var task=(JsonObject)tasks[i]!;
+                // Each grid row carries its task in Tag, so sorting the grid does not change which
+                // task a row writes to.
+                var task=(JsonObject)grid.Rows[i].Tag!;
                 task["enabled"]=Convert.ToBoolean(grid.Rows[i].Cells["enabled"].Value);
                 task["required"]=Convert.ToBoolean(grid.Rows[i].Cells["required"].Value);
                 task["timeoutSeconds"]=timeout;task["failurePolicy"]=Convert.ToString(grid.Rows[i].Cells["failure"].Value)??"Stop";
@@ -1116,10 +1116,11 @@ public sealed partial class StoreConsole : Form
             }
             status.Text="대표 서버에 저장 요청 접수 중…";
             SavePhase("대표 서버로 변경 파일 전송 준비 중…");
-            // These copies are taken before the await. AcceptConfirmedSync can then promote
+            // These copies are taken before the await when a new request is built; a resend keeps
+            // the copies of the request it resends. AcceptConfirmedSync can then promote
             // exactly what was sent to the baseline later, even if the user edits the draft or
             // switches scope while the sync is pending.
-            editorSubmissionRevision=uncertainPublish.RequestId;submittedScope=ScopeValue;submittedSnapshot=working.ToList();submittedDeletedPaths=deletedPaths.ToList();
+            if(!mayHaveSubmitted||submittedSnapshot is null){editorSubmissionRevision=uncertainPublish.RequestId;submittedScope=ScopeValue;submittedSnapshot=working.ToList();submittedDeletedPaths=deletedPaths.ToList();}
             // Set immediately before the network call. From here on, a failure cannot prove that
             // the representative server did not accept the request.
             mayHaveSubmitted=true;

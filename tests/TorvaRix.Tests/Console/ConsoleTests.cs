@@ -146,7 +146,10 @@ public class StoreConsoleTests : IDisposable
             if (pages.Length > 0) return;
             var tabs = Descendants(dialog).OfType<TabControl>().Single();
             pages = tabs.TabPages.Cast<TabPage>().Select(page => page.Text).ToArray();
-            tabs.TabPages[0].Controls.OfType<DataGridView>().Single().Rows[3].Cells["enabled"].Value = true;
+            var taskGrid = tabs.TabPages[0].Controls.OfType<DataGridView>().Single();
+            taskGrid.Rows[3].Cells["enabled"].Value = true;
+            // Sorting by a column header moves the rows; each still writes to its own task.
+            taskGrid.Sort(taskGrid.Columns["id"], System.ComponentModel.ListSortDirection.Ascending);
             tabs.SelectedIndex = 1;
             Descendants(dialog).OfType<Button>().Single(b => b.Text == "규칙 추가").PerformClick();
             Descendants(dialog).OfType<Button>().Single(b => b.Text == "설정에 반영").PerformClick();
