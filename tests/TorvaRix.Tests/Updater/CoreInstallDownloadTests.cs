@@ -16,16 +16,19 @@ public class CoreInstallDownloadTests
         => UtilityUpdate.UtilityUpdateFlowTests.WhileThePoolIsBusy(() => CoreInstaller.DemandLauncherQuiescent(Path.GetTempPath()));
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void StagedCoreFilesReplaceOnlyWhenEveryHashMatches(bool rightHashes)
+    [InlineData(true, false)]
+    [InlineData(false, false)]
+    [InlineData(true, true)]
+    public void StagedCoreFilesReplaceOnlyWhenEveryHashMatches(bool rightHashes, bool lowercaseHashes)
     {
         var root = Reporting.ReplyHandler.TempDirectory(); var agent = Reporting.ReplyHandler.TempDirectory(); var stage = Reporting.ReplyHandler.TempDirectory();
         var items = CoreInstaller.Names.Select((name, index) =>
         {
             var bytes = Encoding.UTF8.GetBytes("core file " + name);
             File.WriteAllBytes(Path.Combine(stage, name), bytes);
-            return new CoreInstaller.Item(name, "https://www.etc-updates.example/downloads/etc-core/" + index, Reporting.ReplyHandler.Sha256(rightHashes || index > 0 ? bytes : [0]), bytes.Length);
+            var sha = Reporting.ReplyHandler.Sha256(rightHashes || index > 0 ? bytes : [0]);
+            // A feed may give its hashes in lowercase hex.
+            return new CoreInstaller.Item(name, "https://www.etc-updates.example/downloads/etc-core/" + index, lowercaseHashes ? sha.ToLowerInvariant() : sha, bytes.Length);
         }).ToArray();
 
         void Replace() => CoreInstaller.Replace(root, stage, new("1.2.3.4", items), agentRootOverride: agent, startMigratedAgent: false, explicitFileOnly: true);

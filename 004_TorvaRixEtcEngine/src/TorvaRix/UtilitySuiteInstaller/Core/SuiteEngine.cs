@@ -182,9 +182,9 @@ public static class SuiteEngine
     }
     public static void WriteExactFile(string target, byte[] bytes, string? expectedBefore, string expectedAfter)
     {
-        if (bytes.Length > MaxFileBytes || expectedBefore != null && !Hash(expectedBefore) || !Hash(expectedAfter) || Convert.ToHexString(SHA256.HashData(bytes)) != expectedAfter) throw new IOException("exact-file-input-invalid");
+        if (bytes.Length > MaxFileBytes || expectedBefore != null && !Hash(expectedBefore) || !Hash(expectedAfter) || !Same(Convert.ToHexString(SHA256.HashData(bytes)), expectedAfter)) throw new IOException("exact-file-input-invalid");
         AtomicBytes(target, bytes, expectedBefore, true);
-        if (Current(target) != expectedAfter) throw new IOException("exact-file-readback-failed");
+        if (!Same(Current(target), expectedAfter)) throw new IOException("exact-file-readback-failed");
     }
     public static void CopyExactFile(string source, string target, string? expectedBefore, string expectedAfter)
     {
@@ -265,7 +265,7 @@ public static class SuiteEngine
     {
         var root = TargetRoot(targetRoot);
         var owned = Load(root).Files.SingleOrDefault(x => x.Path.Equals(relativePath, StringComparison.OrdinalIgnoreCase));
-        return owned != null && owned.Hash == expectedSha256 && File.Exists(At(root, relativePath)) && HashFile(At(root, relativePath)) == expectedSha256;
+        return owned != null && Same(owned.Hash, expectedSha256) && File.Exists(At(root, relativePath)) && Same(HashFile(At(root, relativePath)), expectedSha256);
     }
     public static SuiteResult Inspect(string targetRoot)
     {
@@ -532,7 +532,7 @@ public static class SuiteEngine
         var owned=handoff.Before.Files.ToList(); var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Each file must already be owned by Core with the stated before hash. Only its Hash is
         // swapped, so backup references carry over.
-        foreach(var file in handoff.Files) { if(!seen.Add(file.Path) || !ComponentPath("Core",file.Path)||!Hash(file.BeforeSha256)||!Hash(file.AfterSha256)) throw new IOException("core-ownership-file-invalid"); var previous=owned.SingleOrDefault(x=>x.Component=="Core"&&x.Path==file.Path)??throw new IOException("core-ownership-not-previously-owned"); if(previous.Hash!=file.BeforeSha256) throw new IOException("core-ownership-before-conflict"); owned[owned.IndexOf(previous)]=previous with {Hash=file.AfterSha256}; }
+        foreach(var file in handoff.Files) { if(!seen.Add(file.Path) || !ComponentPath("Core",file.Path)||!Hash(file.BeforeSha256)||!Hash(file.AfterSha256)) throw new IOException("core-ownership-file-invalid"); var previous=owned.SingleOrDefault(x=>x.Component=="Core"&&x.Path==file.Path)??throw new IOException("core-ownership-not-previously-owned"); if(!Same(previous.Hash,file.BeforeSha256)) throw new IOException("core-ownership-before-conflict"); owned[owned.IndexOf(previous)]=previous with {Hash=file.AfterSha256}; }
         // The after ledger must equal the before ledger with only these hashes changed. Comparison
         // is by serialized JSON, so entry order matters too.
         if(!SameLedger(new(1,owned),handoff.After)) throw new IOException("core-ownership-backup-chain-changed");
@@ -540,7 +540,7 @@ public static class SuiteEngine
     public static bool IsExactlyOwnedCoreFile(string targetRoot,string path,string sha)
     {
         var root=TargetRoot(targetRoot); if(!ComponentPath("Core",path)||!Hash(sha)||!File.Exists(MetaFile(root,"ownership.json"))) return false;
-        var owned=Load(root).Files.SingleOrDefault(x=>x.Component=="Core"&&x.Path==path); return owned?.Hash==sha&&Current(At(root,path))==sha;
+        var owned=Load(root).Files.SingleOrDefault(x=>x.Component=="Core"&&x.Path==path); return Same(owned?.Hash,sha)&&Same(Current(At(root,path)),sha);
     }
     /// <summary>
     /// Returns null when no ledger exists, no Core entry is owned, or no change touches an owned
@@ -559,7 +559,7 @@ public static class SuiteEngine
             {
                 if(!ComponentPath("Core",change.Path)||!Hash(change.BeforeSha256)||!Hash(change.AfterSha256)) throw new IOException("core-ownership-input-invalid");
                 var prior=owned.SingleOrDefault(x=>x.Component=="Core"&&x.Path==change.Path); if(prior is null) continue;
-                if(prior.Hash!=change.BeforeSha256||Current(At(root,change.Path))!=change.BeforeSha256) throw new IOException("core-ownership-current-conflict");
+                if(!Same(prior.Hash,change.BeforeSha256)||!Same(Current(At(root,change.Path)),change.BeforeSha256)) throw new IOException("core-ownership-current-conflict");
                 owned[owned.IndexOf(prior)]=prior with {Hash=change.AfterSha256}; files.Add(change);
             }
             if(files.Count==0) { gate.Dispose(); return null; }
@@ -579,7 +579,7 @@ public static class SuiteEngine
         var root=TargetRoot(targetRoot); using var gate=Gate(root);
         var handoff=Read<CoreHandoff>(MetaFile(root,"core-handoff.json")); ValidateHandoff(handoff);
         var current=Load(root); if(!SameLedger(current,handoff.Before)&&!SameLedger(current,handoff.After)) throw new IOException("core-ownership-ledger-modified");
-        bool goal=handoff.Files.All(f=>Current(At(root,f.Path))==f.AfterSha256), before=handoff.Files.All(f=>Current(At(root,f.Path))==f.BeforeSha256);
+        bool goal=handoff.Files.All(f=>Same(Current(At(root,f.Path)),f.AfterSha256)), before=handoff.Files.All(f=>Same(Current(At(root,f.Path)),f.BeforeSha256));
         if(!goal&&!before) throw new IOException("core-ownership-files-ambiguous; recovery-required");
         Write(MetaFile(root,"ownership.json"),goal?handoff.After:handoff.Before); File.Delete(MetaFile(root,"core-handoff.json"));
         return goal?"goal-owned":"baseline-owned";
@@ -593,14 +593,14 @@ public static class SuiteEngine
         /// Writes the after ledger but keeps the handoff, so Complete or Rollback must still
         /// follow.
         /// </summary>
-        public void Commit(){DemandLedger(); if(transfer.Files.Any(f=>Current(At(root,f.Path))!=f.AfterSha256))throw new IOException("core-ownership-goal-unverified");Write(MetaFile(root,"ownership.json"),transfer.After);}
-        public void Complete(){DemandLedger();if(!SameLedger(Load(root),transfer.After) || transfer.Files.Any(f=>Current(At(root,f.Path))!=f.AfterSha256))throw new IOException("core-ownership-completion-conflict");File.Delete(MetaFile(root,"core-handoff.json"));resolved=true;}
+        public void Commit(){DemandLedger(); if(transfer.Files.Any(f=>!Same(Current(At(root,f.Path)),f.AfterSha256)))throw new IOException("core-ownership-goal-unverified");Write(MetaFile(root,"ownership.json"),transfer.After);}
+        public void Complete(){DemandLedger();if(!SameLedger(Load(root),transfer.After) || transfer.Files.Any(f=>!Same(Current(At(root,f.Path)),f.AfterSha256)))throw new IOException("core-ownership-completion-conflict");File.Delete(MetaFile(root,"core-handoff.json"));resolved=true;}
         public void Rollback()
         {
             // After Complete the handoff is gone, so only the ledger is checked, and either state
             // is accepted.
             if(resolved){var current=Load(root);if(!SameLedger(current,transfer.Before)&&!SameLedger(current,transfer.After))throw new IOException("core-ownership-ledger-modified");}else DemandLedger();
-            if(transfer.Files.Any(f=>Current(At(root,f.Path))!=f.BeforeSha256)) throw new IOException("core-ownership-baseline-unverified; recovery-required");
+            if(transfer.Files.Any(f=>!Same(Current(At(root,f.Path)),f.BeforeSha256))) throw new IOException("core-ownership-baseline-unverified; recovery-required");
             Write(MetaFile(root,"ownership.json"),transfer.Before); if(File.Exists(MetaFile(root,"core-handoff.json")))File.Delete(MetaFile(root,"core-handoff.json"));
             resolved=true;
         }
