@@ -56,6 +56,9 @@ public static class UserOperationDisplay
         // The key and separator (group 1) are kept, and a quoted or bare value is replaced by a
         // quoted placeholder.
         text = Regex.Replace(text,
+            @"(?i)([""']?\bauthorization[""']?\s*[:=]\s*)[A-Za-z][\w-]*\s+[^\s,;""'}]+",
+            @"$1""[숨김]""");
+        text = Regex.Replace(text,
             @"(?i)([""']?\b(?:authorization|token|password|credential|secret|api[-_]?key)[""']?\s*[:=]\s*)(?:""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*'|[^\s,;}]+)",
             @"$1""[숨김]""");
         text = Regex.Replace(text, @"(?i)\bbearer\s+[^\s,;""}]+", "Bearer [숨김]");

@@ -52,6 +52,10 @@ public class LauncherTests
     [Fact]
     public void LogLinesShowTheirStateByItsKoreanName()
         => Assert.Contains(" | 거절 | ", UserOperationDisplay.Entry(DateTimeOffset.UtcNow, UserOperationDisplay.DiagnosticSummary("UPDATE_REJECTED path").State, "x"));
+
+    [Fact]
+    public void LoggedDetailHidesTheCredentialAfterAnAuthorizationScheme()
+        => Assert.DoesNotContain("abc123", UserOperationDisplay.SafeDetail("request failed: Authorization: Basic abc123"));
 }
 
 public class StoreConsoleTests : IDisposable
