@@ -1,22 +1,22 @@
 #!/usr/bin/env python3
-"""Stand-in for the central update and report service (../shared/JOBS.md section 6), which can't be had here.
+"""Stand-in for the central update and report service, which can't be had here.
 
 It serves only what the update jobs call, from the folder given as the first argument:
-  E1   GET  /downloads/etc-core/latest.json and its files         <folder>/etc-core/<the four core files>
-  E18  GET  /downloads/etc-agent/latest.json and its files        <folder>/etc-agent/ETCLauncher.exe [ETCAgentUpdater.exe]
-  E17  GET  /downloads/etc-utilities/manual/<utility>/latest.json <folder>/etc-utilities/<utility>/<its files>
-       GET  /updates/etc-utilities/<utility>/<file>
-  E13  POST /api/v1/agent/installer-operation-outcomes            -> InstallerReportAck
-  E19  POST /api/v1/agent/update-observations                     -> UpdateObservationAck
-  E11  POST /api/v2/etc-agent/update-operations/local-candidates  -> LocalCandidateStatus
-  E12  GET  /api/v2/etc-agent/update-operations/local-candidates/<operation>
-  E4   POST /api/v1/etc-agent/commands/<cmd>/transfer-plan         -> UtilityTransferPlanResponse, signed approval
-  E5   GET  /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/state     -> UtilityTransferState
-  E6   GET  /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/blocks/<n> -> the block cut from the file
-  E7/8 POST /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/metrics|failures -> BenchmarkUploadResponse
-  E16  POST /api/v1/etc-agent/relay/member-discovery-poll|source-bootstrap-poll|prefetch-poll -> signed documents or 204
-       GET  /api/v1/etc-agent/relay/sessions/<s>/sources/<device>/status -> RelaySourceState
-       POST /api/v1/etc-agent/relay/sessions/<s>/source-reports    -> RelayReportAck
+  GET  /downloads/etc-core/latest.json and its files         <folder>/etc-core/<the four core files>
+  GET  /downloads/etc-agent/latest.json and its files        <folder>/etc-agent/ETCLauncher.exe [ETCAgentUpdater.exe]
+  GET  /downloads/etc-utilities/manual/<utility>/latest.json <folder>/etc-utilities/<utility>/<its files>
+  GET  /updates/etc-utilities/<utility>/<file>
+  POST /api/v1/agent/installer-operation-outcomes            -> InstallerReportAck
+  POST /api/v1/agent/update-observations                     -> UpdateObservationAck
+  POST /api/v2/etc-agent/update-operations/local-candidates  -> LocalCandidateStatus
+  GET  /api/v2/etc-agent/update-operations/local-candidates/<operation>
+  POST /api/v1/etc-agent/commands/<cmd>/transfer-plan         -> UtilityTransferPlanResponse, signed approval
+  GET  /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/state     -> UtilityTransferState
+  GET  /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/blocks/<n> -> the block cut from the file
+  POST /api/v1/etc-agent/commands/<cmd>/transfer-grants/<ref>/metrics|failures -> BenchmarkUploadResponse
+  POST /api/v1/etc-agent/relay/member-discovery-poll|source-bootstrap-poll|prefetch-poll -> signed documents or 204
+  GET  /api/v1/etc-agent/relay/sessions/<s>/sources/<device>/status -> RelaySourceState
+  POST /api/v1/etc-agent/relay/sessions/<s>/source-reports    -> RelayReportAck
 A utility file also lists, as baselines, its hashes in that utility's earlier releases.
 A manifest is published the first time it is asked for: it is written as latest.json beside the files, with
 their real sizes, SHA-256 and file versions, and served from there until that file is deleted. A file
@@ -27,16 +27,16 @@ reports are kept in <folder>/received/.
 A local TEST candidate is registered only when its release digest and block manifests match the release sent; it
 gets an ETCC- operation id, kept with its status in <folder>/candidates/<operation>.json. Approving it and ending its
 command are the central operator's acts: `central.py <folder> candidate <operation> <status>` (central.sh candidate)
-sets them, and E12 reports what was registered and set.
-Block transfer of the core files (E4-E8): a command's first plan for a file of etc-core publishes that file's block
+sets them, and the candidate query reports what was registered and set.
+Block transfer of the core files: a command's first plan for a file of etc-core publishes that file's block
 manifest, from its real bytes, in <folder>/transfer-grants/<cmd>/ (a block changed afterwards is served as it now is,
 which the client's block verifier refuses); each plan is a grant there with an approval signed RSA-PSS-SHA256 with the
 stand-in's transfer key, <folder>/transfer-authority/key.pem (central.sh makes it and pins it for the updater). Each
 uploaded segment row is acked with the hash of the bytes received, and kept in <folder>/received/.
-The ordered LAN relay (E16) serves one session, which `central.py <folder> relay <file> <state folder>...` (central.sh
+The ordered LAN relay serves one session, which `central.py <folder> relay <file> <state folder>...` (central.sh
 relay) starts for one file of etc-core and the registered store servers in that order, kept in <folder>/relay/. Each
 server asks under its own device credential (central.sh register adds one per server): its member document, the first
-server's source bootstrap (its origin grant, an E4 plan whose blocks E6 cuts from the file), each later server's route
+server's source bootstrap (its origin grant, a transfer plan whose blocks are cut from the file), each later server's route
 from the nearest preceding server that reported its lowest missing block, and the source's status. All are signed
 with the transfer key; each server's last report is kept and acked from the bytes received; 204 when nothing is
 pending. <folder>/received/relay-<session>.log lists the routes, statuses and reports.
@@ -218,7 +218,7 @@ def grant_path(command, reference):
 
 
 def transfer_plan(command, request, device, origin):
-    """E4: a grant for this attempt on one file of etc-core, with the approval the client's verifier reads."""
+    """The transfer plan: a grant for this attempt on one file of etc-core, with the approval the client's verifier reads."""
     name = request["fileName"]
     if os.path.basename(name) != name or not os.path.isfile(os.path.join(FOLDER, "etc-core", name)):
         return 404, None
@@ -263,7 +263,7 @@ def transfer_plan(command, request, device, origin):
 
 
 def transfer_state(grant):
-    """E5: the grant's state with its revision and this stand-in's clock."""
+    """The grant's state with its revision and this stand-in's clock."""
     now = utc(datetime.datetime.now(datetime.timezone.utc))
     plan = grant["plan"]
     return {"schemaVersion": 1, "operationId": plan["operationId"], "approvalReference": plan["approvalReference"],
@@ -273,7 +273,7 @@ def transfer_state(grant):
 
 
 def transfer_block(grant, index):
-    """E6: block <index> of the published manifest, cut from the file as it is now."""
+    """Block <index> of the published manifest, cut from the file as it is now."""
     with open(grant["manifest"]) as f:
         blocks = json.load(f)["blocks"]
     if not index.isdigit() or int(index) >= len(blocks):
@@ -285,7 +285,7 @@ def transfer_block(grant, index):
 
 
 def transfer_segments(grant, kind, batch):
-    """E7/E8: each sample is acked with the SHA-256 of the bytes received, when they are a row of this grant's
+    """Metrics and failures: each sample is acked with the SHA-256 of the bytes received, when they are a row of this grant's
     attempt under the id it names; any other is rejected. The rows are kept in <folder>/received/."""
     accepted, rejected, rows = [], [], []
     plan = grant["plan"]
@@ -341,7 +341,7 @@ def relay_start(name, states):
     (%ProgramData%\\TorvaRix\\ETCAgent) are given, in that order. Each server is taken as it registered and as its
     store's roster has it: the device (central-agent.json), the server id (server-identity.json), and the address and
     certificate pin of its entry in the roster of its ETC root (server-ready.json names the root). The first server's
-    origin grant is the transfer plan of E4 for its own command."""
+    origin grant is the transfer plan for its own command."""
     path = os.path.join(FOLDER, "etc-core", name)
     if os.path.basename(name) != name or not os.path.isfile(path):
         sys.exit("no file %s in %s/etc-core" % (name, FOLDER))
@@ -442,7 +442,7 @@ def relay_member(session, index, now):
 
 
 def relay_bootstrap(session, now):
-    """The first server's source bootstrap: its origin grant's plan (E4), whose blocks it fetches from E6."""
+    """The first server's source bootstrap: its origin grant's plan, whose blocks it fetches from the block endpoint."""
     _, plan = transfer_plan(session["nodes"][0]["commandId"], session["request"],
                             {"deviceId": session["nodes"][0]["deviceId"]}, session["origin"])
     document = relay_document(session, now, RELAY_BOOTSTRAP_SECONDS)
@@ -517,7 +517,7 @@ class Central(http.server.BaseHTTPRequestHandler):
         self.wfile.write(body)
 
     def transfer(self, method):
-        """E4-E8, under the bearer credential of <folder>/device.json."""
+        """The block transfer, under the bearer credential of <folder>/device.json."""
         body = self.body() if method == "POST" else None
         device = self.device()
         if device is None:
@@ -541,7 +541,7 @@ class Central(http.server.BaseHTTPRequestHandler):
         self.reply(404)
 
     def relay(self, method):
-        """E16, for the servers of the session central.sh relay started, each under its own device credential: 204
+        """The relay, for the servers of the session central.sh relay started, each under its own device credential: 204
         when nothing is pending for the caller."""
         body = self.body() if method == "POST" else b""
         device = self.device()

@@ -93,7 +93,7 @@ static class AgentProgram
     }
 
     /// <summary>
-    /// The ordered LAN relay (A3) of a PC registered centrally: its worker polls the relay control API with the device
+    /// The ordered LAN relay of a PC registered centrally: its worker polls the relay control API with the device
     /// credential, seeds the first node from central's blocks and prefetches later nodes from the preceding server; its
     /// provider serves the blocks on the LAN port. This server's relay address is its own roster entry's, and a route
     /// is taken only between servers of the saved roster. Null without a registration; a registration the relay can't

@@ -10,7 +10,7 @@ using static TorvaRix.Tests.Reporting.ReplyHandler;
 namespace TorvaRix.Tests.Updater;
 
 /// <summary>
-/// A core file by signed block transfer (U2 with --transfer-command-id), as CoreTransferSession asks for it: the plan
+/// A core file by signed block transfer (with --transfer-command-id), as CoreTransferSession asks for it: the plan
 /// is checked against the pinned transfer authority, the grant state is polled, the blocks are verified and the
 /// metrics uploaded. The central service is an in-process handler.
 /// </summary>

@@ -5,7 +5,7 @@ using Xunit;
 namespace TorvaRix.Tests.Updater;
 
 /// <summary>
-/// The core install download (U2) after the feed's four files are staged: Replace verifies each
+/// The core install download after the feed's four files are staged: Replace verifies each
 /// staged file against the manifest before anything is written.
 /// </summary>
 [Collection("updater console")]

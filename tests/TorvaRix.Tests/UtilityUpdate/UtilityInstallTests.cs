@@ -3,7 +3,7 @@ using Xunit;
 
 namespace TorvaRix.Tests.UtilityUpdate;
 
-/// <summary>Utility install on the server (A4): the feed's files are downloaded, checked and committed into the root.</summary>
+/// <summary>Utility install on the server: the feed's files are downloaded, checked and committed into the root.</summary>
 public class UtilityInstallTests
 {
     [Theory]
