@@ -255,12 +255,12 @@ public sealed class LocalClient
         foreach (var server in found.Where(r => r.Success))
         {
             ct.ThrowIfCancellationRequested();
-            var server0 = server.Node;
-            var key = $"{server0.ServerId}:{server0.CertificateSha256}";
+            var node = server.Node;
+            var key = $"{node.ServerId}:{node.CertificateSha256}";
             // Login runs once per server-ID/certificate pair, even when several addresses reach
             // the same server.
             if (authenticated.ContainsKey(key)) continue;
-            try { await scoped.SendNodeAsync(server0, new WireRequest("login"), ct); authenticated[key] = null; }
+            try { await scoped.SendNodeAsync(node, new WireRequest("login"), ct); authenticated[key] = null; }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex) { authenticated[key] = ex; }
         }

@@ -217,9 +217,8 @@ public sealed class LocalServer
                     response=new(true,null,null,null,null,self??throw new InvalidOperationException("서버 식별 지원 버전으로 업데이트하세요."));
                     break;
                 case "snapshot":
-                    var root=etcRoot;
-                    var local2=await store.ReadAsync(request.Utility??"all",timeout.Token);
-                    response=new(true,null,ImageAssets.Compatible(root,local2,request.ImageProtocol),null);
+                    var stored=await store.ReadAsync(request.Utility??"all",timeout.Token);
+                    response=new(true,null,ImageAssets.Compatible(etcRoot,stored,request.ImageProtocol),null);
                     break;
                 case "inventory":
                     response=new(true,null,store.Inventory(),null);

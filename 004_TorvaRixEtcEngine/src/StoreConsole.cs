@@ -1096,7 +1096,7 @@ public sealed partial class StoreConsole : Form
                 // Conflict check. If the representative server's snapshot hash changed since the
                 // baseline was loaded, saving would overwrite someone else's change, so the draft
                 // is kept and the save is refused.
-                var base0=baselines.FirstOrDefault(b=>b.Server==primary.Key&&b.Success)?.Snapshot;if(base0 is not null&&base0.Hash!=representative.Hash)throw new InvalidOperationException("편집 중 대표 서버 설정이 변경됐습니다. 대표 서버에서 가져온 후 변경 내용을 확인하세요.");
+                var loadedBaseline=baselines.FirstOrDefault(b=>b.Server==primary.Key&&b.Success)?.Snapshot;if(loadedBaseline is not null&&loadedBaseline.Hash!=representative.Hash)throw new InvalidOperationException("편집 중 대표 서버 설정이 변경됐습니다. 대표 서버에서 가져온 후 변경 내용을 확인하세요.");
                 AddDeskTopMirrorDeletions(representative);
                 if(editorSubmission)EditorSession.ValidateBaseline(editorBaseline,representative,working,deletedPaths);
                 // editorRequestedId is reused as the request id when one was supplied. The

@@ -458,8 +458,8 @@ public sealed class UtilityInstallService(
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                 createdFile?.Invoke(destination);
                 using var source = entry.Open();
-                using var out2 = new FileStream(destination, FileMode.CreateNew);
-                CopyCancelable(source, out2, ct);
+                using var output = new FileStream(destination, FileMode.CreateNew);
+                CopyCancelable(source, output, ct);
             }
         }
         ct.ThrowIfCancellationRequested();

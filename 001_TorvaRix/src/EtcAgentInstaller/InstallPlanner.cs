@@ -187,29 +187,29 @@ public static class InstallPlanner
     {
         // Recheck the entire target immediately before writing. A name collision
         // from a concurrently copied release must never be overwritten.
-        var checked_ = Preflight(plan.DataRoot, plan.AgentDirectory, payload, plan.Sha256, false, allowRetainedAgentLogs: true);
+        var checkedPlan = Preflight(plan.DataRoot, plan.AgentDirectory, payload, plan.Sha256, false, allowRetainedAgentLogs: true);
         // Checked again after creation, so a link that appears at this point stops the write.
-        Directory.CreateDirectory(checked_.AgentDirectory);
-        SafePath(checked_.AgentDirectory);
+        Directory.CreateDirectory(checkedPlan.AgentDirectory);
+        SafePath(checkedPlan.AgentDirectory);
         // CreateNew never overwrites. WriteThrough together with Flush(true) puts the bytes on
         // disk before they are read back.
         using (var source = payload())
         using (var destination = new FileStream(
-            checked_.Target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, FileOptions.WriteThrough))
+            checkedPlan.Target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, FileOptions.WriteThrough))
         {
             source.CopyTo(destination);
             destination.Flush(true);
         }
         // Verify the completed new executable before the marker is created, so
         // a failed read-back leaves no management marker behind.
-        if ((fileHash ?? HashFile)(checked_.Target) != checked_.Sha256)
+        if ((fileHash ?? HashFile)(checkedPlan.Target) != checkedPlan.Sha256)
             throw new IOException("복사한 파일의 SHA-256이 다릅니다. 생성한 파일을 보존하고 설치를 중단합니다.");
         // The marker is written last, so its presence implies a verified executable. It holds the
         // data root as UTF-8 with no BOM, which ValidateStaged compares exactly.
-        SafePath(checked_.AgentDirectory);
+        SafePath(checkedPlan.AgentDirectory);
         using var marker = new FileStream(
-            checked_.Marker, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough);
-        marker.Write(Encoding.UTF8.GetBytes(checked_.DataRoot));
+            checkedPlan.Marker, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough);
+        marker.Write(Encoding.UTF8.GetBytes(checkedPlan.DataRoot));
         marker.Flush(true);
     }
 

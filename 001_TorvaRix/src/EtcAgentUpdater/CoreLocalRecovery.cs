@@ -212,7 +212,7 @@ static class CoreLocalRecovery
         // The running processes must match the reviewed list exactly and in the same order.
         if (!currentProcesses.SequenceEqual(review.Processes)) throw new IOException("검토 이후 실행 주체가 변경되었습니다. 다시 검토하세요.");
         if (currentProcesses.Length > 0 && !stopReviewedProcesses) throw new IOException("기존 작업이 실행 중입니다. 표시된 작업 종료와 복원 내용을 먼저 확인하세요.");
-        var inputs = new Dictionary<string, FileStream>(StringComparer.OrdinalIgnoreCase); var current6 = new Dictionary<string, FileStream>(StringComparer.OrdinalIgnoreCase); string? archive = null; var changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase); IDisposable? lease = null;
+        var inputs = new Dictionary<string, FileStream>(StringComparer.OrdinalIgnoreCase); var currentStreams = new Dictionary<string, FileStream>(StringComparer.OrdinalIgnoreCase); string? archive = null; var changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase); IDisposable? lease = null;
         try
         {
             foreach (var file in review.Files)
@@ -242,7 +242,7 @@ static class CoreLocalRecovery
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(file.Path)!); TorvaRix.EtcEngine.LocalUpdateRetirement.SafePath(file.Path);
                 if (file.CurrentSha256 is null) { if (File.Exists(file.Path)) throw new IOException("복구 중 새 파일이 생성되었습니다."); }
-                else { var stream = new FileStream(file.Path, FileMode.Open, FileAccess.ReadWrite, FileShare.None); current6.Add(file.Path, stream); if (Hash(stream) != file.CurrentSha256) throw new IOException("독점 접근 중 코어 파일 대조 실패"); }
+                else { var stream = new FileStream(file.Path, FileMode.Open, FileAccess.ReadWrite, FileShare.None); currentStreams.Add(file.Path, stream); if (Hash(stream) != file.CurrentSha256) throw new IOException("독점 접근 중 코어 파일 대조 실패"); }
             }
             // A fresh operation id per run gives each attempt its own archive folder, so a retry
             // after a failure never reuses an earlier archive.
@@ -254,7 +254,7 @@ static class CoreLocalRecovery
             // Archive entries are numbered by position in review.Files, and rollback finds each
             // original by that same index, so the order of Files must not change. A file being
             // created gets an evidence entry but no original.bin.
-            foreach (var file in review.Files) { var target = Path.Combine(archive, (index++) + "-original.bin"); if (file.CurrentSha256 is not null) CopyNew(current6[file.Path], target, file.CurrentSha256); originals.Add(new { name = file.Name, path = file.Path, currentSha256 = file.CurrentSha256, restorePath = file.RestorePath, expectedSha256 = file.ExpectedSha256, version = file.Version, replacesExisting = file.CurrentSha256 is not null }); }
+            foreach (var file in review.Files) { var target = Path.Combine(archive, (index++) + "-original.bin"); if (file.CurrentSha256 is not null) CopyNew(currentStreams[file.Path], target, file.CurrentSha256); originals.Add(new { name = file.Name, path = file.Path, currentSha256 = file.CurrentSha256, restorePath = file.RestorePath, expectedSha256 = file.ExpectedSha256, version = file.Version, replacesExisting = file.CurrentSha256 is not null }); }
             var evidence = JsonSerializer.SerializeToUtf8Bytes(new { schemaVersion = 1, operationId = operation, commandId = current.Receipt.CommandId, attemptId = current.Receipt.AttemptId, deviceId = current.Receipt.DeviceId, claimSha256 = TorvaRix.EtcEngine.LocalUpdateRetirement.Hash(current.Claim), receiptSha256 = TorvaRix.EtcEngine.LocalUpdateRetirement.Hash(current.Slot), processes = review.Processes, originalFiles = originals, processesMustBeStopped = true, resumeDisabled = false, recoverableUnconfirmedPreparation = review.UnconfirmedPreparationRecord, confirmsRequiredRestoration = review.RequiresRestoration, createdUtc = DateTimeOffset.UtcNow });
             TorvaRix.EtcEngine.LocalUpdateRetirement.WriteNew(Path.Combine(archive, "evidence.json"), evidence);
 
@@ -265,20 +265,20 @@ static class CoreLocalRecovery
             {
                 // CreateNew fails if the file appeared since the check. The path goes into changed
                 // right away, so rollback moves a partly written new file aside.
-                if (file.CurrentSha256 is null) { current6.Add(file.Path, new FileStream(file.Path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None)); changed.Add(file.Path); }
+                if (file.CurrentSha256 is null) { currentStreams.Add(file.Path, new FileStream(file.Path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None)); changed.Add(file.Path); }
                 if (file.RestorePath is not null)
                 {
                     using var backup = OpenRead(file.RestorePath);
                     if (Hash(backup) != file.ExpectedSha256) throw new IOException("복원 직전 백업이 변경되었습니다.");
                     // The path is marked changed before copying, so a copy that fails halfway is
                     // still restored from the archive.
-                    var target = current6[file.Path]; changed.Add(file.Path);
+                    var target = currentStreams[file.Path]; changed.Add(file.Path);
                     // SetLength trims the tail when the backup is shorter than the file it
                     // replaces. Flush(true) pushes the bytes to disk before the hash check.
                     target.Position = 0; backup.Position = 0; backup.CopyTo(target); target.SetLength(backup.Length); target.Flush(true);
                 }
                 // This also re-checks kept files, whose expected hash equals their current hash.
-                if (Hash(current6[file.Path]) != file.ExpectedSha256) throw new IOException("복원 후 코어 해시가 다릅니다.");
+                if (Hash(currentStreams[file.Path]) != file.ExpectedSha256) throw new IOException("복원 후 코어 해시가 다릅니다.");
                 fault?.Invoke("after-file-" + file.Name);
             }
             if (host.Processes(current.Receipt).Length != 0) throw new IOException("복원 중 관련 작업이 시작되었습니다. 기록을 보존하고 다시 검토하세요.");
@@ -288,7 +288,7 @@ static class CoreLocalRecovery
             TorvaRix.EtcEngine.LocalUpdateRetirement.Commit(review.Receipts, commit, fault);
             // Clearing changed before anything else means a throw from the ownership hook after
             // the commit cannot roll back files the commit already records.
-            changed.Clear(); foreach (var stream in current6.Values) stream.Dispose(); current6.Clear();
+            changed.Clear(); foreach (var stream in currentStreams.Values) stream.Dispose(); currentStreams.Clear();
             ResolveOwnershipAfterRecovery?.Invoke(current.Receipt);
             return TorvaRix.EtcEngine.LocalUpdateRetirement.CommitPath(review.Receipts, current.Receipt.AttemptId);
         }
@@ -303,12 +303,12 @@ static class CoreLocalRecovery
                     if (!changed.Contains(file.Path)) continue;
                     // Created files are renamed aside with a random suffix, not deleted, so
                     // nothing is lost if the rename fails.
-                    if (file.CurrentSha256 is null) { if (current6.TryGetValue(file.Path, out var created)) { try { created.Dispose(); File.Move(file.Path, file.Path + ".recovery-failed-" + Guid.NewGuid().ToString("N"), overwrite: false); } catch { unresolved.Add(file.Name); } } continue; }
+                    if (file.CurrentSha256 is null) { if (currentStreams.TryGetValue(file.Path, out var created)) { try { created.Dispose(); File.Move(file.Path, file.Path + ".recovery-failed-" + Guid.NewGuid().ToString("N"), overwrite: false); } catch { unresolved.Add(file.Name); } } continue; }
                     try
                     {
                         using var original = OpenRead(Path.Combine(archive, index + "-original.bin"));
                         if (Hash(original) != file.CurrentSha256) throw new IOException("원본 보존 해시 오류");
-                        var target = current6[file.Path]; target.Position = 0; original.Position = 0; original.CopyTo(target); target.SetLength(original.Length); target.Flush(true);
+                        var target = currentStreams[file.Path]; target.Position = 0; original.Position = 0; original.CopyTo(target); target.SetLength(original.Length); target.Flush(true);
                         if (Hash(target) != file.CurrentSha256) throw new IOException("원본 재복원 해시 오류");
                     }
                     catch { unresolved.Add(file.Name); }
@@ -317,7 +317,7 @@ static class CoreLocalRecovery
             // every changed file was restored.
             throw new IOException(unresolved.Count == 0 ? "복구를 완료하지 못했습니다. 원본·실패 이력을 보존했으며 새 설치 허용 기록을 만들지 않았습니다. 다시 검토하세요." : "원본 재복원 미확정: " + string.Join(", ", unresolved) + ". 보존 폴더의 원본으로 복원 확인이 필요합니다.", mutation);
         }
-        finally { foreach (var stream in inputs.Values) stream.Dispose(); foreach (var stream in current6.Values) stream.Dispose(); lease?.Dispose(); }
+        finally { foreach (var stream in inputs.Values) stream.Dispose(); foreach (var stream in currentStreams.Values) stream.Dispose(); lease?.Dispose(); }
     }
     private static void CopyNew(Stream source, string target, string expected)
     {
