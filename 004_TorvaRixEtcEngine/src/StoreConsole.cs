@@ -614,7 +614,7 @@ public sealed partial class StoreConsole : Form
                 }
                 // ToDictionary throws on duplicate task ids. The catch then reports the error and
                 // the draft is left unchanged.
-                var existing=tasks.OfType<JsonObject>().ToDictionary(x=>x["id"]?.GetValue<string>()??"",x=>(JsonNode)x.DeepClone(),StringComparer.OrdinalIgnoreCase);tasks.Clear();
+                var existing=tasks.OfType<JsonObject>().ToDictionary(x=>x["id"]?.GetValue<string>()??"",x=>x.DeepClone(),StringComparer.OrdinalIgnoreCase);tasks.Clear();
                 foreach(var id in new[]{"service.ea.ensure","service.eac.ensure","game.install-adjustments.apply","game.bncc.apply","game.overwatch.apply","shortcuts.apply","ott.apply","finalization.commit"})
                     if(existing.TryGetValue(id,out var migrated))tasks.Add(migrated);
                 plan["schemaVersion"]=2;

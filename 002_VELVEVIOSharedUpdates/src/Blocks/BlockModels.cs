@@ -19,7 +19,7 @@ public sealed record BlockManifest(long Length,int BlockBytes,string Sha256,IRea
             // Blocks must be contiguous and full-size except the last; Length 150000 with
             // BlockBytes 65536 gives 65536, 65536, 18928.
             if(block.Length<=0||block.Index!=index||block.Offset!=expected||
-               block.Length!=Math.Min((long)BlockBytes,Length-expected))
+               block.Length!=Math.Min(BlockBytes,Length-expected))
                 throw new InvalidDataException("invalid-block-layout");
             expected=checked(expected+block.Length);
         }
@@ -46,7 +46,7 @@ public sealed record BlockManifest(long Length,int BlockBytes,string Sha256,IRea
         var buffer=new byte[blockBytes];var descriptors=new List<BlockDescriptor>();long offset=0;
         while(offset<input.Length)
         {
-            int length=(int)Math.Min((long)blockBytes,input.Length-offset);
+            int length=(int)Math.Min(blockBytes,input.Length-offset);
             await input.ReadExactlyAsync(buffer.AsMemory(0,length),token);
             whole.AppendData(buffer,0,length);
             descriptors.Add(new(descriptors.Count,offset,length,Convert.ToHexString(SHA256.HashData(buffer.AsSpan(0,length)))));

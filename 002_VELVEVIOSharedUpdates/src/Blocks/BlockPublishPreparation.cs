@@ -27,7 +27,7 @@ public static class BlockPublishPreparation
         var buffer=new byte[blockBytes];var descriptors=new List<BlockDescriptor>();long offset=0;
         while(offset<source.Length)
         {
-            int length=(int)Math.Min((long)blockBytes,source.Length-offset);
+            int length=(int)Math.Min(blockBytes,source.Length-offset);
             await source.ReadExactlyAsync(buffer.AsMemory(0,length),token);
             string hash=Convert.ToHexString(SHA256.HashData(buffer.AsSpan(0,length)));
             whole.AppendData(buffer,0,length);
