@@ -5,6 +5,11 @@ using Xunit;
 
 namespace TorvaRix.Tests.Reporting;
 
+/// <summary>The busy-gate retry has a two-second budget, so these tests run alone, after the parallel ones.</summary>
+[CollectionDefinition("timed retries", DisableParallelization = true)]
+public class TimedRetriesCollection { }
+
+[Collection("timed retries")]
 public class RelayRuleTests
 {
     const string Head = "\"organizationId\":\"org-1\",\"serverId\":\"srv-1\",\"deviceId\":\"dev-1\",";
