@@ -177,7 +177,7 @@ public static class UtilityUpdateOperation
    var recovery=status=="failed-rolled-back"?"verified":status=="recovery-required"?"required":"not-required";
    // A completed install whose files don't all match is reported as failed.
    status=status=="failed-rolled-back"?"rolled-back":status.StartsWith("completed",StringComparison.Ordinal)?(verified?"installed":"failed"):status;
-   if(status=="failed")recovery=applied.Status.StartsWith("completed",StringComparison.Ordinal)?"required":"unmodified";
+   if(status=="failed")recovery="required";
    var receipt=new UtilityUpdateReceipt(2,Guid.NewGuid().ToString("N"),operationId,grant.GrantId,release.Utility,release.ReleaseId,release.Channel,releaseSha,inventory,plan,status,verified,observation,recovery,host.Now,"",null,null);receipt=receipt with{ReceiptSha256=ReceiptDigest(receipt)};
    state=state with{Phase="finished",Receipt=receipt};Write(path,state);
    return Result(path,await Report(path,state,host,ct));
