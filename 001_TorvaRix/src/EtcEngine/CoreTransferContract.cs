@@ -104,7 +104,7 @@ public static class CoreTransferContract
         // The recipient and OperationId must equal the caller's values exactly. Each id must be
         // non-blank, at most 256 characters, and free of control characters.
         if (value.SchemaVersion != 1 || value.Product != "core" || value.CoreProtocol != Protocol || value.CoreInstallProtocol != InstallProtocol || value.OperationId != command || value.Recipient == null || value.Recipient.OrganizationId != organization || value.Recipient.DeviceId != device || value.Recipient.NodeId != node || new[] { command, organization, device, node }.Any(x => string.IsNullOrWhiteSpace(x) || x.Length > 256 || x.Any(char.IsControl))) throw new UnauthorizedAccessException("core-frozen-identity-conflict");
-        foreach (var version in new[] { value.Version, value.LauncherVersion, value.UpdaterVersion }) if (version == null || !Regex.IsMatch(version, @"^[0-9]\.[0-9]\.[0-9]\.[0-9]$")) throw new InvalidDataException("core-frozen-version-invalid");
+        foreach (var version in new[] { value.Version, value.LauncherVersion, value.UpdaterVersion }) if (version == null || !Regex.IsMatch(version, @"^[0-9]+\.[0-9]+\.[0-9]+\.[0-9]+$")) throw new InvalidDataException("core-frozen-version-invalid");
         // Sorting both lists and comparing them requires exactly one file of each name, so
         // duplicates and extras are rejected.
         if (value.Files is not { Length: 4 } || !value.Files.Select(f => f.Name).Order().SequenceEqual(Names.Order())) throw new InvalidDataException("core-frozen-four-files-required");

@@ -134,6 +134,23 @@ public class UtilityUpdateFlowTests : IDisposable
     }
 
     [Fact]
+    public async Task LocalCoreCandidateWhoseVersionHasATwoDigitPartIsChecked()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(top, "core", "payload", "core")).FullName;
+        var files = new List<CoreTransferFile>(); var blocks = new Dictionary<string, JsonElement>();
+        foreach (var name in CoreTransferContract.Names)
+        {
+            var path = Path.Combine(folder, name); var bytes = Encoding.UTF8.GetBytes(name); File.WriteAllBytes(path, bytes);
+            files.Add(new(name, "https://www.vendor-updates.example/downloads/etc-core/local-test/R-1/" + Uri.EscapeDataString(name), Hex(bytes), bytes.Length, "1.1.10.0"));
+            blocks[name] = JsonSerializer.SerializeToElement(await BlockManifest.CreateAsync(path, 65536, default), Web);
+        }
+        var release = new LocalCoreCandidate("core", "1.1.10.0", "1.1.10.0", "1.1.10.0", "R-1", "test", CoreTransferContract.Protocol, CoreTransferContract.InstallProtocol, files.ToArray());
+        var candidate = Path.Combine(top, "core", "UtilityUpdateCandidate.json");
+        File.WriteAllBytes(candidate, JsonSerializer.SerializeToUtf8Bytes(new LocalUpdateCandidate(2, new string('A', 64), UtilityUpdateOperation.Digest(release), "core", null!, release, blocks), Web));
+        Assert.Equal("1.1.10.0", UtilityUpdateLocalCandidate.Preview(candidate).Candidate.CoreRelease.Version);
+    }
+
+    [Fact]
     public async Task LocalCandidateIsRegisteredOnceThenQueriedAndRetriedOnlyAfterItsCommandEnded()
     {
         var input = Directory.CreateDirectory(Path.Combine(top, "input")).FullName; File.WriteAllBytes(Path.Combine(input, "FireChanger.exe"), payload);
